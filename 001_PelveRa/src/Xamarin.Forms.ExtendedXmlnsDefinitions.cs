@@ -1,0 +1,1 @@
+[assembly: Xamarin.Forms.Xaml.XmlnsDefinition("PelveRa.Controls", "PelveRa.Controls")]
