@@ -2,17 +2,11 @@ using PelveRa;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System;
-using Realms;
 
 namespace PelveRa
 {
     public partial class App : Xamarin.Forms.Application
     {
-        public App()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Resources are added in order because later styles read earlier colour keys through the
         /// indexer, which throws if the key is not yet present.
@@ -316,25 +310,6 @@ namespace PelveRa
             {
                 return serviceType == typeof(IProvideValueTarget) ? this : null;
             }
-        }
-
-        protected override void OnStart()
-        {
-            // Handle when your app starts
-            Bugsnag.Xamarin.Client.Configure("YOUR_BUGSNAG_API_KEY");
-            Bugsnag.Xamarin.Client.Start();
-        }
-
-        protected override async void OnSleep()
-        {
-        }
-
-        protected override void OnResume()
-        {
-        }
-
-        protected override void OnExit()
-        {
         }
     }
 }

@@ -1,4 +1,3 @@
-using PelveRa.Common;
 using MathParser.org.mXparser;
 using Newtonsoft.Json;
 using OxyPlot;
@@ -35,6 +34,29 @@ namespace PelveRa
         }
 
         public const int MAX_AXIS_LABEL_LENGTH = 20;
+
+        ResourceDictionary dictionary;
+
+        public static bool IsResuming { get; set; }
+
+        public static OxyColor PlotTextColour { get; set; } = OxyColors.Black;
+        public static OxyColor PlotStrokeColour { get; set; } = OxyColors.White;
+
+        /// <summary>
+        /// The chart palette; charts with more series than colours start again at the first.
+        /// </summary>
+        public static Color[] colors =
+        {
+            Color.FromHex("#8DD3C7"), Color.FromHex("#FFFFB3"), Color.FromHex("#BEBADA"), Color.FromHex("#FB8072"),
+            Color.FromHex("#80B1D3"), Color.FromHex("#FDB462"), Color.FromHex("#B3DE69"), Color.FromHex("#FCCDE5")
+        };
+
+        public static IList<OxyColor> DefaultColourValues => colors.Select(c => c.ToOxyColour()).ToList();
+
+        /// <summary>
+        /// Words left off the start of game titles when sorting, as saved on the Settings page.
+        /// </summary>
+        public static List<string> IgnoredArticles { get; set; } = Preferences.Get("IgnoredArticles", "The,A,An").Split(',').ToList();
 
         private static DatabaseBase database;
 

@@ -97,7 +97,7 @@ namespace PelveRa
         {
             try
             {
-                var menuItem = sender as MenuItem;
+                var menuItem = sender as Xamarin.Forms.MenuItem;
                 if (menuItem != null)
                 {
                     var game = menuItem.CommandParameter as Game;

@@ -2,6 +2,8 @@ using Plugin.InAppBilling;
 using SQLite;
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.CommunityToolkit.Extensions;
@@ -53,6 +55,34 @@ namespace PelveRa
             MessagingCenter.Send<MainPage>(App.RootPage, "RefreshGames");
             MessagingCenter.Send<MainPage>(App.RootPage, "RefreshPlays");
 
+        }
+
+        public enum enExportType { Plays, ObjectGroups, ScoreSheets, Tags, Images }
+
+        /// <summary>
+        /// Writes the chosen tables to a zip file at path, one JSON entry each. Images are the
+        /// image tags, which backups leave out.
+        /// </summary>
+        public void SaveExport(List<enExportType> types, string path)
+        {
+            File.Delete(path);
+            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                foreach (enExportType type in types)
+                {
+                    object rows;
+                    switch (type)
+                    {
+                        case enExportType.Plays: rows = GetPlays(); break;
+                        case enExportType.ObjectGroups: rows = GetObjectGroups(); break;
+                        case enExportType.ScoreSheets: rows = GetScoreSheets(); break;
+                        case enExportType.Tags: rows = GetTags().Where(t => t.TagType != Tag.enTagType.Image).ToList(); break;
+                        default: rows = GetTags(Tag.enTagType.Image); break;
+                    }
+                    using (var writer = new StreamWriter(zip.CreateEntry(type + ".json").Open()))
+                        App.JsonSerializer.Serialize(writer, rows);
+                }
+            }
         }
 
         /// <summary>
@@ -765,7 +795,7 @@ namespace PelveRa
         /// The date condition is in the WHERE, so games with no play in the range drop out even
         /// though the joins are left joins. Sorted by play count, then title.
         /// </summary>
-        public List<Game> GetGamesDetailsList(DateTime from, DateTime to, Base obj, List<int> playIDs)
+        public List<Game> GetGamesDetailsList(DateTime from, DateTime to, Base obj = null, List<int> playIDs = null)
         {
             var query = "select game.*, COUNT(DISTINCT play.ID) as PlayCount, COUNT(DISTINCT play.LocationID) as LocationCount, COUNT(DISTINCT ps.PlayerID) as PlayerCount, avg(case when play.Duration > 0 THEN play.Duration WHEN game.PlayingTime > 0 THEN game.PlayingTime END) as AverageDuration, round(avg(ps.TotalScore),2) as AverageScore, round(max(ps.TotalScore),2) as HighScore, count(case when ps.Victory = 1 then 1 end) as WinCount from Game game left join Play play on play.GameID = game.ID and play.IgnoreWinStats <> 1 left join PlayerScore ps on play.ID = ps.PlayID ";
 
@@ -792,7 +822,7 @@ namespace PelveRa
         /// obj decides the filter; any other type, or null, returns every play, active ones
         /// included.
         /// </summary>
-        public List<Play> GetPlayDates(Base obj)
+        public List<Play> GetPlayDates(Base obj = null)
         {
             var query = "SELECT p.ID, p.Date, p.GameID, p.LocationID, l.Name as LocationName, p.PlayerCount, p.SortedPlayerIDs, p.IgnoreWinStats " +
                        "From Play p " +

@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PelveRa
 {
-    [XamlFilePath("Views\\Games\\ExpansionSelectPage.xaml")]
     public partial class ExpansionSelectPage : ContentPage
     {
         private List<Game> games;

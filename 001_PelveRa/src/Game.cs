@@ -32,7 +32,7 @@ namespace PelveRa
             Base = 1,
             Expansion = 2,
             Both = 3,
-
+            Unknown = NotSet,
         }
 
         public StatDictionary CoopWinStats;
@@ -1125,7 +1125,7 @@ namespace PelveRa
         /// Wraps Save in a database transaction on a worker thread. A call made while another save
         /// is running returns at once and saves nothing. The flag is a plain field, not a lock.
         /// </summary>
-        public async Task SaveInTransaction(Game baseGame)
+        public async Task SaveInTransaction(Game baseGame = null)
         {
             if (isBusy)
                 return;

@@ -5,6 +5,16 @@ namespace PelveRa
 {
 	public partial class GameListPage : ContentPage
 	{
+		private sealed class GameItemTemplate
+		{
+			internal GameListPage root;
+
+			internal object LoadDataTemplate()
+			{
+				return root.LoadDataTemplate();
+			}
+		}
+
 		/// <summary>
 		/// Keys are looked up in the page's own resources first, then in the application resources.
 		/// A key found in neither makes the Application indexer throw, so the keys used below must
@@ -188,7 +198,7 @@ namespace PelveRa
             arrow.SetBinding(Image.SourceProperty, new Binding("ImgSource"));
             // The arrow's visibility follows the element named "page" and its ScreenType, not the
             // row item. So every row shows or hides it together when the screen type changes.
-            arrow.SetBinding(Image.IsVisibleProperty, new Binding("ScreenType", source: FindByName("page"), converter: (IValueConverter)GetStaticResource("EnumToBooleanConverter"), converterParameter: enscreenType.MultiSelect));
+            arrow.SetBinding(Image.IsVisibleProperty, new Binding("ScreenType", source: this, converter: (IValueConverter)GetStaticResource("EnumToBooleanConverter"), converterParameter: enscreenType.MultiSelect));
             arrow.HorizontalOptions = LayoutOptions.EndAndExpand;
             arrow.HeightRequest = 25;
             itemGrid.Children.Add(arrow);

@@ -1,6 +1,3 @@
-using PelveRa.Services;
-using PelveRa.Shared;
-using PelveRa.ViewModels;
 using System.Collections.Generic;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -8,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PelveRa
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class GameListPage : ContentPage
     {
         /// <summary>

@@ -21,6 +21,7 @@ namespace PelveRa
         public GamePage()
         {
             InitializeComponent();
+            listRounds.ItemTemplate = new DataTemplate(() => new ScoreSheetCellTemplate { root = this, parentValues = new object[] { listRounds, this } }.LoadDataTemplate());
 
             pnlExpansions.GestureRecognizers.Add(new TapGestureRecognizer()
                 {
@@ -102,8 +103,6 @@ namespace PelveRa
         bool isOwnedOriginal;
 
         Entry? currentlyFocused;
-
-        static Random r;
         #endregion
 
         #region Properties

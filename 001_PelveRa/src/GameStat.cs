@@ -121,15 +121,15 @@ namespace PelveRa
         /// Makes one single-item column series per stat whose Label is in columnCategories, so each
         /// column gets its own title and colour.
         /// </summary>
-        public List<ColumnSeries> ColumnSeries(List<string> columnCategories)
+        public List<BarSeries> ColumnSeries(List<string> columnCategories)
         {
-            List<ColumnSeries> cs = new List<ColumnSeries>();
+            List<BarSeries> cs = new List<BarSeries>();
 
             foreach (var stat in Values)
             {
                 if (columnCategories.Contains(stat.Label))
                 {
-                    var columnSeries = new ColumnSeries
+                    var columnSeries = new OxyPlot.Series.BarSeries
                     {
                         Title = stat.Label,
                         LabelFormatString = "{0:}",
@@ -139,7 +139,7 @@ namespace PelveRa
                         StrokeColor =  OxyColors.Transparent
                     };
 
-                    columnSeries.Items.Add(new ColumnItem(Math.Round((double)stat.Value.Value, 2), columnCategories.IndexOf(stat.Label)));
+                    columnSeries.Items.Add(new BarItem(Math.Round((double)stat.Value.Value, 2), columnCategories.IndexOf(stat.Label)));
                     cs.Add(columnSeries);
                 }
             }

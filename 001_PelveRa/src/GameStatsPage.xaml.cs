@@ -562,7 +562,7 @@ namespace PelveRa
                                 {
                                     // Choosing "GoTo" opens the existing active play and does not
                                     // start a new one.
-                                    App.MenuPage.ActivePlayClicked(goHome: false);
+                                    App.MenuPage.ActivePlayClicked(false, true);
                                     return;
                                 }
                         }

@@ -1,4 +1,3 @@
-using PelveRa.Resx;
 using Realms;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -73,7 +73,7 @@ namespace PelveRa
             }
         }
 
-        public static void WriteError(Exception ex, bool notifyUser = true)
+        public static void WriteError(this Exception ex, bool notifyUser = true)
         {
             try
             {
@@ -102,6 +102,15 @@ namespace PelveRa
             {
                 //Exception in WriteError, don't want exception Handling looping back
             }
+        }
+
+        /// <summary>
+        /// Writes the message to the log file before reporting the error as above.
+        /// </summary>
+        public static void WriteError(Exception ex, string message)
+        {
+            WriteLog(message + "\n" + ex);
+            WriteError(ex);
         }
 
         private static void WriteInnerException(StreamWriter w, Exception ex)

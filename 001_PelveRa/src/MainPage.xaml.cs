@@ -325,15 +325,12 @@ namespace PelveRa
             }
         }
 
-        public ViewResolvingPlotModel BarModel(string title, int titleSize)
+        public ViewResolvingPlotModel BarModel(string title = "", int titleSize = 11)
         {
             return new ViewResolvingPlotModel
             {
                 PlotAreaBorderColor = OxyColors.Transparent,
                 PlotAreaBorderThickness = new OxyThickness(0),
-                LegendPlacement = LegendPlacement.Outside,
-                LegendPosition = LegendPosition.BottomLeft,
-                LegendOrientation = LegendOrientation.Horizontal,
                 IsLegendVisible = false,
                 Title = title,
                 TitleFontSize = titleSize,
@@ -343,7 +340,7 @@ namespace PelveRa
             };
         }
 
-        public ViewResolvingPlotModel PieModel(string title, int titleSize)
+        public ViewResolvingPlotModel PieModel(string title = "", int titleSize = 11)
         {
             return new ViewResolvingPlotModel
             {

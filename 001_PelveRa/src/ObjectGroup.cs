@@ -12,7 +12,7 @@ namespace PelveRa
     /// </summary>
     public class ObjectGroup : Base
     {
-        public enum enGroupType { BoardGame = 1, Player, PlayList }
+        public enum enGroupType { BoardGame = 1, Player, PlayList, Playlist = PlayList, PlayerGroup = Player, Expansion = BoardGame }
 
         #region private variables
         private string objectString;

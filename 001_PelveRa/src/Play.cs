@@ -1,5 +1,4 @@
 using PelveRa.Data;
-using PelveRa.Utilities;
 using Newtonsoft.Json;
 using Plugin.InAppBilling;
 using SQLite;

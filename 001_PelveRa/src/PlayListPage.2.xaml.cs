@@ -4,17 +4,12 @@ using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using PelveRa.Extensions;
-using PelveRa.Models;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static PelveRa.Commons.MiscExtensions;
-using Group = System.Linq.IGrouping<string, PelveRa.Models.ListItem>;
 
 namespace PelveRa
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PlayListPage : ContentPage
     {
         List<string> _selectedPlays;
@@ -26,12 +21,6 @@ namespace PelveRa
         ListView listView;
         ImageButton playButton;
         Label playButtonText;
-
-        public PlayListPage()
-        {
-            InitializeComponent();
-            Title = Texts.Plays;
-        }
 
         public string CurrentGame { get; set; }
 
@@ -281,180 +270,6 @@ namespace PelveRa
             root.Children.Add(playButtonText);
 
             Content = root;
-        }
-
-        void OnAppearing(object sender, EventArgs e)
-        {
-        }
-
-        void Refresh_Clicked(object sender, EventArgs e)
-        {
-            bool hasElements;
-            ViewModel.LoadMore(out hasElements);
-            searchBar.Text = null;
-            pnlFilters.IsVisible = false;
-        }
-
-        void PlayerFilter_Clicked(object sender, EventArgs e)
-        {
-            txtPlayerFilter.Text = "";
-            searchBar.Text = txtPlayerFilter.Text;
-            ViewModel.Search(searchBar.Text);
-        }
-
-        public void LoadMore()
-        {
-            Device.BeginInvokeOnMainThread(
-                () =>
-                {
-                    bool hasElements;
-                    ViewModel.LoadMore(out hasElements);
-                });
-        }
-
-        void SearchBar_TextChanged(object sender, TextChangedEventArgs e)
-        {
-            ViewModel.Search(e.NewTextValue);
-        }
-
-        async void Filter_Clicked(object sender, EventArgs e)
-        {
-            pnlFilters.IsVisible = !pnlFilters.IsVisible;
-            expandImg.Source = pnlFilters.IsVisible ? "collapse.png" : "expand.png";
-            if (pnlFilters.IsVisible)
-            {
-                await expandImg.ScaleTo(-1, length: 250, easing: Easing.SinInOut);
-            }
-            else
-            {
-                await expandImg.ScaleTo(1, length: 250, easing: Easing.SinInOut);
-            }
-        }
-
-        async void ListViewRefreshing(object sender, EventArgs e)
-        {
-            var listView = (ListView)sender;
-
-            ViewModel.IsBusy = true;
-
-            try
-            {
-
-                bool hasElements;
-                ViewModel.LoadMore(out hasElements);
-
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine(ex);
-            }
-            finally
-            {
-                listView.IsRefreshing = false;
-                ViewModel.IsBusy = false;
-            }
-        }
-
-        void listView_Scrolled(object sender, ScrolledEventArgs e)
-        {
-            if (pnlFilters.IsVisible)
-            {
-                Filter_Clicked(null, null);
-            }
-
-            // the height of the device
-            var screenHeight = DeviceDisplay.MainDisplayInfo.Height / DeviceDisplay.MainDisplayInfo.Density;
-
-#if WINDOWS_UWP
-            var itemheight = 60;
-#else
-            var itemheight = 78;
-#endif
-
-            var lst = (ListView)sender;
-            var maxItems = (int)screenHeight / itemheight * 2;
-
-            var count = (int)ViewModel.Items.Count;
-            if (count < 5)
-                return;
-
-            var row = count - e.LastVisibleItemIndex;
-
-            // load more plays when i hit the end of the list by paging in 10 items
-            if (row <= 5)
-            {
-                Task.Run(() =>
-                {
-                    while (row > 5)
-                    {
-                        Device.BeginInvokeOnMainThread(() => { LoadMore(); });
-                        row = (int)ViewModel.Items.Count - e.LastVisibleItemIndex;
-
-                        count = (int)ViewModel.Items.Count;
-                        if (count > 100)
-                            break;
-                    }
-                });
-            }
-        }
-
-        void listView_ItemTapped(object sender, ItemTappedEventArgs e)
-        {
-            if (e.Item == null)
-                return;
-
-            if(_selectedPlays == null)
-                _selectedPlays = new List<string>();
-
-            var item = (ListItem)e.Item;
-
-            if (_selectedPlays.Contains(item.Id))
-            {
-                _selectedPlays.Remove(item.Id);
-            }
-            else
-            {
-                _selectedPlays.Add(item.Id);
-            }
-
-            playButtonText.Text = _selectedPlays.Any() ? Texts.PrintPlayData : Texts.StartPlay;
-            playButton.Source = _selectedPlays.Any() ? "printPlayData.png" : "playBlank.png";
-
-            ((ListView)sender).SelectedItem = null;
-        }
-
-        async void NewPlayClicked(object sender, EventArgs e)
-        {
-            if (!SessionService.Singleton.AllowEditing)
-                return;
-
-            if (_selectedPlays != null && _selectedPlays.Any())
-            {
-                try
-                {
-                    await Task.Delay(100);
-                }
-                catch (Exception ex)
-                {
-                    Debug.WriteLine(ex.Message);
-
-                }
-                finally
-                {
-                    _selectedPlays = null;
-                    playButtonText.Text = Texts.StartPlay;
-                    playButton.Source = "playBlank.png";
-                }
-            }
-            else
-            {
-                await Navigation.PushAsync(new GamePickerPage(SessionService.Singleton.CurrentUser));
-            }
-        }
-
-        void OnMenuItemClicked(object sender, EventArgs e)
-        {
-            AppShell.Current.FlyoutIsPresented = !AppShell.Current.FlyoutIsPresented;
         }
     }
 }

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using PelveRa.PubSub;
-using PelveRa.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.CommunityToolkit.Extensions;

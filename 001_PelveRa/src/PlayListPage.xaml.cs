@@ -204,21 +204,21 @@ namespace PelveRa
                                 App.Database.DeleteItem(App.ActivePlay);
                                 App.ActivePlay = null;
 
-                                var newPlayPage = new Views.PlayPage(game);
-                                await newPlayPage.InitialiseAsync();
+                                var newPlayPage = new PlayPage(game);
+                                await newPlayPage.InitialiseAsync(true);
 
                                 App.RootPage.NavigateToPlayPage(newPlayPage);
                                 break;
                             case ActivePlay.enActivePlayResult.GoTo:
-                                App.MenuPage.ActivePlayClicked(selectPlayPageDevice:false, selectPlayPagePhone: true);
+                                App.MenuPage.ActivePlayClicked(false, true);
                                 break;
                         }
                     }
                 }
                 else
                 {
-                    var newPlayPage = new Views.PlayPage(game);
-                    await newPlayPage.InitialiseAsync();
+                    var newPlayPage = new PlayPage(game);
+                    await newPlayPage.InitialiseAsync(true);
 
                     App.RootPage.NavigateToPlayPage(newPlayPage);
                 }
@@ -246,7 +246,7 @@ namespace PelveRa
                                 await Navigation.PushAsync(page, false);
                                 break;
                             case ActivePlay.enActivePlayResult.GoTo:
-                                App.MenuPage.ActivePlayClicked(selectPlayPageDevice: false, selectPlayPagePhone: true);
+                                App.MenuPage.ActivePlayClicked(false, true);
                                 break;
                         }
                     }
@@ -294,11 +294,11 @@ namespace PelveRa
                 await Task.Run(() =>
                 {
                     if (Object is Game game)
-                        plays = App.Database.GetPlaysByGame(game.ID, PlayIDs: PlayIDs, ExcludeExpansions: true);
+                        plays = App.Database.GetPlaysByGame(game.ID, filterPlays: PlayIDs);
                     else if (Object is Player player)
-                        plays = App.Database.GetPlaysByPlayer(player.ID, PlayIDs: PlayIDs);
+                        plays = App.Database.GetPlaysByPlayer(player.ID, filterPlays: PlayIDs);
                     else if (Object is Location location)
-                        plays = App.Database.GetPlaysByLocation(location.ID, PlayIDs: PlayIDs);
+                        plays = App.Database.GetPlaysByLocation(location.ID, filterPlays: PlayIDs);
                     else
                         plays = App.Database.GetPlays();
                 });

@@ -100,7 +100,7 @@ namespace PelveRa
             }
         }
 
-        public PlayPage(Play play, bool editing) : this()
+        public PlayPage(Play play, bool editing = false) : this()
         {
             try
             {

@@ -330,7 +330,7 @@ namespace PelveRa
 		{
 			try
 			{
-				MenuItem item = sender as MenuItem;
+				Xamarin.Forms.MenuItem item = sender as Xamarin.Forms.MenuItem;
 				if (item != null)
 				{
 					Player player = item.CommandParameter as Player;
@@ -604,7 +604,7 @@ namespace PelveRa
 		{
 			try
 			{
-				MenuItem item = sender as MenuItem;
+				Xamarin.Forms.MenuItem item = sender as Xamarin.Forms.MenuItem;
 				if (item != null)
 				{
 					ObjectGroup group = item.CommandParameter as ObjectGroup;

@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PelveRa
 {
-    [XamlFilePath("Views\\Players\\PlayerMultiSelectPage.xaml")]
     public partial class PlayerMultiSelectPage : ContentPage
     {
         /// <summary>
@@ -178,7 +177,7 @@ namespace PelveRa
         /// </summary>
         private void SetItemSource()
         {
-            var sorted = from p in players
+            IEnumerable<Player> sorted = from p in players
                          orderby p.Selected descending
                          select p;
 

@@ -1,4 +1,3 @@
-using PelveRa.Components;
 using System;
 using System.Collections.Generic;
 using System.Linq;

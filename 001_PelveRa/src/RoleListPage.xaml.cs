@@ -145,7 +145,7 @@ namespace PelveRa
             Role role;
             try
             {
-                if (sender is MenuItem menuItem && menuItem.CommandParameter is Role)
+                if (sender is Xamarin.Forms.MenuItem menuItem && menuItem.CommandParameter is Role)
                 {
                     role = (Role)menuItem.CommandParameter;
                     List<PlayerScoreRole> roleUsage = App.Database.GetPlayerScoreRoles(role);
@@ -211,7 +211,7 @@ namespace PelveRa
         {
             try
             {
-                if (sender is MenuItem menuItem && menuItem.CommandParameter is Role)
+                if (sender is Xamarin.Forms.MenuItem menuItem && menuItem.CommandParameter is Role)
                 {
                     Role role = (Role)menuItem.CommandParameter;
                     if (await DisplayAlert("Convert To Team", "Due to BGG not having a separate entry for teams and roles PelveRa cannot always tell " +
@@ -417,7 +417,7 @@ namespace PelveRa
         {
             try
             {
-                if (sender is MenuItem menuItem && menuItem.CommandParameter is Role)
+                if (sender is Xamarin.Forms.MenuItem menuItem && menuItem.CommandParameter is Role)
                 {
                     Role role = (Role)menuItem.CommandParameter;
 

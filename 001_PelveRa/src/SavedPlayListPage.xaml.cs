@@ -189,7 +189,7 @@ namespace PelveRa
         {
             try
             {
-                if (sender is MenuItem menuItem)
+                if (sender is Xamarin.Forms.MenuItem menuItem)
                 {
                     object bindingContext = menuItem.CommandParameter;
 

@@ -363,6 +363,7 @@ namespace PelveRa
 		{
 			Aggregate = 0,
 			BestOf = 1,
+			CumulativeTotal = 2,
 		}
         #endregion
 	}

@@ -482,7 +482,7 @@ namespace PelveRa
 					{
 						if (game.IsDirty)
 						{
-							_ = game.Save(null, false);
+							game.Save(null, false);
 						}
 					}
 				});

@@ -1,7 +1,6 @@
 using PelveRa.Controls.Charts;
 using PelveRa.Data;
 using PelveRa.Popups;
-using PelveRa.Views.ViewModels;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;

@@ -8,6 +8,8 @@ namespace PelveRa
     {
         private sealed partial class sz
         {
+            internal object[] parentValues;
+
             internal object LoadDataTemplate()
             {
                 ViewCell cell = new ViewCell();

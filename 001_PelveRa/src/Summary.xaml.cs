@@ -12,7 +12,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using static PelveRa.Popups.ActivePlay;
-using static PelveRa.StatManager;
 
 namespace PelveRa
 {

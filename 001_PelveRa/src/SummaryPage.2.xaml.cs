@@ -11,57 +11,17 @@ namespace PelveRa;
 public partial class SummaryPage
 {
 	/// <summary>
-	/// Handles date-option changes. Picking "Custom" opens the range popup; any other option waits
-	/// for "DateDisplay" to fire before reloading.
+	/// Only a player's summary can export its plays, so the share button shows there alone.
 	/// </summary>
-	async void Summary_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+	void SetAccess()
 	{
-		if (e.PropertyName.Equals("SelectedDateOption") && Summary.SelectedDateOption == "Custom")
-		{
-			// A null or non-DateRange result means the popup was dismissed, which falls back to
-			// "All" and skips the reload.
-			if (await Navigation.ShowPopupAsync(new CustomDateRange(Summary.SelectedDate, Summary.SelectedDateTo, Summary.EarliestDate.Year)) is DateRange dateRange)
-			{
-				// DateTime.MinValue means the user left the start unset, so the range starts at
-				// the earliest recorded date.
-				if (dateRange.StartDate == DateTime.MinValue)
-				{
-					dateRange.StartDate = Summary.EarliestDate;
-				}
-				Summary.SelectedDate = dateRange.StartDate;
+		btnShare.IsVisible = Summary.Player != null;
+	}
 
-				if (dateRange.EndDate == DateTime.MinValue)
-				{
-					dateRange.EndDate = DateTime.Now;
-				}
-				// The range is never empty or reversed. An end on or before the start becomes one
-				// day later, e.g. start 1 Mar with end 1 Mar gives 2 Mar.
-				if (dateRange.EndDate <= dateRange.StartDate)
-				{
-					dateRange.EndDate = dateRange.StartDate.AddDays(1);
-				}
-				Summary.SelectedDateTo = dateRange.EndDate;
-			}
-			else
-			{
-				Summary.SelectedDateOption = "All";
-				return;
-			}
-		}
-
-		// The custom branch reloads here because only the option changed, not "DateDisplay".
-		if (e.PropertyName.Equals("DateDisplay") || (e.PropertyName.Equals("SelectedDateOption") && Summary.SelectedDateOption == "Custom"))
-		{
-			if (Summary.SelectedDateOption != null)
-			{
-				// Both tabs are marked unloaded so OnCurrentPageChanged rebuilds whichever tab is
-				// showing with the new dates.
-				tab1Loaded = false;
-				tab2Loaded = false;
-				await LoadStatsData(false);
-				OnCurrentPageChanged();
-			}
-		}
+	protected override void OnAppearing()
+	{
+		base.OnAppearing();
+		InitialisePage();
 	}
 
 	async void InitialisePage()

@@ -263,6 +263,7 @@ namespace PelveRa
     {
       pnlSummaryRefresh.Command = new Command(async () => await RefreshSummary());
       gridPlays.RefreshCommand = new Command(async () => await RefreshHIndex());
+      gridPlays.ItemTemplate = new DataTemplate(new sz { parentValues = new object[] { gridPlays, this } }.LoadDataTemplate);
     }
 
     private void SetHIndexLabels()

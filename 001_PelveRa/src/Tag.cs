@@ -64,7 +64,7 @@ namespace PelveRa
             }
         }
 
-        public enum enTagType { Play, Game }
+        public enum enTagType { Play, Game, Image }
         public enTagType TagType { get; set; }      
         /// <summary>
         /// The database write runs off the calling thread, and IsDirty is cleared only after the

@@ -432,7 +432,7 @@ namespace PelveRa
         {
             try
             {
-                if (sender is MenuItem menuItem && menuItem.CommandParameter is Tag tag)
+                if (sender is Xamarin.Forms.MenuItem menuItem && menuItem.CommandParameter is Tag tag)
                 {
                     if (tagType == Tag.enTagType.Play)
                     {
@@ -516,7 +516,7 @@ namespace PelveRa
         {
             try
             {
-                if (sender is MenuItem menuItem && menuItem.CommandParameter is Tag tag)
+                if (sender is Xamarin.Forms.MenuItem menuItem && menuItem.CommandParameter is Tag tag)
                 {
                     string result = await DisplayPromptAsync("Edit Tag", "", "OK", "Cancel", "Tag Name", -1, null, tag.Name);
                     if (result != null)

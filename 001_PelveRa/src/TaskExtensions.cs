@@ -10,7 +10,7 @@ namespace PelveRa
         /// async void so callers need not await; with no onException the filter fails and the
         /// exception escapes to the synchronization context, which can crash the app.
         /// </summary>
-        public static async void SafeFireAndForget( this Task task, bool returnToCallingContext, Action<Exception> onException = null )
+        public static async void SafeFireAndForget( this Task task, bool returnToCallingContext = false, Action<Exception> onException = null )
         {
             try
             {

@@ -1,1 +1,1 @@
-[assembly: Xamarin.Forms.Xaml.XmlnsDefinition("PelveRa.Controls", "PelveRa.Controls")]
+[assembly: Xamarin.Forms.XmlnsDefinition("PelveRa.Controls", "PelveRa.Controls")]

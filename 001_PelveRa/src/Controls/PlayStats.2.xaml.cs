@@ -26,11 +26,6 @@ namespace PelveRa.Controls
         private ScoreSheetControl scoreSheetControl;
         private ActivityIndicator loader;
 
-		public PlayStats()
-		{
-			InitializeComponent();
-		}
-
         /// <summary>
         /// The resource dictionary indexer throws if the key is absent, so every key used here must
         /// exist in the application resources.
@@ -394,78 +389,6 @@ namespace PelveRa.Controls
                 Style = (Style)Resource("labelXSmall"),
                 HorizontalOptions = LayoutOptions.End,
                 LineBreakMode = LineBreakMode.NoWrap
-            });
-        }
-
-        public async void ShareClicked(object sender, EventArgs e)
-        {
-            string[] files = null;
-            // The play shown is picked by the current Position, so sharing follows the prev/next
-            // buttons.
-            if (LastGameStats.Game().Play[LastGameStats.Position()].HasImages)
-            {
-                files = System.IO.Directory.GetFiles(System.IO.Path.Combine(FileSystem.AppDataDirectory, "Photos"), PelveRa.Play.Serial + "_*.jpg");
-            }
-            // Photos are shared only when at least one matching file exists; otherwise, or when
-            // the play has no images, the play text is shared.
-            if (files != null && files.Length > 0)
-            {
-                await Xamarin.Essentials.Share.RequestAsync(new ShareMultipleFilesRequest
-                {
-                    Title = AppResources.SharePelveRa,
-                    Files = files.Select(file => new ShareFile(file)).ToList()
-                });
-            }
-            else
-            {
-                await Xamarin.Essentials.Share.RequestAsync(new ShareTextRequest
-                {
-                    Title = AppResources.SharePelveRa,
-                    Text = LastGameStats.Game().Play[LastGameStats.Position()].Text(2)
-                });
-            }
-        }
-
-        private async void SyncClicked(object sender, EventArgs e)
-        {
-            // The play is reloaded only after the sync completes, so the panel shows the synced
-            // data.
-            await LastGameStats.Sync();
-            if (Device.RuntimePlatform == Device.iOS)
-            {
-                // On iOS the handler yields once between the sync and the reload of the play.
-                await Task.Delay(1);
-            }
-            await LastGameStats.LoadPlay();
-        }
-
-        private async void HelpSync_Clicked(object sender, EventArgs e)
-        {
-            await Navigation.PushModalAsync(new HelpSyncPage());
-        }
-
-        private void Prev_Clicked(object sender, EventArgs e)
-        {
-            // Each button moves Position by exactly one.
-            LastGameStats.Position(LastGameStats.Position() - 1);
-        }
-
-        private void Next_Clicked(object sender, EventArgs e)
-        {
-            LastGameStats.Position(LastGameStats.Position() + 1);
-        }
-
-        public async void OnCopyClicked(object sender, EventArgs e)
-        {
-            await Clipboard.SetTextAsync(lblComments.Text);
-            ((ImageButton)sender).Source = ButtonImage.Copy(true);
-            // The sender is the copy button; it shows the copied state until the timer fires.
-            Device.StartTimer(new TimeSpan(0, 0, 3), () =>
-            {
-                ((ImageButton)sender).Source = ButtonImage.Copy();
-                // Returning false makes the timer run once, so the copied icon reverts to the
-                // normal one after three seconds.
-                return false;
             });
         }
     }

@@ -11,13 +11,12 @@ using Xamarin.Essentials;
 
 namespace PelveRa.Controls
 {
-    [XamlCompilation (XamlCompilationOptions.Compile)]
     public partial class PlayerStatsTable : ContentView
     {
         private PlayerStatsTable page;
         private Label lblNoPlays;
         private ListView stackGroupStats;
-        private PlayStats playStatsControl;
+        internal PlayStats playStatsControl;
         private Label lblGroupPlays;
         private Label lblGroupPlayers;
         private PlotView chartPlayerVictories;
@@ -32,14 +31,6 @@ namespace PelveRa.Controls
         private Image avgHeader;
         private Image GBHeader;
         private Image PBHeader;
-
-        #region public vars
-
-        public PlayerStatsTable ()
-        {
-            InitializeComponent ();
-        }
-        #endregion
 
         /// <summary>
         /// This throws if the key is absent from the application resources or the stored value is

@@ -11,6 +11,9 @@ namespace PelveRa.Controls
 	{
 		private sealed partial class xh
 		{
+			internal PlayerStatsTable root;
+			internal object[] parentValues;
+
 			internal object LoadDataTemplate()
 			{
 				ViewCell viewCell = new ViewCell();

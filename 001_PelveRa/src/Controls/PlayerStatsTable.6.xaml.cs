@@ -3,16 +3,18 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using PelveRa.ViewModels;
-
 namespace PelveRa.Controls
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class PlayerStatsTable : ContentView
 	{
-		public PlayerStatsTable ()
+		private object LoadItemTemplate ()
 		{
+			return CreateStatsRowCell();
+		}
 
+		private object LoadGroupHeaderTemplate ()
+		{
+			return new xh { root = this, parentValues = new object[] { stackGroupStats, this } }.LoadDataTemplate();
 		}
 
 		/// <summary>

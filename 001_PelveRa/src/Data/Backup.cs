@@ -1,12 +1,10 @@
 using PelveRa.Data;
-using PelveRa.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Newtonsoft.Json;
-using static PelveRa.Data.Base;
 
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms;
@@ -211,7 +209,7 @@ namespace PelveRa.Data
         /// then the same name ignoring case, for example "alice" matches "Alice". With no match,
         /// the imported object itself is kept with ID 0 and saved later by Restore.
         /// </summary>
-        public async Task RestorePlayers(IProgress<string> progress)
+        public async Task RestorePlayers(IProgress<string> progress = null)
         {
             currentPlayersList = App.Database.GetAllPlayers();
             // NewShareMaps is replaced here and again in RestoreLocations, so after both run it
@@ -270,7 +268,7 @@ namespace PelveRa.Data
             }
         }
 
-        public async Task RestoreLocations(IProgress<string> progress)
+        public async Task RestoreLocations(IProgress<string> progress = null)
         {
             currentLocationsList = App.Database.GetLocations();
             NewShareMaps = new List<ShareMap>();
@@ -325,7 +323,7 @@ namespace PelveRa.Data
         /// Tags must be processed before games, because game.GameTagIDs are resolved through
         /// tagRefs. Tags are matched only by name against existing game tags.
         /// </summary>
-        public async Task RestoreGames(IProgress<string> progress)
+        public async Task RestoreGames(IProgress<string> progress = null)
         {
             currentGamesList = App.Database.GetGames();
             currentTagList = App.Database.GetTags(Tag.enTagType.Game);
@@ -549,7 +547,7 @@ namespace PelveRa.Data
         /// an equal player layout. Only plays that stay unmatched, or that gain a new expansion
         /// play, are saved. The plays with ID 0 are returned as the newly added ones.
         /// </summary>
-        public async Task<List<Play>> RestorePlays(IProgress<string> progress)
+        public async Task<List<Play>> RestorePlays(IProgress<string> progress = null)
         {
             currentPlaysList = App.Database.GetPlays(false);
             currentExpansionPlayList = App.Database.GetExpansionPlays();
@@ -721,7 +719,7 @@ namespace PelveRa.Data
 
             return playsToAdd;
         }
-        public async Task RestoreObjectGroups(IProgress<string> progress)
+        public async Task RestoreObjectGroups(IProgress<string> progress = null)
         {
             currentObjectGroups = App.Database.GetObjectGroups();
 

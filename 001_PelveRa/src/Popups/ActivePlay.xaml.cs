@@ -9,7 +9,7 @@ namespace PelveRa.Popups
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ActivePlay : Popup
     {
-        public enum enActivePlayResult { Cancel = -1, Discard = 0, GoTo = 1 }
+        public enum enActivePlayResult { Cancel = -1, Discard = 0, GoTo = 1, StartNew = Discard, New = Discard, Continue = Discard }
 
         public ActivePlay(bool editingPlay = false)
         {

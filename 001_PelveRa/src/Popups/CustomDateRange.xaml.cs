@@ -41,4 +41,13 @@ namespace PelveRa.Popups
             return null;
         }
     }
+
+    /// <summary>
+    /// The range a date popup is dismissed with.
+    /// </summary>
+    public class DateRange
+    {
+        public DateTime StartDate { get; set; }
+        public DateTime EndDate { get; set; }
+    }
 }

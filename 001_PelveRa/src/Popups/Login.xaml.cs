@@ -1,6 +1,5 @@
 using System;
 using PelveRa.Data;
-using PelveRa.Layouts;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -1,8 +1,6 @@
 namespace PelveRa.ScorePal
 {
     using System;
-    using System.ComponentModel.DataAnnotations;
-    using System.ComponentModel.DataAnnotations.Schema;
     using PropertyChanged;
     using Realms;
     using Realms.Weaving;

@@ -1,8 +1,6 @@
 namespace PelveRa.ScorePal
 {
     using System;
-    using System.ComponentModel.DataAnnotations;
-    using System.ComponentModel.DataAnnotations.Schema;
     using System.Collections.Generic;
     using PropertyChanged;
     using Realms;
@@ -574,13 +572,13 @@ namespace PelveRa.ScorePal
                 // Each participant in the old list is added, with update and skipDefaults passed
                 // through, and linked into the stored list; a null old list leaves the stored list
                 // as it is.
-                CollectionExtensions.PopulateCollection<PlayParticipantsRealm>(unmanagedParticipants, play.ListParticipants, update, skipDefaults);
+                Realms.CollectionExtensions.PopulateCollection<PlayParticipantsRealm>(unmanagedParticipants, play.ListParticipants, update, skipDefaults);
 
                 // Winners are copied after participants; a participant in both lists is added
                 // twice because participants have no key, giving two separate rows.
                 var unmanagedWinners = play._ListWinners;
                 play._ListWinners = null;
-                CollectionExtensions.PopulateCollection<PlayParticipantsRealm>(unmanagedWinners, play.ListWinners, update, skipDefaults);
+                Realms.CollectionExtensions.PopulateCollection<PlayParticipantsRealm>(unmanagedWinners, play.ListWinners, update, skipDefaults);
             }
 
             [Realms.PreserveAttribute]

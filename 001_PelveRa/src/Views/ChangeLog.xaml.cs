@@ -1,4 +1,3 @@
-using PelveRa.ViewModels;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,5 +1,3 @@
-using PelveRa.Layout.Charts;
-using PelveRa.ViewModels;
 using OxyPlot;
 using System.Linq;
 using Xamarin.Forms;

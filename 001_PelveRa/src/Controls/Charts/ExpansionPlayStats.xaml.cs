@@ -312,7 +312,7 @@ namespace PelveRa.Controls.Charts
                 var s = App.RootPage.PieSeries(Stats.PieSlices);
                 s.InsideLabelFormat = "{2:0}% ({0})";
 
-                legend.Refresh(s, refreshWithLabelType: false);
+                legend.Refresh(s, reverse: false);
 
                 chartPie.Model = App.RootPage.PieModel();
                 chartPie.Model.Series.Add(s);

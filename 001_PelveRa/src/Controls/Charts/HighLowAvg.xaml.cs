@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using DB = DatabaseBase;
+using DB = PelveRa.DatabaseBase;
 
 namespace PelveRa.Controls.Charts
 {

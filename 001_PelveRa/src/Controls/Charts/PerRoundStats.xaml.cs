@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
-using OxyPlot.Layouts;
 using OxyPlot.Legends;
 using OxyPlot.Series;
 

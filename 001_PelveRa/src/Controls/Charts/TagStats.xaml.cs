@@ -1,4 +1,3 @@
-using PelveRa.CNS;
 using OxyPlot;
 using OxyPlot.Series;
 using System;
@@ -247,7 +246,7 @@ namespace PelveRa.Controls.Charts
                         }
                         else if (ShowNone && filterTags.IsNullOrEmpty())
                         {
-                            Stats.Add("(none)".Inject("app_Label"), 1m);
+                            Stats.Add("(none)", 1m);
                             playCount++;
                             if (score?.IsCoop == true)
                             {
@@ -255,7 +254,7 @@ namespace PelveRa.Controls.Charts
                                 if (!play.PlayerScores.IsNullOrEmpty())
                                 {
                                     if (play.PlayerScores.Any(ps => ps.Victory))
-                                        WinStats.Add("(none)".Inject("app_Label"), 1m);
+                                        WinStats.Add("(none)", 1m);
                                 }
                             }
                         }
