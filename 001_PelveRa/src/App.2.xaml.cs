@@ -284,8 +284,12 @@ namespace PelveRa
             var setter = new Setter { Property = property };
             var theme = new AppThemeBindingExtension { Light = light, Dark = dark };
             // Passing a target that exposes the setter and its property lets the theme extension
-            // build a binding that follows system light/dark changes instead of a fixed value.
-            setter.Value = ((IMarkupExtension<BindingBase>)theme).ProvideValue(new SetterTarget(setter));
+            // build a binding that follows system light/dark changes instead of a fixed value. The
+            // XAML service provider adds the value converter, without which the extension leaves
+            // both theme values out.
+            var services = new Xamarin.Forms.Xaml.Internals.XamlServiceProvider();
+            services.Add(typeof(IProvideValueTarget), new SetterTarget(setter));
+            setter.Value = ((IMarkupExtension<BindingBase>)theme).ProvideValue(services);
             return setter;
         }
 

@@ -30,7 +30,7 @@ namespace PelveRa.Host
             public Func<string, bool> Answer;
         }
 
-        static readonly BindablePropertyKey IsFocusedKey = (BindablePropertyKey)typeof(VisualElement).GetField("IsFocusedPropertyKey", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        static readonly BindablePropertyKey IsFocusedKey = (BindablePropertyKey)typeof(VisualElement).GetField("IsFocusedPropertyKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
 
         readonly List<Dialog> dialogs = new List<Dialog>();
         readonly StringBuilder messages = new StringBuilder();
@@ -298,11 +298,16 @@ namespace PelveRa.Host
         /// and then in the menu.</summary>
         Element Find(string key, View row, Func<Element, bool> kind)
         {
+            key = key.Trim('"');
             var screen = new Screen();
-            var candidates = (row != null ? screen.Walk(row)
+            var all = (row != null ? screen.Walk(row)
                 : TopPopup != null ? screen.Walk(TopPopup)
                 : screen.Walk(CurrentPage).Concat(Application.Current.MainPage is FlyoutPage f ? screen.Walk(f.Flyout) : Enumerable.Empty<(Element Element, int Depth)>()))
-                .Select(e => e.Element).Where(kind).ToList();
+                .Select(e => e.Element).ToList();
+            if (key.StartsWith("#") && int.TryParse(key.Substring(1), out int number))
+                return all.Where(e => Screen.IsInteractive(e) && screen.Describe(e) != null).ElementAtOrDefault(number - 1) is Element numbered && kind(numbered)
+                    ? numbered : throw new ArgumentException("#" + number + " is not something to do that with.");
+            var candidates = all.Where(kind).ToList();
             return candidates.FirstOrDefault(e => Same(screen.NameOf(e), key))
                 ?? candidates.FirstOrDefault(e => Same(Screen.TextOf(e), key))
                 ?? candidates.FirstOrDefault(e => e is Entry entry && Same(entry.Placeholder, key))
@@ -311,6 +316,7 @@ namespace PelveRa.Host
 
         void Tap(string key, View row)
         {
+            key = key.Trim('"');
             if (row == null && TopPopup == null && Toolbar().FirstOrDefault(t => Same(t.Text, key)) is ToolbarItem item)
             {
                 if (!item.IsEnabled)
@@ -326,11 +332,14 @@ namespace PelveRa.Host
             }
             catch (ArgumentException)
             {
-                // A text inside a tappable panel: the tap lands on the panel.
+                // A text inside a tappable panel: the tap lands on the panel. A text that lets
+                // touches through lands on what lies beneath it, the view drawn before it.
                 var label = Find(key, row, e => e is Label);
                 target = label;
                 while (target != null && !Screen.IsTappable(target))
                     target = target.Parent;
+                if (target == null && label is VisualElement { InputTransparent: true } && label.Parent is Layout<View> layout)
+                    target = layout.Children.Take(layout.Children.IndexOf((View)label)).LastOrDefault(v => v.IsVisible && (v is Button || v is ImageButton || Screen.IsTappable(v)));
                 if (target == null)
                     throw new ArgumentException("\"" + key + "\" cannot be tapped.");
             }

@@ -192,7 +192,7 @@ namespace PelveRa.Host
 
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => http.GetStreamAsync(uri);
 
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("No isolated storage on this host.");
+        public IIsolatedStorageFile GetUserStoreForApplication() => new FolderStore(Path.Combine(Xamarin.Essentials.FileSystem.CacheDirectory, "store"));
 
         public void OpenUriAction(Uri uri) => Console.WriteLine("Browser: " + uri);
 
@@ -226,6 +226,32 @@ namespace PelveRa.Host
         }
 
         protected override void DisableTimer() => enabled = false;
+    }
+
+    /// <summary>The app's own file store (image cache) as a folder.</summary>
+    sealed class FolderStore : IIsolatedStorageFile
+    {
+        readonly string root;
+
+        public FolderStore(string root)
+        {
+            this.root = root;
+            Directory.CreateDirectory(root);
+        }
+
+        string Full(string path) => Path.Combine(root, path);
+
+        public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTime(Full(path))));
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.Read);
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
     }
 
     sealed class PhoneInfo : DeviceInfo

@@ -79,6 +79,14 @@ namespace PelveRa.Host
             }
         }
 
+        /// <summary>Views a command can act on; they are numbered on the screen (#n) so that
+        /// views with no name or text of their own can be reached.</summary>
+        public static bool IsInteractive(Element element) =>
+            element is Button || element is ImageButton || element is InputView || element is SearchBar || element is Switch
+            || element is CheckBox || element is RadioButton || element is Picker || element is Stepper || element is Slider
+            || element is DatePicker || element is TimePicker || element is WheelPicker || element is ListView || element is ItemsView
+            || IsTappable(element);
+
         public static bool IsTappable(Element element) =>
             element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
 
@@ -105,7 +113,7 @@ namespace PelveRa.Host
             }
         }
 
-        static string SourceOf(ImageSource source) => source is FileImageSource file ? file.File : source is UriImageSource uri ? uri.Uri?.ToString() : null;
+        static string SourceOf(ImageSource source) => source is FileImageSource file ? file.File : source is UriImageSource uri ? uri.Uri?.ToString() : source?.GetType().Name;
 
         static string Quote(string text) => "\"" + (text ?? "").Replace("\n", "\\n") + "\"";
 
@@ -318,6 +326,8 @@ namespace PelveRa.Host
             return string.Join(" | ", parts);
         }
 
+        int number;
+
         /// <summary>Appends an element's visible tree, each list's header, rows and footer in order.</summary>
         public void Print(StringBuilder output, Element element, int indent = 0)
         {
@@ -325,6 +335,8 @@ namespace PelveRa.Host
                 return;
             Learn(element);
             string line = Describe(element);
+            if (line != null && IsInteractive(element))
+                line = "#" + ++number + " " + line;
             string pad = new string(' ', indent);
             if (line != null)
             {
@@ -335,20 +347,20 @@ namespace PelveRa.Host
                 Print(output, listView.Header as Element, indent);
             if (element is ListView || element is ItemsView)
             {
-                int number = 0;
+                int rows = 0;
                 foreach (var row in Rows(element, this))
                 {
                     if (row.Index < 0)
                         output.AppendLine(pad + "  -- " + row.Text);
-                    else if (++number <= MaxRows)
+                    else if (++rows <= MaxRows)
                     {
                         var actions = row.Cell?.ContextActions.Select(a => a.Text).ToList();
-                        output.AppendLine(pad + "  " + number + ". " + row.Text + (actions?.Count > 0 ? "   {" + string.Join(", ", actions) + "}" : ""));
+                        output.AppendLine(pad + "  " + rows + ". " + row.Text + (actions?.Count > 0 ? "   {" + string.Join(", ", actions) + "}" : ""));
                     }
                 }
-                if (number > MaxRows)
-                    output.AppendLine(pad + "  ... " + (number - MaxRows) + " more");
-                if (number == 0)
+                if (rows > MaxRows)
+                    output.AppendLine(pad + "  ... " + (rows - MaxRows) + " more");
+                if (rows == 0)
                     output.AppendLine(pad + "  (no rows)");
                 if (element is ListView list)
                     Print(output, list.Footer as Element, indent);
