@@ -213,6 +213,7 @@ namespace PelveRa
                     // entries from NewShareMaps.
                     App.Database.SaveItems(backup.NewShareMaps, true);
                     await backup.RestoreLocations();
+                    step++;
                     if (backup.NewShareMaps.IsNullOrEmpty())
                     {
                         ButtonNext_Clicked(null, null);
@@ -224,7 +225,6 @@ namespace PelveRa
                             $"You can assign the new locations to existing locations or change the matched locations by clicking the edit button. " +
                             $"PelveRa will remember these assignments for future share imports.";
                         this.list.ItemsSource = backup.NewShareMaps.OrderBy(m => m.IsMatched).ThenBy(m => m.IsSavedMatched).ThenBy(m => m.ToString());
-                        step++;
                         btnNext.Text = "Import";
                     }
                 }
