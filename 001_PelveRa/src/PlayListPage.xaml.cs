@@ -294,13 +294,13 @@ namespace PelveRa
                 await Task.Run(() =>
                 {
                     if (Object is Game game)
-                        plays = App.Database.GetPlaysByGame(game.ID, filterPlays: PlayIDs);
+                        plays = App.Database.GetPlaysByGame(game.ID, filterPlays: PlayIDs, orderByDateDesc: true);
                     else if (Object is Player player)
                         plays = App.Database.GetPlaysByPlayer(player.ID, filterPlays: PlayIDs);
                     else if (Object is Location location)
                         plays = App.Database.GetPlaysByLocation(location.ID, filterPlays: PlayIDs);
                     else
-                        plays = App.Database.GetPlays();
+                        plays = App.Database.GetPlays(true);
                 });
 
                 // The query ran on a worker thread, so bindings and list updates are sent back to
