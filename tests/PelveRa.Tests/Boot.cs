@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using PelveRa.Host;
 using Xamarin.Forms;
@@ -27,6 +28,10 @@ namespace PelveRa.Tests
             App.Database = null;
             ((IDictionary)typeof(SQLite.SQLiteConnection).GetField("_mappings", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
             typeof(App).GetField("activePlay", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            // The popup stand-in lists open popups for the whole process: one an earlier app left
+            // open is not on this app's screen.
+            foreach (var popup in Xamarin.CommunityToolkit.Extensions.NavigationExtensions.OpenPopups.ToList())
+                popup.Dismiss(null);
             return HostApp.Start(incomingFile, TimeSpan.FromMilliseconds(250));
         }
     }
