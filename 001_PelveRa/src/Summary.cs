@@ -1333,7 +1333,7 @@ namespace PelveRa
                     DATE_YEAR => SelectedDate.Year == DateTime.Now.Year
                         ? DateTime.Now.AddDays(1)
                         : new DateTime(SelectedDate.Year + 1, 1, 1),
-                    DATE_MONTH => SelectedDate.AddMonths(1).AddDays(-1),
+                    DATE_MONTH => SelectedDate.AddMonths(1),
                     DATE_CUSTOM => SelectedDateTo,
                     _ => int.TryParse(SelectedDateOption, out int year)
                         ? (year == DateTime.Now.Year ? DateTime.Now.AddDays(1) : new DateTime(year + 1, 1, 1))
