@@ -369,7 +369,7 @@ namespace PelveRa
     private async void Summary_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
       // Choosing "Custom" opens the range popup first; the reload below runs only after the popup
-      // returns a range.
+      // returns a range, from the DateDisplay change that setting SelectedDateTo raises.
       if (e.PropertyName.Equals("SelectedDateOption") && Summary.SelectedDateOption == "Custom")
       {
         var result = await Navigation.ShowPopupAsync(new Popups.CustomDateRange(Summary.SelectedDate, Summary.SelectedDateTo, Summary.EarliestDate.Year)) as Popups.DateRange;
@@ -399,7 +399,7 @@ namespace PelveRa
 
       // Both tabs are marked stale so each rebuilds from the new data the next time it is shown,
       // not only the visible one.
-      if (e.PropertyName.Equals("DateDisplay") || (e.PropertyName.Equals("SelectedDateOption") && Summary.SelectedDateOption == "Custom"))
+      if (e.PropertyName.Equals("DateDisplay"))
       {
         if (Summary.SelectedDateOption != null)
         {
