@@ -374,7 +374,8 @@ namespace PelveRa
             incomingFile = null;
 
             // Handle when your app starts
-            await CheckPremiumPurchase();
+            if (IsPremium)
+                await CheckPremiumPurchase();
         }
 
         protected override async void OnSleep()
@@ -513,7 +514,8 @@ namespace PelveRa
                     }
                 }
 
-                return backupFilePath;
+                // An empty result tells the caller there is no failure to show.
+                return "";
             }
             catch (System.Exception e)
             {
@@ -530,9 +532,6 @@ namespace PelveRa
 
         public static async Task<string> CheckPremiumPurchase()
         {
-            if (!App.IsPremium)
-                return "";
-
             try
             {
                 var billing = CrossInAppBilling.Current;
@@ -555,7 +554,8 @@ namespace PelveRa
                     PremiumState = PurchaseState.Unknown;
                 }
 
-                return PremiumState.ToString();
+                // Only a status that is not premium is returned, for the caller to show.
+                return IsPremium ? "" : PremiumState.ToString();
             }
             catch (Exception ex)
             {
