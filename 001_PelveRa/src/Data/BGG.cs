@@ -9,6 +9,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.Serialization.Json;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -42,6 +43,21 @@ namespace PelveRa.Data
         static List<Tag> currentTagsList = new List<Tag>();
 
         public static DateTime playDate = DateTime.Now;
+
+        /// <summary>
+        /// The website's address, or its cookie domain, with the website's scheme and host
+        /// replaced by the PELVERA_BGG setting (a stand-in such as http://127.0.0.1:5080) when it
+        /// is set; unset, the address is kept as it is.
+        /// </summary>
+        static string Site(string address)
+        {
+            var site = Environment.GetEnvironmentVariable("PELVERA_BGG");
+            if (string.IsNullOrEmpty(site))
+            {
+                return address;
+            }
+            return Regex.Replace(address, @"^(https://(www\.)?|\.)boardgamegeek\.com", m => m.Value.StartsWith(".") ? new Uri(site).Host : site.TrimEnd('/'));
+        }
 
         /// <summary>
         /// Lazily builds one shared client whose handler uses the static cookie container, so the
@@ -106,9 +122,9 @@ namespace PelveRa.Data
                     // by a live login response is left as it is.
                     if (cookies.Count == 0)
                     {
-                        cookies.Add(new Cookie("bggusername", BGGLogin.Name, "/", ".boardgamegeek.com"));
-                        cookies.Add(new Cookie("bggpassword", BGGLogin.Password, "/", ".boardgamegeek.com"));
-                        cookies.Add(new Cookie("SessionID", BGGLogin.SessionID, "/", ".boardgamegeek.com"));
+                        cookies.Add(new Cookie("bggusername", BGGLogin.Name, "/", Site(".boardgamegeek.com")));
+                        cookies.Add(new Cookie("bggpassword", BGGLogin.Password, "/", Site(".boardgamegeek.com")));
+                        cookies.Add(new Cookie("SessionID", BGGLogin.SessionID, "/", Site(".boardgamegeek.com")));
                     }
                     return true;
                 }
@@ -135,7 +151,7 @@ namespace PelveRa.Data
             }
             if (!(string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password)))
             {
-                var uri = "https://boardgamegeek.com/login/api/v1";
+                var uri = Site("https://boardgamegeek.com/login/api/v1");
                 var postparams = new StringContent(JsonConvert.SerializeObject(new Credentials
                 {
                     credentials = new LoginData { username = username, password = password }
@@ -143,7 +159,7 @@ namespace PelveRa.Data
                 var response = await HttpClient.PostAsync(uri, postparams);
                 if (response.IsSuccessStatusCode)
                 {
-                    var loginUri = new Uri("https://boardgamegeek.com");
+                    var loginUri = new Uri(Site("https://boardgamegeek.com"));
                     // The cookies are read from the container the shared handler filled while the
                     // response came in, not from the response headers.
                     var loginCookies = cookies.GetCookies(loginUri).Cast<Cookie>();
@@ -192,7 +208,7 @@ namespace PelveRa.Data
                 {
                     // Spaces become '+', and colons and hyphens are dropped from the query string,
                     // before it goes into the URL.
-                    string uri = "https://www.boardgamegeek.com/xmlapi2/search?query=" + searchString.Replace(' ', '+').Replace(":", "").Replace("-", "") + "&type=boardgame";
+                    string uri = Site("https://www.boardgamegeek.com/xmlapi2/search?query=") + searchString.Replace(' ', '+').Replace(":", "").Replace("-", "") + "&type=boardgame";
                     HttpResponseMessage hrm = await HttpClient.GetAsync(new Uri(uri));
 
                     // Check that response was successful or throw exception
@@ -253,7 +269,7 @@ namespace PelveRa.Data
         /// </summary>
         static public async Task UpdateGameData(IProgress<string> progress, List<Game> games, int maxRetry = 3)
         {
-            string URL = "https://www.boardgamegeek.com/xmlapi2/thing?id=";
+            string URL = Site("https://www.boardgamegeek.com/xmlapi2/thing?id=");
 
             string ids = null;
             foreach (Game g in games)
@@ -498,7 +514,7 @@ namespace PelveRa.Data
         /// </summary>
         static public async Task<List<BGGTag>> RetrieveGameTags(IProgress<string> progress, List<Game> games, List<GameTag> existingGameTags, int maxRetry = 3)
         {
-            string URL = "https://www.boardgamegeek.com/xmlapi2/thing?id=";
+            string URL = Site("https://www.boardgamegeek.com/xmlapi2/thing?id=");
 
             string ids = null;
             foreach (Game g in games)
@@ -695,7 +711,7 @@ namespace PelveRa.Data
             {
                 if (IsLoggedIn)
                 {
-                    string url = "https://boardgamegeek.com/api/collectionitems";
+                    string url = Site("https://boardgamegeek.com/api/collectionitems");
 
                     if (game.BGGID > 0)
                     {
@@ -754,7 +770,7 @@ namespace PelveRa.Data
                         if (game.CollectionID > 0)
                         {
                             var postparams = new StringContent(data.Serialise(), Encoding.UTF8, "application/x-www-form-urlencoded");
-                            var response = await HttpClient.PostAsync("https://boardgamegeek.com/geekcollection.php", postparams);
+                            var response = await HttpClient.PostAsync(Site("https://boardgamegeek.com/geekcollection.php"), postparams);
                             // BadRequest means the stored collection id is stale. Clearing it and
                             // recursing takes the create path instead. The recursion stops because
                             // CollectionID is now 0 and IsInCollection is false.
@@ -832,7 +848,7 @@ namespace PelveRa.Data
         {
             try
             {
-                string URL = "https://www.boardgamegeek.com/xmlapi2/collection?username=" + bggUserName + "&brief=1";
+                string URL = Site("https://www.boardgamegeek.com/xmlapi2/collection?username=") + bggUserName + "&brief=1";
 
                 // Returns null straight away when there are no games and creation is off.
                 if (!gamesList.IsNullOrEmpty() || createOwnedGames)
@@ -1073,7 +1089,7 @@ namespace PelveRa.Data
             {
                 if (IsLoggedIn)
                 {
-                    var uri = "https://boardgamegeek.com/geekplay.php";
+                    var uri = Site("https://boardgamegeek.com/geekplay.php");
 
                     foreach (int bggID in BGGIDs)
                     {
@@ -1142,7 +1158,7 @@ namespace PelveRa.Data
                             }
                         }
 
-                        var url = "https://boardgamegeek.com/geekplay.php";
+                        var url = Site("https://boardgamegeek.com/geekplay.php");
 
                         var players = new List<PlayerData>();
                         if (!play.PlayerScores.IsNullOrEmpty())
@@ -1409,7 +1425,7 @@ namespace PelveRa.Data
         /// </summary>
         static public async Task<XDocument> GetPlayList(string bggUserName, int page = 1, int gameID = 0, DateTime? minDate = null, DateTime? maxDate = null)
         {
-            string URL = string.Format("https://www.boardgamegeek.com/xmlapi2/plays?username={0}&page={1}", bggUserName, page);
+            string URL = string.Format(Site("https://www.boardgamegeek.com/xmlapi2/plays?username={0}&page={1}"), bggUserName, page);
             if (gameID > 0)
             {
                 URL += string.Format("&id={0}", gameID);
