@@ -201,12 +201,31 @@ namespace PelveRa.Host
             {
                 Loop.Post(() => Execute(command.Trim()));
                 Loop.RunUntilIdle();
+                if (RowsAppear())
+                    Loop.RunUntilIdle();
             }
             catch (Exception ex)
             {
                 messages.AppendLine("Error: " + ex.Message);
             }
             return messages + Show();
+        }
+
+        readonly HashSet<Cell> shownRows = new HashSet<Cell>();
+
+        /// <summary>Raises ItemAppearing for list rows that reach the screen, as the platform's
+        /// list does; true if any did.</summary>
+        bool RowsAppear()
+        {
+            var screen = new Screen();
+            bool any = false;
+            foreach (var list in screen.Walk(TopPopup ?? (Element)CurrentPage).Select(e => e.Element).OfType<ListView>().ToList())
+                foreach (var row in Screen.Rows(list, screen).Where(r => r.Index >= 0 && shownRows.Add(r.Cell)).ToList())
+                {
+                    list.SendCellAppearing(row.Cell);
+                    any = true;
+                }
+            return any;
         }
 
         void Say(string text) => messages.AppendLine(text);
