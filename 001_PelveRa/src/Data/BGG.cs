@@ -1528,7 +1528,12 @@ namespace PelveRa.Data
             if (updated)
             {
                 //collection updates create games (if unable to find game in plays) and must be processed before saving
-                await UpdateCollection(bggUserName, progress, newGameList, false, true);
+                var collectionGames = await UpdateCollection(bggUserName, progress, newGameList, false, true);
+                if (collectionGames != null)
+                {
+                    // The games the collection adds are saved with the other games below.
+                    currentGamesList.AddRange(collectionGames);
+                }
 
                 //Update game expansions in-memory
                 foreach (Game bggGame in newGameList)
