@@ -789,8 +789,8 @@ namespace PelveRa
         #endregion
 
         /// <summary>
-        /// Lowest total for low-score games, highest otherwise. Returns null with no sheet or no
-        /// winner. With no player scores, Max and Min on nullable values give null.
+        /// Lowest total for low-score games, highest otherwise. Returns null with no sheet, no
+        /// winner or a manual winner. With no player scores, Max and Min on nullable values give null.
         /// </summary>
         public decimal? GetBestScore()
         {
@@ -799,7 +799,7 @@ namespace PelveRa
                 return null;
             }
 
-            if (ScoreSheet.WinConditionEnum == enWinCondition.NoWinner)
+            if (ScoreSheet.WinConditionEnum == enWinCondition.NoWinner || ScoreSheet.WinConditionEnum == enWinCondition.Manual)
             {
                 return null;
             }
