@@ -359,6 +359,7 @@ namespace PelveRa
 
             if (Play.ExpansionPlays != null)
                 Play.ExpansionPlays.Clear();
+            Play.OnPropertyChanged(nameof(Play.ExpansionsEditString));
 
             SwitchScoresheet(game.ScoreSheets[0]);
         }
