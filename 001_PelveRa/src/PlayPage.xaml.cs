@@ -635,6 +635,7 @@ namespace PelveRa
 		{
 			if (IsEditing)
 			{
+				App.ActivePlay = null;
 				return base.OnBackButtonPressed();
             }
             
