@@ -108,6 +108,9 @@ namespace PelveRa.Host
             };
 
             Loop.AfterEach = SyncAppearing;
+            // A new start shows none of the popups an app started before it in this process left open.
+            foreach (var popup in NavigationExtensions.OpenPopups.ToList())
+                popup.LightDismiss();
             App = new App();
             if (incomingFile != null)
                 App.IncomingFile = File.OpenRead(incomingFile);
