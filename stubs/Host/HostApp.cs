@@ -37,6 +37,7 @@ namespace PelveRa.Host
         readonly List<Dialog> dialogs = new List<Dialog>();
         readonly StringBuilder messages = new StringBuilder();
         readonly List<Page> appeared = new List<Page>();
+        bool asleep;
 
         public MainLoop Loop { get; } = new MainLoop();
 
@@ -146,6 +147,8 @@ namespace PelveRa.Host
         /// enables them, as the platform's renderers do.</summary>
         void SyncAppearing()
         {
+            if (asleep)
+                return;
             var chain = Chain().ToList();
             foreach (var page in appeared.Where(p => !chain.Contains(p)).Reverse().ToList())
             {
@@ -290,9 +293,16 @@ namespace PelveRa.Host
                         Application.Current.MainPage.SendBackButtonPressed();
                     return;
                 case "sleep":
+                    // Android pauses the shown pages first (they disappear), then the app sleeps;
+                    // on resume they appear again after the app's OnResume.
+                    asleep = true;
+                    foreach (var page in Enumerable.Reverse(appeared).ToList())
+                        page.SendDisappearing();
+                    appeared.Clear();
                     Application.Current.SendSleep();
                     return;
                 case "resume":
+                    asleep = false;
                     Application.Current.SendResume();
                     return;
                 default:
