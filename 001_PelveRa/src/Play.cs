@@ -1519,14 +1519,16 @@ namespace PelveRa
                 {
                     ScoreSheetID = ScoreSheet.ID;
 
-                    // CoopVictory is only ever set to true here, never cleared; the setter also
-                    // copies the value to every player score.
+                    // CoopVictory is only ever set to true here, never cleared. The setter copies
+                    // the value to every player score only when it changes, so the scores (which
+                    // the player string below reads) are given the co-op result here.
                     if (ScoreSheet.IsCoop && PlayerScores.Count > 0)
                     {
                         if (PlayerScores.Count(ps => ps.Victory) == PlayerScores.Count)
                         {
                             CoopVictory = true;
                         }
+                        PlayerScores.ForEach(ps => ps.Victory = CoopVictory);
                     }
                 }
 
