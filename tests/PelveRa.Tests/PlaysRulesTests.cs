@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 using static PelveRa.ScoreSheet;
 
@@ -80,13 +81,15 @@ namespace PelveRa.Tests
                 App.Database.SaveItem(player);
                 play.PlayerScores.Add(new PlayerScore(play, player, play.ScoreSheet));
             }
+            // The co-op result is tapped first, then the scores are typed.
+            play.CoopVictory = won;
             play.PlayerScores[0].TotalScore = 20;
             play.PlayerScores[1].TotalScore = 10;
-            play.CoopVictory = won;
 
             play.Save();
 
             Assert.All(App.Database.GetPlayerScores(play), ps => Assert.Equal(won, ps.Victory));
+            Assert.Equal(won ? 2 : 0, Regex.Matches(App.Database.GetPlay(play.ID).PlayerString, "<strong>").Count);
         }
 
         /// <summary>Three rounds R1-R3; A scores the first list, B the second, as typed round by
