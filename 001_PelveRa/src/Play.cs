@@ -789,8 +789,8 @@ namespace PelveRa
         #endregion
 
         /// <summary>
-        /// Lowest total for low-score games, highest otherwise. Returns null with no sheet or no
-        /// winner. With no player scores, Max and Min on nullable values give null.
+        /// Lowest total for low-score games, highest otherwise. Returns null with no sheet, no
+        /// winner or a manual winner. With no player scores, Max and Min on nullable values give null.
         /// </summary>
         public decimal? GetBestScore()
         {
@@ -799,7 +799,7 @@ namespace PelveRa
                 return null;
             }
 
-            if (ScoreSheet.WinConditionEnum == enWinCondition.NoWinner)
+            if (ScoreSheet.WinConditionEnum == enWinCondition.NoWinner || ScoreSheet.WinConditionEnum == enWinCondition.Manual)
             {
                 return null;
             }
@@ -1519,14 +1519,16 @@ namespace PelveRa
                 {
                     ScoreSheetID = ScoreSheet.ID;
 
-                    // CoopVictory is only ever set to true here, never cleared; the setter also
-                    // copies the value to every player score.
+                    // CoopVictory is only ever set to true here, never cleared. The setter copies
+                    // the value to every player score only when it changes, so the scores (which
+                    // the player string below reads) are given the co-op result here.
                     if (ScoreSheet.IsCoop && PlayerScores.Count > 0)
                     {
                         if (PlayerScores.Count(ps => ps.Victory) == PlayerScores.Count)
                         {
                             CoopVictory = true;
                         }
+                        PlayerScores.ForEach(ps => ps.Victory = CoopVictory);
                     }
                 }
 
