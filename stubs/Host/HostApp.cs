@@ -109,9 +109,6 @@ namespace PelveRa.Host
             };
 
             Loop.AfterEach = SyncAppearing;
-            // A new start shows none of the popups an app started before it in this process left open.
-            foreach (var popup in NavigationExtensions.OpenPopups.ToList())
-                popup.LightDismiss();
             App = new App();
             if (incomingFile != null)
                 App.IncomingFile = File.OpenRead(incomingFile);
