@@ -135,7 +135,7 @@ namespace PelveRa
                     {
                         if (!newObjects.Any(pl => pl.ID == obj.ID))
                         {
-                            var og = App.Database.GetObjectGroup(this.ID, obj.ID, GroupTypeEnum);
+                            var og = App.Database.GetObjectGroup(GroupID, obj.ID, GroupTypeEnum);
                             if (og != null)
                                 App.Database.DeleteItem(og);
                         }
@@ -146,13 +146,13 @@ namespace PelveRa
                     {
                         if (!Objects.Any(pl => pl.ID == obj.ID))
                         {
-                            var og = new ObjectGroup(this.ID, obj.ID, GroupTypeEnum, Name);
+                            var og = new ObjectGroup(GroupID, obj.ID, GroupTypeEnum, Name);
                             App.Database.SaveItem(og);
                             continue;
                         }
                         // Existing members are rewritten only so that a renamed group updates
                         // every row.
-                        var objGroup = App.Database.GetObjectGroup(this.ID, obj.ID, GroupTypeEnum);
+                        var objGroup = App.Database.GetObjectGroup(GroupID, obj.ID, GroupTypeEnum);
                         if (objGroup != null)
                         {
                             objGroup.Name = Name;
