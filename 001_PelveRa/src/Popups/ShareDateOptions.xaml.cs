@@ -62,7 +62,7 @@ namespace PelveRa.Popups
 
             if (Selection == enSelection.Today)
             {
-                Dismiss(new DateRange { StartDate = DateTime.Now, EndDate = DateTime.Now });
+                Dismiss(new DateRange { StartDate = DateTime.Today, EndDate = DateTime.Today });
                 return;
             }
 
