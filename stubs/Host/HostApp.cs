@@ -30,6 +30,8 @@ namespace PelveRa.Host
             public Func<string, bool> Answer;
         }
 
+        static readonly PropertyInfo IsPlatformEnabled = typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+
         static readonly BindablePropertyKey IsFocusedKey = (BindablePropertyKey)typeof(VisualElement).GetField("IsFocusedPropertyKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
 
         readonly List<Dialog> dialogs = new List<Dialog>();
@@ -137,8 +139,8 @@ namespace PelveRa.Host
             }
         }
 
-        /// <summary>Raises Disappearing and Appearing as pages leave and reach the screen, as the
-        /// platform's renderers do.</summary>
+        /// <summary>Raises Disappearing and Appearing as pages leave and reach the screen, and
+        /// enables them, as the platform's renderers do.</summary>
         void SyncAppearing()
         {
             var chain = Chain().ToList();
@@ -150,6 +152,8 @@ namespace PelveRa.Host
             foreach (var page in chain.Where(p => !appeared.Contains(p)))
             {
                 appeared.Add(page);
+                // A page on screen has its renderer: alerts and sheets it held back are shown.
+                IsPlatformEnabled.SetValue(page, true);
                 page.SendAppearing();
             }
         }
