@@ -598,7 +598,7 @@ namespace PelveRa
                 {
                     foreach (string article in App.IgnoredArticles)
                     {
-                        if (Title.ToLower().StartsWith(article.Trim() + " "))
+                        if (Title.ToLower().StartsWith(article.Trim().ToLower() + " "))
                         {
                             return Title.Substring(article.Trim().Length + 1);
                         }
