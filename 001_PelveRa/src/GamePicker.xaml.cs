@@ -552,9 +552,9 @@ namespace PelveRa
           {
             switch ((Popups.ActivePlay.enActivePlayResult)result)
             {
-              // Cancel throws away the active play and starts a new one for the chosen game. GoTo
+              // Discard throws away the active play and starts a new one for the chosen game. GoTo
               // returns to the existing play instead.
-              case Popups.ActivePlay.enActivePlayResult.Cancel:
+              case Popups.ActivePlay.enActivePlayResult.Discard:
                 {
                   App.Database.DeleteItem(App.ActivePlay);
                   App.ActivePlay = null;
