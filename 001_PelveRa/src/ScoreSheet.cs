@@ -239,9 +239,8 @@ namespace PelveRa
                 foreach (Round r in ss.Rounds)
                 {
                     // New rounds carry no ID or ScoreSheetID, so saving inserts them under this
-                    // sheet. Color passes through the setter again, which multiplies alpha by 0.4
-                    // once more.
-                    Rounds.Add(new Round {Name = r.Name, Color = r.Color});
+                    // sheet. The stored colour is copied as it is, so it is not faded again.
+                    Rounds.Add(new Round {Name = r.Name, Colour = r.Colour});
                 }
             }
             
