@@ -118,13 +118,14 @@ namespace PelveRa
             set
             {
                 // Re-selecting the same sheet raises no notifications; a new sheet also raises
-                // Rounds so the round list rebinds.
+                // Rounds so the round list rebinds, and sets the stepper to its round count.
                 if (currentScoreSheet != value)
                 {
                     currentScoreSheet = value;
                     if (value != null)
                     {
                         currentScoreSheet.OnPropertyChanged("Rounds");
+                        roundCount.Value = currentScoreSheet.Rounds.Count;
                     }
                     OnPropertyChanged("ScoreSheet");
                 }
