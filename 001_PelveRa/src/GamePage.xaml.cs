@@ -555,7 +555,7 @@ namespace PelveRa
                     }
                     // The name check only applies once the selected sheet has been stored (ID
                     // above 0).
-                    if (ScoreSheets.Any(ss => ss.Name.ToLower().Equals(result.Trim().ToLower()) && ScoreSheet.ID > 0 && ss.ID != ScoreSheet.ID && ss.GameID == Game.ID))
+                    if (ScoreSheets.Any(ss => ss.Name.ToLower().Equals(result.Trim().ToLower()) && ScoreSheet.ID > 0 && ss.GameID == Game.ID))
                     {
                         await DisplayAlert("Scoresheet Exists", "A scoresheet with this name already exists for this game.", "OK");
                         return;
