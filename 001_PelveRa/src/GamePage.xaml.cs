@@ -723,9 +723,10 @@ namespace PelveRa
                 if (Game.ID > 0 && ScoreSheet != null && ScoreSheet.ID > 0)
                 {
                     var existing = App.Database.GetRounds(ScoreSheet.ID);
-                    // When the stored count is not greater, nothing can have been removed, so the
-                    // per-round lookups are skipped.
-                    if (existing.Count > ScoreSheet.Rounds.Count)
+                    // Copy From replaces the rounds with new ones, so a stored round can be missing
+                    // even when the count did not go down; any stored round not in the list is
+                    // checked.
+                    if (existing.Any(rnd => !ScoreSheet.Rounds.Any(r => r.ID == rnd.ID)))
                     {
                         var removed = existing.Where(rnd => !ScoreSheet.Rounds.Any(r => r.ID == rnd.ID));
                         foreach(Round rem in removed)
