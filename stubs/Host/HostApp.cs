@@ -286,6 +286,15 @@ namespace PelveRa.Host
                     else
                         Application.Current.MainPage.SendBackButtonPressed();
                     return;
+                case "up":
+                    // The navigation bar's back arrow pops the page without asking it, as Android's
+                    // toolbar does; on the first page it opens the menu.
+                    var stack = Chain().OfType<NavigationPage>().LastOrDefault();
+                    if (stack != null && stack.StackDepth > 1)
+                        stack.PopAsync(false);
+                    else
+                        ((FlyoutPage)Application.Current.MainPage).IsPresented = true;
+                    return;
                 case "sleep":
                     Application.Current.SendSleep();
                     return;
@@ -293,7 +302,7 @@ namespace PelveRa.Host
                     Application.Current.SendResume();
                     return;
                 default:
-                    throw new ArgumentException("Unknown command \"" + verb + "\". Commands: show, menu, tab, tap, type, toggle, pick, row, action, answer, back, sleep, resume, quit.");
+                    throw new ArgumentException("Unknown command \"" + verb + "\". Commands: show, menu, tab, tap, type, toggle, pick, row, action, answer, back, up, sleep, resume, quit.");
             }
         }
 
@@ -308,14 +317,15 @@ namespace PelveRa.Host
                 : TopPopup != null ? screen.Walk(TopPopup)
                 : screen.Walk(CurrentPage).Concat(Application.Current.MainPage is FlyoutPage f ? screen.Walk(f.Flyout) : Enumerable.Empty<(Element Element, int Depth)>()))
                 .Select(e => e.Element).ToList();
-            if (key.StartsWith("#") && int.TryParse(key.Substring(1), out int number))
-                return all.Where(e => Screen.IsInteractive(e) && screen.Describe(e) != null).ElementAtOrDefault(number - 1) is Element numbered && kind(numbered)
-                    ? numbered : throw new ArgumentException("#" + number + " is not something to do that with.");
             var candidates = all.Where(kind).ToList();
-            return candidates.FirstOrDefault(e => Same(screen.NameOf(e), key))
-                ?? candidates.FirstOrDefault(e => Same(Screen.TextOf(e), key))
-                ?? candidates.FirstOrDefault(e => e is Entry entry && Same(entry.Placeholder, key))
-                ?? throw new ArgumentException("Nothing to do that with is named or reads \"" + key + "\".");
+            var found = key.StartsWith("#") && int.TryParse(key.Substring(1), out int number)
+                ? all.Where(e => Screen.IsInteractive(e) && screen.Describe(e) != null).ElementAtOrDefault(number - 1) is Element numbered && kind(numbered)
+                    ? numbered : throw new ArgumentException("#" + number + " is not something to do that with.")
+                : candidates.FirstOrDefault(e => Same(screen.NameOf(e), key))
+                    ?? candidates.FirstOrDefault(e => Same(Screen.TextOf(e), key))
+                    ?? candidates.FirstOrDefault(e => e is Entry entry && Same(entry.Placeholder, key))
+                    ?? throw new ArgumentException("Nothing to do that with is named or reads \"" + key + "\".");
+            return Screen.IsCovered(found) ? throw new InvalidOperationException("\"" + key + "\" is covered by a view drawn over it.") : found;
         }
 
         void Tap(string key, View row)

@@ -90,6 +90,18 @@ namespace PelveRa.Host
         public static bool IsTappable(Element element) =>
             element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
 
+        /// <summary>Whether a view lies under a visible frame drawn after it in the same grid cell
+        /// (as the premium overlays are): the frame takes its touches.</summary>
+        public static bool IsCovered(Element element)
+        {
+            for (; element?.Parent is Element parent; element = parent)
+                if (parent is Grid grid && element is View view)
+                    foreach (var above in grid.Children.Skip(grid.Children.IndexOf(view) + 1))
+                        if (above is Frame && above.IsVisible && !above.InputTransparent && Grid.GetRow(above) == Grid.GetRow(view) && Grid.GetColumn(above) == Grid.GetColumn(view))
+                            return true;
+            return false;
+        }
+
         public static string TextOf(Element element)
         {
             switch (element)
@@ -122,7 +134,7 @@ namespace PelveRa.Host
         {
             string name = NameOf(element);
             string Line(string kind, string value) => kind + (name != null ? " " + name : "") + (value != null ? ": " + value : "");
-            string Disabled(VisualElement v) => v.IsEnabled ? "" : " (disabled)";
+            string Disabled(VisualElement v) => (v.IsEnabled ? "" : " (disabled)") + (IsCovered(v) ? " (covered)" : "");
             switch (element)
             {
                 case Label label:
@@ -151,7 +163,7 @@ namespace PelveRa.Host
                 case Picker picker:
                     var items = PickerItems(picker);
                     string selected = picker.SelectedIndex >= 0 && picker.SelectedIndex < items.Count ? Quote(items[picker.SelectedIndex]) : "(" + picker.Title + ")";
-                    return Line("Picker", selected + " [" + string.Join(" | ", items) + "]");
+                    return Line("Picker", selected + " [" + string.Join(" | ", items) + "]") + Disabled(picker);
                 case Stepper stepper:
                     return Line("Stepper", stepper.Value.ToString());
                 case Slider slider:
@@ -220,6 +232,9 @@ namespace PelveRa.Host
                             int category = item.CategoryIndex >= 0 ? item.CategoryIndex : i;
                             return (category < labels.Count ? labels[category] + " " : "") + item.Value;
                         })));
+                        break;
+                    case ScatterSeries scatter:
+                        text.Append(string.Join(", ", (scatter.ItemsSource?.OfType<ScatterPoint>() ?? scatter.Points).Select(p => p.X + ":" + p.Y)));
                         break;
                     case DataPointSeries points:
                         bool dates = model.Axes.Any(a => a is DateTimeAxis && a.IsHorizontal());
