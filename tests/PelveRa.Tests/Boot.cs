@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using PelveRa.Host;
 using Xamarin.Forms;
@@ -27,6 +28,10 @@ namespace PelveRa.Tests
             App.Database = null;
             ((IDictionary)typeof(SQLite.SQLiteConnection).GetField("_mappings", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
             typeof(App).GetField("activePlay", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            // The toolkit stand-in lists open popups in a static; those an earlier app left open
+            // would cover the new app's screen.
+            foreach (var popup in Xamarin.CommunityToolkit.Extensions.NavigationExtensions.OpenPopups.ToList())
+                popup.LightDismiss();
             return HostApp.Start(incomingFile, TimeSpan.FromMilliseconds(250));
         }
     }
