@@ -118,13 +118,14 @@ namespace PelveRa
             set
             {
                 // Re-selecting the same sheet raises no notifications; a new sheet also raises
-                // Rounds so the round list rebinds.
+                // Rounds so the round list rebinds, and sets the stepper to its round count.
                 if (currentScoreSheet != value)
                 {
                     currentScoreSheet = value;
                     if (value != null)
                     {
                         currentScoreSheet.OnPropertyChanged("Rounds");
+                        roundCount.Value = currentScoreSheet.Rounds.Count;
                     }
                     OnPropertyChanged("ScoreSheet");
                 }
@@ -554,7 +555,7 @@ namespace PelveRa
                     }
                     // The name check only applies once the selected sheet has been stored (ID
                     // above 0).
-                    if (ScoreSheets.Any(ss => ss.Name.ToLower().Equals(result.Trim().ToLower()) && ScoreSheet.ID > 0 && ss.ID != ScoreSheet.ID && ss.GameID == Game.ID))
+                    if (ScoreSheets.Any(ss => ss.Name.ToLower().Equals(result.Trim().ToLower()) && ScoreSheet.ID > 0 && ss.GameID == Game.ID))
                     {
                         await DisplayAlert("Scoresheet Exists", "A scoresheet with this name already exists for this game.", "OK");
                         return;
@@ -722,9 +723,10 @@ namespace PelveRa
                 if (Game.ID > 0 && ScoreSheet != null && ScoreSheet.ID > 0)
                 {
                     var existing = App.Database.GetRounds(ScoreSheet.ID);
-                    // When the stored count is not greater, nothing can have been removed, so the
-                    // per-round lookups are skipped.
-                    if (existing.Count > ScoreSheet.Rounds.Count)
+                    // Copy From replaces the rounds with new ones, so a stored round can be missing
+                    // even when the count did not go down; any stored round not in the list is
+                    // checked.
+                    if (existing.Any(rnd => !ScoreSheet.Rounds.Any(r => r.ID == rnd.ID)))
                     {
                         var removed = existing.Where(rnd => !ScoreSheet.Rounds.Any(r => r.ID == rnd.ID));
                         foreach(Round rem in removed)
