@@ -23,8 +23,21 @@ namespace PelveRa.Tests
             DataFolder = Path.Combine(Path.GetTempPath(), "pelvera-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);
             Environment.SetEnvironmentVariable("PELVERA_DATA", DataFolder);
-            // The app keeps its database and play in progress in statics, and sqlite-net its table
-            // mappings, as one process with one database would.
+            return Launch(incomingFile);
+        }
+
+        /// <summary>Closes the app and opens it again on the same data folder, as a phone does.</summary>
+        public static HostApp Restart(HostApp host)
+        {
+            host?.Stop();
+            return Launch(null);
+        }
+
+        static HostApp Launch(string incomingFile)
+        {
+            // The app keeps its settings, database and play in progress in statics, and sqlite-net
+            // its table mappings, as one process with one database would: start them afresh.
+            typeof(App).TypeInitializer.Invoke(null, null);
             App.Database = null;
             ((IDictionary)typeof(SQLite.SQLiteConnection).GetField("_mappings", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
             typeof(App).GetField("activePlay", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);

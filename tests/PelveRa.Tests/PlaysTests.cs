@@ -77,16 +77,6 @@ namespace PelveRa.Tests
 
         static PlayerScore ScoreOf(Play play, string player) => play.PlayerScores.Single(ps => ps.Player.Name == player);
 
-        /// <summary>Closes the app and opens it again on the same data, as a phone does.</summary>
-        static HostApp Restart(HostApp host)
-        {
-            host.Stop();
-            App.Database = null;
-            ((IDictionary)typeof(SQLite.SQLiteConnection).GetField("_mappings", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
-            typeof(App).GetField("activePlay", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-            return HostApp.Start(null, TimeSpan.FromMilliseconds(250));
-        }
-
         [Fact]
         public void StartPlay_FromSummaryPickingAGame_OpensRecordPlayForIt()
         {
@@ -335,7 +325,7 @@ namespace PelveRa.Tests
             TypeScore(host, "Alice", "12");
             host.Run("menu Games");
 
-            host = Restart(host);
+            host = Boot.Restart(host);
 
             string screen = host.Show();
             Assert.StartsWith("== Record Play ==", screen);

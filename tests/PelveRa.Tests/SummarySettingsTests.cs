@@ -12,15 +12,6 @@ namespace PelveRa.Tests
 {
     public class SummarySettingsTests
     {
-        /// <summary>Starts the app again on the same data folder, as the next launch does.</summary>
-        static HostApp Restart()
-        {
-            App.Database = null;
-            ((IDictionary)typeof(SQLite.SQLiteConnection).GetField("_mappings", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
-            typeof(App).GetField("activePlay", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-            return HostApp.Start(null, TimeSpan.FromMilliseconds(250));
-        }
-
         [Fact]
         public void Preferences_LastToTheNextStart_AndIgnoredArticlesSortTheGames()
         {
@@ -34,9 +25,8 @@ namespace PelveRa.Tests
             host.Run("toggle #5");
             host.Run("tap \"Ignored Articles\"");
             host.Run("answer Der");
-            host.Stop();
 
-            host = Restart();
+            host = Boot.Restart(host);
             Assert.Equal(OSAppTheme.Dark, Application.Current.RequestedTheme);
             string screen = host.Run("menu Settings");
             Assert.Contains("Dark Mode\"\n#1 Switch: on", screen);
