@@ -71,6 +71,13 @@ namespace PelveRa.Host
             }
         }
 
+        static int BusyWorkers()
+        {
+            ThreadPool.GetAvailableThreads(out int available, out _);
+            ThreadPool.GetMaxThreads(out int max, out _);
+            return max - available;
+        }
+
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             lock (gate)
@@ -87,6 +94,7 @@ namespace PelveRa.Host
         public void RunUntilIdle(TimeSpan? max = null)
         {
             SetSynchronizationContext(this);
+            int before = BusyWorkers();
             long start = clock.ElapsedMilliseconds, last = start;
             long limit = start + (long)(max ?? TimeSpan.FromSeconds(60)).TotalMilliseconds;
             while (true)
@@ -112,7 +120,10 @@ namespace PelveRa.Host
                     }
                     else
                     {
-                        if ((now - last >= Quiet.TotalMilliseconds && ThreadPool.PendingWorkItemCount == 0) || now >= limit)
+                        // Idle once nothing has run for Quiet and no work the app started on
+                        // other threads is still running (waited for up to two seconds).
+                        bool quiet = now - last >= Quiet.TotalMilliseconds && ThreadPool.PendingWorkItemCount == 0;
+                        if ((quiet && (BusyWorkers() <= before || now - last >= 2000)) || now >= limit)
                             return;
                         long wait = Math.Min(last + (long)Quiet.TotalMilliseconds - now, 50);
                         if (timers.Count > 0)

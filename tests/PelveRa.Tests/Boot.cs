@@ -45,7 +45,7 @@ namespace PelveRa.Tests
             // open is not on this app's screen.
             foreach (var popup in Xamarin.CommunityToolkit.Extensions.NavigationExtensions.OpenPopups.ToList())
                 popup.Dismiss(null);
-            return HostApp.Start(incomingFile, TimeSpan.FromMilliseconds(250));
+            return HostApp.Start(incomingFile, TimeSpan.FromMilliseconds(100));
         }
     }
 }

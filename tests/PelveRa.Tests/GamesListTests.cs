@@ -18,10 +18,11 @@ namespace PelveRa.Tests
             GamesSeed.Game("Carcassonne", g => g.GameType = (int)Game.enGameType.Expansion);
             host.Run("menu Games");
 
+            var quiet = host.Loop.Quiet;
             host.Loop.Quiet = TimeSpan.FromMilliseconds(800);
             Assert.Equal(new[] { "Catan", "Carcassonne" }, GamesSeed.Rows(host.Run("type searchBar ca")));
             Assert.Equal(3, GamesSeed.Rows(host.Run("type searchBar")).Count);
-            host.Loop.Quiet = TimeSpan.FromMilliseconds(250);
+            host.Loop.Quiet = quiet;
 
             host.Run("tap expandImg");
             host.Run("tap \"BGG Status\"");
