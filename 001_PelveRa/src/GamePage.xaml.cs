@@ -87,9 +87,10 @@ namespace PelveRa
             this.expansionList = expansionList;
             this.baseGame = baseGame;
 
-            // ShowGroup depends on baseGame, which is only set after the chained constructor has
-            // already bound the page, so the binding is refreshed here.
+            // ShowGroup and CanCopyFrom depend on baseGame, which is only set after the chained
+            // constructor has already bound the page, so their bindings are refreshed here.
             OnPropertyChanged("ShowGroup");
+            OnPropertyChanged("CanCopyFrom");
         }
         #endregion
 

@@ -317,6 +317,17 @@ namespace PelveRa.Host
                     else
                         ((FlyoutPage)Application.Current.MainPage).IsPresented = true;
                     return;
+                case "refresh":
+                    // Pulling a list down to refresh it.
+                    var pulled = Find(rest, scope, e => (e is ListView l && l.IsPullToRefreshEnabled) || e is RefreshView);
+                    if (pulled is ListView pulledList)
+                    {
+                        pulledList.IsRefreshing = true;
+                        ((IListViewController)pulledList).SendRefreshing();
+                    }
+                    else
+                        ((RefreshView)pulled).IsRefreshing = true;
+                    return;
                 case "sleep":
                     // Android pauses the shown pages first (they disappear), then the app sleeps;
                     // on resume they appear again after the app's OnResume.
@@ -331,7 +342,7 @@ namespace PelveRa.Host
                     Application.Current.SendResume();
                     return;
                 default:
-                    throw new ArgumentException("Unknown command \"" + verb + "\". Commands: show, menu, tab, tap, type, toggle, pick, row, action, answer, back, up, sleep, resume, quit.");
+                    throw new ArgumentException("Unknown command \"" + verb + "\". Commands: show, menu, tab, tap, type, toggle, pick, row, action, answer, back, up, refresh, sleep, resume, quit.");
             }
         }
 

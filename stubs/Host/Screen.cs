@@ -53,6 +53,9 @@ namespace PelveRa.Host
         {
             if (root == null || (root is VisualElement visual && !visual.IsVisible))
                 yield break;
+            // A tab's views are named in the tabbed page that holds it.
+            for (var parent = depth == 0 ? root.Parent : null; parent != null; parent = parent.Parent)
+                Learn(parent);
             Learn(root);
             yield return (root, depth);
             foreach (var child in Children(root))
@@ -348,6 +351,8 @@ namespace PelveRa.Host
         {
             if (element == null || (element is VisualElement visual && !visual.IsVisible))
                 return;
+            for (var parent = element.Parent; parent != null && !named.Contains(parent); parent = parent.Parent)
+                Learn(parent);
             Learn(element);
             string line = Describe(element);
             if (line != null && IsInteractive(element))

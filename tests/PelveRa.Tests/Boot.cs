@@ -35,10 +35,11 @@ namespace PelveRa.Tests
 
         static HostApp Launch(string incomingFile)
         {
-            // The app keeps its settings, database and play in progress in statics, and sqlite-net
-            // its table mappings, as one process with one database would: start them afresh.
-            typeof(App).TypeInitializer.Invoke(null, null);
+            // The app keeps its database, play in progress and ignored articles in statics, and
+            // sqlite-net its table mappings, as one process with one database would: start them
+            // afresh, the articles read as App's first use reads them.
             App.Database = null;
+            App.IgnoredArticles = Xamarin.Essentials.Preferences.Get("IgnoredArticles", "The,A,An").Split(',').ToList();
             ((IDictionary)typeof(SQLite.SQLiteConnection).GetField("_mappings", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
             typeof(App).GetField("activePlay", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             // The popup stand-in lists open popups for the whole process: one an earlier app left

@@ -43,7 +43,7 @@ namespace PelveRa.Tests
             Assert.Contains(Value("Last played", DateTime.Today.ToString("dd MMM yyyy")), screen);
             Assert.Contains(Value("Most wins", "Bob 2/3 (67%)"), screen);
             Assert.Contains("Label: \"6 (Bob)\"", screen);          // largest margin, 15 to 9
-            Assert.Contains("Chart: \"Player Counts\" | PieSeries: 2p 2, 3p 1", screen);
+            Assert.Contains(": \"Player Counts\" | PieSeries: 2p 2, 3p 1", screen);
         }
 
         [Fact]

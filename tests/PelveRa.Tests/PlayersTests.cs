@@ -121,7 +121,7 @@ namespace PelveRa.Tests
         /// unnamed one: the Players page's tabs show no names, so its lists are "#3" (players) and
         /// "#2" (groups).</summary>
         public static string[] Rows(string screen, string list = null) =>
-            screen.Split('\n').SkipWhile(l => list == null ? !Regex.IsMatch(l, @"^#\d+ List\r?$") : !l.Contains("List " + list)).Skip(1).TakeWhile(l => l.StartsWith("  "))
+            screen.Split('\n').SkipWhile(l => list == null ? !Regex.IsMatch(l, @"^#\d+ List( \w+)?\r?$") : !l.Contains("List " + list)).Skip(1).TakeWhile(l => l.StartsWith("  "))
                 .Select(l => Regex.Match(l, @"^\s+\d+\. (.*?)\r?$")).Where(m => m.Success).Select(m => m.Groups[1].Value).ToArray();
     }
 

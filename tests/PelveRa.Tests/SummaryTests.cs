@@ -64,7 +64,7 @@ namespace PelveRa.Tests
             return index >= 0 && index + 1 < lines.Count ? lines[index + 1] : null;
         }
 
-        public static string ChartLine(string screen, string title) => screen.Split('\n').FirstOrDefault(l => l.Contains("Chart: \"" + title + "\"") || l.Contains("Chart " + title + ":"));
+        public static string ChartLine(string screen, string title) => screen.Split('\n').FirstOrDefault(l => l.TrimStart().StartsWith("Chart") && (l.Contains(": \"" + title + "\"") || l.Contains("Chart " + title + ":")));
 
         public static string DataFile(string name) => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "Data", "Summary", name));
     }
