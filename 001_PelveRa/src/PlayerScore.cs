@@ -199,7 +199,7 @@ namespace PelveRa
                 return;
             }
 
-            if (Play.ScoreSheet.RoundScoreEnum == ScoreSheet.enRoundScore.Aggregate || Play.ScoreSheet.RoundScoreEnum == ScoreSheet.enRoundScore.CumulativeTotal)
+            if (Play.ScoreSheet.RoundScoreEnum == ScoreSheet.enRoundScore.CumulativeTotal)
             {
                 foreach(RoundScore rs in RoundScores)
                 {

@@ -362,7 +362,7 @@ namespace PelveRa
 		{
 			Aggregate = 0,
 			BestOf = 1,
-			CumulativeTotal = 2,
+			CumulativeTotal = Aggregate,
 		}
         #endregion
 	}

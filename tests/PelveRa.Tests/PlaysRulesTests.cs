@@ -96,7 +96,6 @@ namespace PelveRa.Tests
         /// round into the scoresheet.</summary>
         [Theory]
         [InlineData(enRoundScore.Aggregate, "4,5,3", "1,6,1", 12, 8)]
-        [InlineData(enRoundScore.CumulativeTotal, "4,5,3", "1,6,1", 12, 8)]
         [InlineData(enRoundScore.BestOf, "4,5,3", "1,6,1", 2, 1)]
         [InlineData(enRoundScore.Aggregate, "4,,3", "-1,0,", 7, -1)]
         public void TotalScore_ComesFromTheRoundScores(enRoundScore rule, string a, string b, int totalA, int totalB)
