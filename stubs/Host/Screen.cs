@@ -93,14 +93,21 @@ namespace PelveRa.Host
         public static bool IsTappable(Element element) =>
             element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
 
-        /// <summary>Whether a view lies under a visible frame drawn after it in the same grid cell
-        /// (as the premium overlays are): the frame takes its touches.</summary>
+        /// <summary>Whether a view lies under a visible frame drawn after it in the same grid cell,
+        /// or under a view drawn after it over the whole of an absolute layout (as the premium
+        /// overlays are): that view takes its touches.</summary>
         public static bool IsCovered(Element element)
         {
             for (; element?.Parent is Element parent; element = parent)
                 if (parent is Grid grid && element is View view)
+                {
                     foreach (var above in grid.Children.Skip(grid.Children.IndexOf(view) + 1))
                         if (above is Frame && above.IsVisible && !above.InputTransparent && Grid.GetRow(above) == Grid.GetRow(view) && Grid.GetColumn(above) == Grid.GetColumn(view))
+                            return true;
+                }
+                else if (parent is AbsoluteLayout absolute && element is View covered)
+                    foreach (var above in absolute.Children.Skip(absolute.Children.IndexOf(covered) + 1))
+                        if (above.IsVisible && !above.InputTransparent && AbsoluteLayout.GetLayoutFlags(above) == AbsoluteLayoutFlags.All && AbsoluteLayout.GetLayoutBounds(above) == new Rectangle(0, 0, 1, 1))
                             return true;
             return false;
         }

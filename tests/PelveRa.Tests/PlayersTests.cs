@@ -206,6 +206,7 @@ namespace PelveRa.Tests
             Assert.Contains("Player groups is a premium only feature.", screen);
             Assert.Contains("Button: \"Get Premium\"", screen);
             Assert.DoesNotContain("Family", screen);
+            Assert.Contains("is covered", host.Run("tap \"New Group\""));
         }
 
         [Fact]
