@@ -72,7 +72,7 @@ namespace PelveRa.Tests
             using var site = new BggSite();
             var host = BggSite.Start();
             BggSite.LogIn(host);
-            var play = BggSite.SeedPlay(BggSite.SeedGame("Catan", 13), ("Sam", 10m, true), ("Alice", 8m, false), ("Bob", 8m, false));
+            var play = Seed.Play(Seed.Game("Catan", g => g.BGGID = 13), DateTime.Now, (Seed.Player("Sam"), 10m, true), (Seed.Player("Alice"), 8m, false), (Seed.Player("Bob"), 8m, false));
             var (sam, alice, bob) = (play.PlayerScores[0], play.PlayerScores[1], play.PlayerScores[2]);
             sam.Player.BGGUsername = "meeple";
             sam.StartPlayer = true;
@@ -94,7 +94,7 @@ namespace PelveRa.Tests
             using var site = new BggSite();
             var host = BggSite.Start();
             BggSite.LogIn(host);
-            var play = BggSite.SeedPlay(BggSite.SeedGame("Azul", 230802), ("Alice", 12m, true), ("Bob", 7m, false));
+            var play = Seed.Play(Seed.Game("Azul", g => g.BGGID = 230802), DateTime.Now, (Seed.Player("Alice"), 12m, true), (Seed.Player("Bob"), 7m, false));
             BggSite.Await(host, async () => { await BGG.LogPlay(play); return 0; });
             string id = play.BGGID.ToString();
             play.PlayerScores[1].SetTotalScore(14);

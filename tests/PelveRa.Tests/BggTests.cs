@@ -60,30 +60,6 @@ namespace PelveRa.Tests
             Assert.True(Await(host, () => BGG.Login("meeple", "s3cret")));
         }
 
-        public static Game SeedGame(string title, int bggId, bool owned = true)
-        {
-            var game = new Game(title) { BGGID = bggId, IsOwned = owned };
-            game.Save(null);
-            return game;
-        }
-
-        /// <summary>A saved play of the game, today, with new players and their scores.</summary>
-        public static Play SeedPlay(Game game, params (string Name, decimal Score, bool Won)[] players)
-        {
-            var play = new Play(game);
-            foreach (var (name, score, won) in players)
-            {
-                var player = new Player { Name = name };
-                App.Database.SaveItem(player);
-                var playerScore = new PlayerScore(play, player, play.ScoreSheet);
-                playerScore.SetTotalScore(score);
-                playerScore.SetVictory(won);
-                play.PlayerScores.Add(playerScore);
-            }
-            play.Save();
-            return play;
-        }
-
         /// <summary>The user's plays of one game on the site, newest first.</summary>
         public static System.Xml.Linq.XElement[] RemotePlays(HostApp host, int gameId) =>
             Await(host, () => BGG.GetPlayList("meeple", 1, gameId)).Descendants("play").ToArray();
@@ -134,8 +110,8 @@ namespace PelveRa.Tests
         {
             using var site = new BggSite();
             var host = BggSite.Start();
-            var azul = BggSite.SeedGame("Azul", 230802);
-            var catan = BggSite.SeedGame("Catan", 13);
+            var azul = Seed.Game("Azul", g => g.BGGID = 230802);
+            var catan = Seed.Game("Catan", g => g.BGGID = 13);
             host.Run("menu Settings");
             string screen = host.Run("tap \"Retrieve Game Tags\"");
             Assert.Contains("1. Abstract Strategy | Will be assigned to 1 game(s)", screen);
@@ -169,7 +145,7 @@ namespace PelveRa.Tests
         {
             using var site = new BggSite();
             var host = BggSite.Start();
-            BggSite.SeedGame("Ticket to Ride", 9209);
+            Seed.Game("Ticket to Ride", g => g.BGGID = 9209);
             host.Run("menu Settings");
             host.Run("tap \"Update Collection\"");
             Assert.Contains("Alert: New Games Added -- \nAzul\nCatan\nCatan: Seafarers [OK]", host.Run("answer meeple"));
@@ -184,7 +160,7 @@ namespace PelveRa.Tests
         {
             using var site = new BggSite();
             var host = BggSite.Start();
-            BggSite.SeedGame("Ticket to Ride", 9209);
+            Seed.Game("Ticket to Ride", g => g.BGGID = 9209);
             BggSite.LogIn(host);
             host.Run("menu Games");
             host.Run("row listView 1");
@@ -205,8 +181,8 @@ namespace PelveRa.Tests
         {
             using var site = new BggSite();
             var host = BggSite.Start();
-            var game = BggSite.SeedGame("Azul", 230802);
-            BggSite.SeedPlay(game, ("Alice", 12m, true), ("Bob", 7m, false));
+            var game = Seed.Game("Azul", g => g.BGGID = 230802);
+            Seed.Play(game, DateTime.Now, (Seed.Player("Alice"), 12m, true), (Seed.Player("Bob"), 7m, false));
             BggSite.LogIn(host);
             host.Run("menu Plays");
             Assert.Contains("ImageButton: syncRed.png", host.Run("row listView 1"));
@@ -220,7 +196,7 @@ namespace PelveRa.Tests
         public void Job10_VisitBgg_OpensTheGamesPage()
         {
             var host = BggSite.Start();
-            BggSite.SeedGame("Azul", 230802);
+            Seed.Game("Azul", g => g.BGGID = 230802);
             string opened = null;
             Browser.Handler = (uri, mode) => { opened = uri; return Task.CompletedTask; };
             try

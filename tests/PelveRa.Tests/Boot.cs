@@ -49,4 +49,40 @@ namespace PelveRa.Tests
             return HostApp.Start(incomingFile, TimeSpan.FromMilliseconds(100));
         }
     }
+
+    /// <summary>
+    /// Games, players and plays stored through the app's own classes, as its pages store them.
+    /// </summary>
+    static class Seed
+    {
+        public static Game Game(string title, Action<Game> set = null)
+        {
+            var game = new Game(title);
+            set?.Invoke(game);
+            game.Save(null);
+            return game;
+        }
+
+        public static Player Player(string name)
+        {
+            var player = new Player { Name = name };
+            App.Database.SaveItem(player);
+            return player;
+        }
+
+        /// <summary>A play with each player's total score and win, as the play page saves it.</summary>
+        public static Play Play(Game game, DateTime date, params (Player Player, decimal Score, bool Win)[] scores)
+        {
+            var play = new Play(game) { DateTime = date };
+            foreach (var score in scores)
+            {
+                var playerScore = new PlayerScore(play, score.Player, play.ScoreSheet);
+                playerScore.SetTotalScore(score.Score);
+                playerScore.SetVictory(score.Win);
+                play.PlayerScores.Add(playerScore);
+            }
+            play.Save();
+            return play;
+        }
+    }
 }

@@ -51,7 +51,7 @@ namespace PelveRa.Tests
         public void Save_RefusesAnEmptyTitleAndATitleOrBggIdAlreadyTaken(string title, int bggID, string alert)
         {
             var host = Boot.Start();
-            GamesSeed.Game("Azul", g => g.BGGID = 230802);
+            Seed.Game("Azul", g => g.BGGID = 230802);
             host.Run("menu Games");
             host.Run("tap \"New Game\"");
             host.Run("type Title " + title);
@@ -71,7 +71,7 @@ namespace PelveRa.Tests
         public void Scoresheets_RoundsNamedAndCopiedToANewRenamedSheet()
         {
             var host = Boot.Start();
-            GamesSeed.Game("Azul");
+            Seed.Game("Azul");
             host.Run("menu Games");
             host.Run("row listView 1");
             host.Run("tap Edit");
@@ -103,7 +103,7 @@ namespace PelveRa.Tests
         public void ScoresheetNames_EmptyOrTakenAreRefused(string command, string name, string alert)
         {
             var host = Boot.Start();
-            GamesSeed.Game("Azul", g => g.ScoreSheets.Add(new ScoreSheet("Solo")));
+            Seed.Game("Azul", g => g.ScoreSheets.Add(new ScoreSheet("Solo")));
             host.Run("menu Games");
             host.Run("row listView 1");
             host.Run("tap Edit");
@@ -118,12 +118,12 @@ namespace PelveRa.Tests
         public void CopyFrom_AnExpansionSheet_SavesOnlyTheCopiedRoundsInTheirColours()
         {
             var host = Boot.Start();
-            var expansion = GamesSeed.Game("Crystal Mosaic", g =>
+            var expansion = Seed.Game("Crystal Mosaic", g =>
             {
                 g.ScoreSheets[0].AddRound("Crystals", Xamarin.Forms.Color.Purple);
                 g.ScoreSheets[0].AddRound("Bonus");
             });
-            GamesSeed.Game("Azul", g =>
+            Seed.Game("Azul", g =>
             {
                 g.ScoreSheets[0].AddRound("Walls");
                 g.Expansions.Add(expansion);
@@ -146,13 +146,13 @@ namespace PelveRa.Tests
         public void ScoresheetUsedByAPlay_KeepsItsRoundsAndIsNotDeleted(string command, string alert)
         {
             var host = Boot.Start();
-            GamesSeed.Game("Azul", g =>
+            Seed.Game("Azul", g =>
             {
                 g.ScoreSheets[0].AddRound("Walls");
                 g.ScoreSheets[0].AddRound("Rows");
                 g.ScoreSheets.Add(new ScoreSheet("Solo"));
             });
-            GamesSeed.Play("Azul", DateTime.Today, null, (GamesSeed.Player("Alice"), new decimal[] { 4, 5 }));
+            GamesSeed.Play("Azul", DateTime.Today, null, (Seed.Player("Alice"), new decimal[] { 4, 5 }));
             host.Run("menu Games");
             host.Run("row listView 1");
             host.Run("tap Edit");
@@ -168,9 +168,9 @@ namespace PelveRa.Tests
         public void Group_ExpansionsAreAddedAndRemoved()
         {
             var host = Boot.Start();
-            GamesSeed.Game("Crystal Mosaic");
-            GamesSeed.Game("Summer Pavilion");
-            GamesSeed.Game("Azul");
+            Seed.Game("Crystal Mosaic");
+            Seed.Game("Summer Pavilion");
+            Seed.Game("Azul");
             host.Run("menu Games");
             host.Run("row listView 3");
             host.Run("tap Edit");
@@ -215,7 +215,7 @@ namespace PelveRa.Tests
         public void Tags_AreAddedToggledRenamedAndDeleted()
         {
             var host = Boot.Start();
-            GamesSeed.Game("Azul");
+            Seed.Game("Azul");
             host.Run("menu Games");
             host.Run("row listView 1");
             host.Run("tap Edit");
@@ -246,8 +246,8 @@ namespace PelveRa.Tests
         public void Delete_RemovesAnUnplayedGame()
         {
             var host = Boot.Start();
-            GamesSeed.Game("Azul");
-            GamesSeed.Game("Catan");
+            Seed.Game("Azul");
+            Seed.Game("Catan");
             host.Run("menu Games");
             host.Run("row listView 2");
             host.Run("tap Edit");
@@ -265,9 +265,9 @@ namespace PelveRa.Tests
         public void Delete_IsRefusedWhileTheGameIsPlayed(string usage, string alert)
         {
             var host = Boot.Start();
-            var catan = GamesSeed.Game("Catan");
-            GamesSeed.Game("Azul");
-            var alice = GamesSeed.Player("Alice");
+            var catan = Seed.Game("Catan");
+            Seed.Game("Azul");
+            var alice = Seed.Player("Alice");
             if (usage == "played")
                 GamesSeed.Play("Catan", DateTime.Today, (alice, 10));
             else if (usage == "expansion")

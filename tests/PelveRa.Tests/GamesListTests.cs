@@ -13,9 +13,9 @@ namespace PelveRa.Tests
         public void GamesList_SearchesAndFiltersByOwnershipAndType()
         {
             var host = Boot.Start();
-            GamesSeed.Game("Azul", g => g.GameType = (int)Game.enGameType.Base);
-            GamesSeed.Game("Catan", g => g.IsOwned = false);
-            GamesSeed.Game("Carcassonne", g => g.GameType = (int)Game.enGameType.Expansion);
+            Seed.Game("Azul", g => g.GameType = (int)Game.enGameType.Base);
+            Seed.Game("Catan", g => g.IsOwned = false);
+            Seed.Game("Carcassonne", g => g.GameType = (int)Game.enGameType.Expansion);
             host.Run("menu Games");
 
             var quiet = host.Loop.Quiet;
@@ -43,9 +43,9 @@ namespace PelveRa.Tests
         public void Sort_OrdersByTitleWithoutLeadingArticlesByCountAndByLastPlay(string[] choices, string[] expected)
         {
             var host = Boot.Start();
-            var alice = GamesSeed.Player("Alice");
+            var alice = Seed.Player("Alice");
             foreach (string title in new[] { "The Quacks of Quedlinburg", "Takenoko", "Azul", "A Feast for Odin", "Anachrony" })
-                GamesSeed.Game(title);
+                Seed.Game(title);
             GamesSeed.Play("Takenoko", DateTime.Today.AddDays(-1), (alice, 1));
             GamesSeed.Play("Takenoko", DateTime.Today.AddDays(-2), (alice, 1));
             GamesSeed.Play("Azul", DateTime.Today.AddDays(-3), (alice, 1));
@@ -65,21 +65,6 @@ namespace PelveRa.Tests
     /// <summary>Data the games tests start from, stored through the app's own classes.</summary>
     static class GamesSeed
     {
-        public static Game Game(string title, Action<Game> set = null)
-        {
-            var game = new Game(title);
-            set?.Invoke(game);
-            game.Save(null);
-            return game;
-        }
-
-        public static Player Player(string name)
-        {
-            var player = new Player { Name = name };
-            App.Database.SaveItem(player);
-            return player;
-        }
-
         /// <summary>A play as the play page saves it: round scores on the sheet's rounds, then the
         /// totals, which mark the winner.</summary>
         public static Play Play(string title, DateTime date, params (Player Player, decimal Score)[] scores) =>

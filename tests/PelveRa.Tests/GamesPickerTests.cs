@@ -13,10 +13,10 @@ namespace PelveRa.Tests
         static Host.HostApp Start()
         {
             var host = Boot.Start();
-            GamesSeed.Game("Azul", g => { g.MinPlayers = 2; g.MaxPlayers = 4; });
-            GamesSeed.Game("Catan", g => { g.MinPlayers = 3; g.MaxPlayers = 4; g.IsOwned = false; });
-            GamesSeed.Game("Takenoko", g => { g.MinPlayers = 2; g.MaxPlayers = 4; });
-            GamesSeed.Game("Patchwork", g => { g.MinPlayers = 2; g.MaxPlayers = 2; });
+            Seed.Game("Azul", g => { g.MinPlayers = 2; g.MaxPlayers = 4; });
+            Seed.Game("Catan", g => { g.MinPlayers = 3; g.MaxPlayers = 4; g.IsOwned = false; });
+            Seed.Game("Takenoko", g => { g.MinPlayers = 2; g.MaxPlayers = 4; });
+            Seed.Game("Patchwork", g => { g.MinPlayers = 2; g.MaxPlayers = 2; });
             host.Run("menu Game Picker");
             return host;
         }

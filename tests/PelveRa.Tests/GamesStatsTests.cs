@@ -13,16 +13,16 @@ namespace PelveRa.Tests
         static Host.HostApp Start()
         {
             var host = Boot.Start();
-            var expansion = GamesSeed.Game("Crystal Mosaic");
-            GamesSeed.Game("Azul", g =>
+            var expansion = Seed.Game("Crystal Mosaic");
+            Seed.Game("Azul", g =>
             {
                 g.ScoreSheets[0].AddRound("Walls");
                 g.ScoreSheets[0].AddRound("Bonus");
                 g.Expansions.Add(expansion);
             });
-            var alice = GamesSeed.Player("Alice");
-            var bob = GamesSeed.Player("Bob");
-            var carol = GamesSeed.Player("Carol");
+            var alice = Seed.Player("Alice");
+            var bob = Seed.Player("Bob");
+            var carol = Seed.Player("Carol");
             GamesSeed.Play("Azul", DateTime.Today.AddYears(-1), p => p.ExpansionPlays.Add(new ExpansionPlay(expansion, 0)),
                 (alice, new decimal[] { 10, 10 }), (bob, new decimal[] { 10, 11 }), (carol, new decimal[] { 2, 3 }));
             GamesSeed.Play("Azul", DateTime.Today, null, (alice, new decimal[] { 5, 7 }), (bob, new decimal[] { 3, 4 }));

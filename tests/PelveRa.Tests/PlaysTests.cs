@@ -15,21 +15,6 @@ namespace PelveRa.Tests
     /// </summary>
     public class PlaysTests
     {
-        static Game AddGame(string title, Action<Game> setUp = null)
-        {
-            var game = new Game(title);
-            setUp?.Invoke(game);
-            game.Save(null);
-            return game;
-        }
-
-        static Player AddPlayer(string name)
-        {
-            var player = new Player { Name = name };
-            App.Database.SaveItem(player);
-            return player;
-        }
-
         /// <summary>Boots with the games and players given, starts a play of the first game from
         /// Summary and chooses the players.</summary>
         static HostApp StartPlay(string[] games, string[] players = null, Action setUp = null)
@@ -37,9 +22,9 @@ namespace PelveRa.Tests
             var host = Boot.Start();
             players = players ?? new string[0];
             foreach (string title in games)
-                AddGame(title);
+                Seed.Game(title);
             foreach (string name in players)
-                AddPlayer(name);
+                Seed.Player(name);
             setUp?.Invoke();
             host.Run("tap \"Start Play...\"");
             host.Run("row listView 1");
@@ -127,7 +112,7 @@ namespace PelveRa.Tests
         [Fact]
         public void RecordPlay_PlayersScoresAndSave_OpensPlayInfoWithTheWinner()
         {
-            var host = StartPlay(new[] { "Azul" }, setUp: () => AddPlayer("Bob"));
+            var host = StartPlay(new[] { "Azul" }, setUp: () => Seed.Player("Bob"));
             host.Run("tap \"Choose Players\"");
             host.Run("tap \"New Player\"");
             host.Run("answer Alice");
@@ -280,7 +265,7 @@ namespace PelveRa.Tests
         public void Scoresheet_SwitchKeepsRoundScoresByName_ChangeGameRecordsTheOther()
         {
             var host = Boot.Start();
-            AddGame("Azul", game =>
+            Seed.Game("Azul", game =>
             {
                 game.ScoreSheets[0].Name = "Standard";
                 game.ScoreSheets[0].AddRound();
@@ -288,8 +273,8 @@ namespace PelveRa.Tests
                 game.ScoreSheets.Add(new ScoreSheet("Solo"));
                 game.ScoreSheets[1].AddRound("Rnd 2");
             });
-            AddGame("Catan");
-            AddPlayer("Alice");
+            Seed.Game("Catan");
+            Seed.Player("Alice");
             host.Run("tap \"Start Play...\"");
             host.Run("row listView 1");
             host.Run("tap \"Choose Players\"");

@@ -10,8 +10,8 @@ namespace PelveRa.Tests
         public void Achievements_ShowFirstGamePlayerAndPlayUnlockedWithScoreSortAndHelp()
         {
             var host = Boot.Start();
-            var alice = SummarySeed.Player("Alice");
-            SummarySeed.Play(SummarySeed.Game("Azul"), DateTime.Now.AddHours(-1), (alice, 10, true));
+            var alice = Seed.Player("Alice");
+            Seed.Play(Seed.Game("Azul"), DateTime.Now.AddHours(-1), (alice, 10, true));
 
             string screen = host.Run("menu Achievements");
             Assert.Contains("lblScore: \"15\"", screen);
@@ -36,13 +36,13 @@ namespace PelveRa.Tests
         {
             Boot.Start();
             for (int i = 0; i < players; i++)
-                SummarySeed.Player("Player " + i);
+                Seed.Player("Player " + i);
             DateTime day = DateTime.Now.Date.AddDays(-10).AddHours(12);
             for (int g = 0; g < gamesPlayedFiveTimes; g++)
             {
-                var game = SummarySeed.Game("Game " + g);
+                var game = Seed.Game("Game " + g);
                 for (int p = 0; p < 5; p++)
-                    SummarySeed.Play(game, day.AddDays(p));
+                    Seed.Play(game, day.AddDays(p));
             }
 
             Achievement.Check(false);

@@ -15,12 +15,12 @@ namespace PelveRa.Tests
         static HostApp StartWithPlays()
         {
             var host = Boot.Start();
-            var alice = SummarySeed.Player("Alice");
-            var bob = SummarySeed.Player("Bob");
-            var azul = SummarySeed.Game("Azul");
+            var alice = Seed.Player("Alice");
+            var bob = Seed.Player("Bob");
+            var azul = Seed.Game("Azul");
             DateTime day = DateTime.Now.Date.AddDays(-2).AddHours(19);
-            SummarySeed.Play(azul, day, (alice, 12, true), (bob, 7, false));
-            SummarySeed.Play(azul, day.AddDays(1), (alice, 9, false), (bob, 15, true));
+            Seed.Play(azul, day, (alice, 12, true), (bob, 7, false));
+            Seed.Play(azul, day.AddDays(1), (alice, 9, false), (bob, 15, true));
             return host;
         }
 

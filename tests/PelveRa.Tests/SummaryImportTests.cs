@@ -26,9 +26,9 @@ namespace PelveRa.Tests
         public void BGStatsImport_MergesOntoExistingGamesAndPlayers_AndSkipsPlaysItHas()
         {
             var host = Boot.Start();
-            var alice = SummarySeed.Player("Alice");
-            var azul = SummarySeed.Game("Azul");
-            SummarySeed.Play(azul, DateTime.Now.AddDays(-1), (alice, 10, true));
+            var alice = Seed.Player("Alice");
+            var azul = Seed.Game("Azul");
+            Seed.Play(azul, DateTime.Now.AddDays(-1), (alice, 10, true));
             host.Run("menu Settings");
 
             host.Run("tap \"Import BG Stats File\"");
@@ -53,8 +53,8 @@ namespace PelveRa.Tests
         public void ScorePalImport_OfARealmFile_MergesAndAddsItsPlays()
         {
             var host = Boot.Start();
-            var alice = SummarySeed.Player("Alice");
-            SummarySeed.Play(SummarySeed.Game("Azul"), DateTime.Now.AddDays(-1), (alice, 10, true));
+            var alice = Seed.Player("Alice");
+            Seed.Play(Seed.Game("Azul"), DateTime.Now.AddDays(-1), (alice, 10, true));
             host.Run("menu Settings");
 
             host.Run("tap \"Import ScorePal File\"");

@@ -17,7 +17,7 @@ namespace PelveRa.Tests
         {
             var host = Boot.Start();
             foreach (string title in new[] { "Der Wald", "Catan", "The Crew" })
-                SummarySeed.Play(SummarySeed.Game(title), DateTime.Now.AddHours(-1));
+                Seed.Play(Seed.Game(title), DateTime.Now.AddHours(-1));
             host.Run("menu Settings");
             host.Run("toggle #1");
             host.Run("toggle #2");

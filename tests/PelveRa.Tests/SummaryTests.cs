@@ -14,33 +14,6 @@ namespace PelveRa.Tests
     /// </summary>
     static class SummarySeed
     {
-        public static Game Game(string title)
-        {
-            var game = new Game(title);
-            game.Save(null);
-            return game;
-        }
-
-        public static Player Player(string name)
-        {
-            var player = new Player { Name = name };
-            App.Database.SaveItem(player);
-            return player;
-        }
-
-        public static void Play(Game game, DateTime date, params (Player Player, decimal Score, bool Win)[] scores)
-        {
-            var play = new Play(game) { DateTime = date };
-            foreach (var score in scores)
-            {
-                var playerScore = new PlayerScore(play, score.Player, play.ScoreSheet);
-                playerScore.SetTotalScore(score.Score);
-                playerScore.SetVictory(score.Win);
-                play.PlayerScores.Add(playerScore);
-            }
-            play.Save();
-        }
-
         /// <summary>Closes the "Achievements Unlocked" popup an import opens: popups stay open across
         /// starts in the same process.</summary>
         public static void CloseUnlocked(HostApp host)
@@ -75,15 +48,15 @@ namespace PelveRa.Tests
         public void Summary_ShowsTotalsChartsGamesAndHIndex()
         {
             var host = Boot.Start();
-            var alice = SummarySeed.Player("Alice");
-            var bob = SummarySeed.Player("Bob");
-            var carol = SummarySeed.Player("Carol");
-            var azul = SummarySeed.Game("Azul");
-            var catan = SummarySeed.Game("Catan");
+            var alice = Seed.Player("Alice");
+            var bob = Seed.Player("Bob");
+            var carol = Seed.Player("Carol");
+            var azul = Seed.Game("Azul");
+            var catan = Seed.Game("Catan");
             DateTime day = DateTime.Now.Date.AddDays(-3).AddHours(19);
-            SummarySeed.Play(azul, day, (alice, 12, true), (bob, 7, false));
-            SummarySeed.Play(azul, day.AddDays(1), (alice, 9, false), (bob, 15, true));
-            SummarySeed.Play(catan, day.AddDays(2), (alice, 5, false), (bob, 8, false), (carol, 10, true));
+            Seed.Play(azul, day, (alice, 12, true), (bob, 7, false));
+            Seed.Play(azul, day.AddDays(1), (alice, 9, false), (bob, 15, true));
+            Seed.Play(catan, day.AddDays(2), (alice, 5, false), (bob, 8, false), (carol, 10, true));
 
             string screen = SummarySeed.ShowSummary(host);
             Assert.DoesNotContain("Import BG Stats File", screen);
@@ -116,9 +89,9 @@ namespace PelveRa.Tests
             DateTime day = DateTime.Now.Date.AddDays(-20).AddHours(12);
             for (int g = 0; g < playCounts.Length; g++)
             {
-                var game = SummarySeed.Game("Game " + g);
+                var game = Seed.Game("Game " + g);
                 for (int p = 0; p < playCounts[g]; p++)
-                    SummarySeed.Play(game, day.AddDays(p));
+                    Seed.Play(game, day.AddDays(p));
             }
 
             // As the summary page loads it: the play dates, then the stats of the chosen range.
@@ -164,10 +137,10 @@ namespace PelveRa.Tests
         public void MonthSteps_CountTheMonthsLastDayAndStopAtTheEarliestPlayAndNow()
         {
             var host = Boot.Start();
-            var alice = SummarySeed.Player("Alice");
+            var alice = Seed.Player("Alice");
             DateTime thisMonth = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
             DateTime lastDay = thisMonth.AddDays(-1).AddHours(20);
-            SummarySeed.Play(SummarySeed.Game("Azul"), lastDay, (alice, 10, true));
+            Seed.Play(Seed.Game("Azul"), lastDay, (alice, 10, true));
             SummarySeed.ShowSummary(host);
 
             string screen = host.Run("pick #1 Month");
@@ -187,11 +160,11 @@ namespace PelveRa.Tests
         public void CustomRange_ReloadsTotalsAndChartsForThatRangeOnly()
         {
             var host = Boot.Start();
-            var alice = SummarySeed.Player("Alice");
-            var azul = SummarySeed.Game("Azul");
+            var alice = Seed.Player("Alice");
+            var azul = Seed.Game("Azul");
             DateTime early = DateTime.Now.Date.AddDays(-40).AddHours(12);
             DateTime late = DateTime.Now.Date.AddDays(-10).AddHours(12);
-            SummarySeed.Play(azul, early, (alice, 10, true));
+            Seed.Play(azul, early, (alice, 10, true));
             // Enough plays in the range that loading them takes a while.
             App.Database.SaveItems(Enumerable.Range(0, 2000).Select(i => new Play(azul) { DateTime = late }));
             SummarySeed.ShowSummary(host);
