@@ -248,7 +248,7 @@ namespace PelveRa.Host
                         break;
                     case DataPointSeries points:
                         bool dates = model.Axes.Any(a => a is DateTimeAxis && a.IsHorizontal());
-                        text.Append(string.Join(", ", points.Points.Select(p => (dates ? DateTimeAxis.ToDateTime(p.X).ToString("yyyy-MM-dd") : p.X.ToString()) + ":" + p.Y)));
+                        text.Append(string.Join(", ", points.Points.Select(p => (dates ? DateTimeAxis.ToDateTime(p.X, TimeSpan.FromSeconds(1)).ToString("yyyy-MM-dd") : p.X.ToString()) + ":" + p.Y)));
                         break;
                 }
             }
