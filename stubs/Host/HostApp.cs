@@ -169,11 +169,6 @@ namespace PelveRa.Host
             var output = new StringBuilder();
             var screen = new Screen();
             var page = CurrentPage;
-            if (Application.Current?.MainPage is FlyoutPage flyout && flyout.IsPresented)
-            {
-                output.AppendLine("== Menu ==");
-                screen.Print(output, flyout.Flyout, 2);
-            }
             var tabs = Tabs;
             var titled = (Page)tabs ?? page;
             output.AppendLine("== " + titled?.Title + " ==");
@@ -183,10 +178,17 @@ namespace PelveRa.Host
             if (toolbar.Count > 0)
                 output.AppendLine("Toolbar: " + string.Join(" | ", toolbar));
             screen.Print(output, page, 0);
+            // The menu's views are numbered after the page's, and a popup's on their own, as
+            // commands look for them.
+            if (Application.Current?.MainPage is FlyoutPage flyout && flyout.IsPresented)
+            {
+                output.AppendLine("== Menu ==");
+                screen.Print(output, flyout.Flyout, 2);
+            }
             foreach (var popup in NavigationExtensions.OpenPopups)
             {
                 output.AppendLine("-- Popup " + popup.GetType().Name + " --");
-                screen.Print(output, popup, 2);
+                new Screen().Print(output, popup, 2);
             }
             foreach (var dialog in dialogs)
                 output.AppendLine("-- " + dialog.Text);
