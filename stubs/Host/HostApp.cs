@@ -450,11 +450,7 @@ namespace PelveRa.Host
             switch (target)
             {
                 case Picker picker:
-                    var items = Screen.PickerItems(picker);
-                    int index = items.FindIndex(i => Same(i, value));
-                    if (index < 0)
-                        throw new ArgumentException("No item \"" + value + "\". Items: " + string.Join(" | ", items));
-                    picker.SelectedIndex = index;
+                    picker.SelectedIndex = IndexOf(Screen.PickerItems(picker), value);
                     break;
                 case Stepper stepper:
                     stepper.Value = double.Parse(value, CultureInfo.InvariantCulture);
@@ -469,13 +465,15 @@ namespace PelveRa.Host
                     time.Time = TimeSpan.Parse(value, CultureInfo.InvariantCulture);
                     break;
                 case WheelPicker wheel:
-                    var wheelItems = (wheel.ItemsSourceSimple ?? new object[0]).Cast<object>().Select(i => i?.ToString()).ToList();
-                    int wheelIndex = wheelItems.FindIndex(i => Same(i, value));
-                    if (wheelIndex < 0)
-                        throw new ArgumentException("No item \"" + value + "\". Items: " + string.Join(" | ", wheelItems));
-                    wheel.Select(0, wheelIndex);
+                    wheel.Select(0, IndexOf(Screen.WheelItems(wheel), value));
                     break;
             }
+        }
+
+        static int IndexOf(List<string> items, string value)
+        {
+            int index = items.FindIndex(i => Same(i, value));
+            return index >= 0 ? index : throw new ArgumentException("No item \"" + value + "\". Items: " + string.Join(" | ", items));
         }
 
         /// <summary>row &lt;list&gt; &lt;n&gt; taps row n; row &lt;list&gt; &lt;n&gt; &lt;command&gt; runs the command inside

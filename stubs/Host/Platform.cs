@@ -265,13 +265,16 @@ namespace PelveRa.Host
         public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
     }
 
+    /// <summary>The Essentials stand-in's display, as Forms asks for it.</summary>
     sealed class PhoneInfo : DeviceInfo
     {
-        public override Size PixelScreenSize => new Size(1080, 2340);
+        static Xamarin.Essentials.DisplayInfo Display => Xamarin.Essentials.DeviceDisplay.MainDisplayInfo;
 
-        public override Size ScaledScreenSize => new Size(1080 / 2.75, 2340 / 2.75);
+        public override Size PixelScreenSize => new Size(Display.Width, Display.Height);
 
-        public override double ScalingFactor => 2.75;
+        public override Size ScaledScreenSize => new Size(Display.Width / Display.Density, Display.Height / Display.Density);
+
+        public override double ScalingFactor => Display.Density;
     }
 
     sealed class SystemResources : ISystemResourcesProvider

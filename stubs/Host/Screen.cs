@@ -185,7 +185,7 @@ namespace PelveRa.Host
                 case ActivityIndicator busy:
                     return busy.IsRunning ? Line("Busy", null) : null;
                 case WheelPicker wheel:
-                    var wheelItems = (wheel.ItemsSourceSimple ?? new object[0]).Cast<object>().Select(i => i?.ToString()).ToList();
+                    var wheelItems = WheelItems(wheel);
                     int index = wheel.SelectedItemsIndex?.FirstOrDefault() ?? -1;
                     return Line("Wheel", (index >= 0 && index < wheelItems.Count ? Quote(wheelItems[index]) : "(none)") + " [" + string.Join(" | ", wheelItems) + "]");
                 case PlotView plot:
@@ -216,6 +216,8 @@ namespace PelveRa.Host
                 return item?.ToString();
             }).ToList();
         }
+
+        public static List<string> WheelItems(WheelPicker wheel) => (wheel.ItemsSourceSimple ?? new object[0]).Cast<object>().Select(i => i?.ToString()).ToList();
 
         /// <summary>A chart as text: its title, each category axis' labels and each series' values.</summary>
         static string Chart(PlotModel model)
