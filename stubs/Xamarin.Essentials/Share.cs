@@ -1,7 +1,6 @@
 // Stand-in for the Xamarin.Essentials package: the share sheet, handed to the host through
 // Share.Handler; unset, what was shared is written to Console.Out.
 using System;
-using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -26,10 +25,6 @@ namespace Xamarin.Essentials
                     break;
                 case ShareFileRequest r:
                     text.AppendLine(r.File.FullPath);
-                    break;
-                case ShareMultipleFilesRequest r:
-                    foreach (ShareFile file in r.Files)
-                        text.AppendLine(file.FullPath);
                     break;
             }
             Console.Out.Write(text.ToString());
@@ -60,11 +55,6 @@ namespace Xamarin.Essentials
         }
 
         public ShareFile File { get; set; }
-    }
-
-    public class ShareMultipleFilesRequest : ShareRequestBase
-    {
-        public List<ShareFile> Files { get; set; }
     }
 
     public class ShareFile
