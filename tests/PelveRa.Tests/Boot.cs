@@ -1,9 +1,12 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using PelveRa.Host;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
 
@@ -26,6 +29,32 @@ namespace PelveRa.Tests
             return Launch(incomingFile);
         }
 
+        /// <summary>A file of tests/PelveRa.Tests/Data/&lt;area&gt;, as the build copies it.</summary>
+        public static string DataFile(string area, string name) => Path.Combine(AppContext.BaseDirectory, "Data", area, name);
+
+        /// <summary>Runs a command whose result waits on a list's 550 ms search timer; a command
+        /// the host cannot carry out fails the test.</summary>
+        public static string RunSearch(HostApp host, string command)
+        {
+            var quiet = host.Loop.Quiet;
+            host.Loop.Quiet = TimeSpan.FromMilliseconds(900);
+            try
+            {
+                string screen = host.Run(command);
+                Assert.False(screen.StartsWith("Error:"), command + "\n" + screen);
+                return screen;
+            }
+            finally { host.Loop.Quiet = quiet; }
+        }
+
+        /// <summary>Hands what the app shares to the list returned, until Share.Handler is reset.</summary>
+        public static List<ShareRequestBase> CaptureShares()
+        {
+            var shared = new List<ShareRequestBase>();
+            Share.Handler = request => { shared.Add(request); return Task.CompletedTask; };
+            return shared;
+        }
+
         /// <summary>Closes the app and opens it again on the same data folder, as a phone does.</summary>
         public static HostApp Restart(HostApp host)
         {
@@ -39,7 +68,7 @@ namespace PelveRa.Tests
             // sqlite-net its table mappings, as one process with one database would: start them
             // afresh, the articles read as App's first use reads them.
             App.Database = null;
-            App.IgnoredArticles = Xamarin.Essentials.Preferences.Get("IgnoredArticles", "The,A,An").Split(',').ToList();
+            App.IgnoredArticles = Preferences.Get("IgnoredArticles", "The,A,An").Split(',').ToList();
             ((IDictionary)typeof(SQLite.SQLiteConnection).GetField("_mappings", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
             typeof(App).GetField("activePlay", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             // The popup stand-in lists open popups for the whole process: one an earlier app left

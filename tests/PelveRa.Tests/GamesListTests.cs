@@ -18,11 +18,8 @@ namespace PelveRa.Tests
             Seed.Game("Carcassonne", g => g.GameType = (int)Game.enGameType.Expansion);
             host.Run("menu Games");
 
-            var quiet = host.Loop.Quiet;
-            host.Loop.Quiet = TimeSpan.FromMilliseconds(800);
-            Assert.Equal(new[] { "Catan", "Carcassonne" }, GamesSeed.Rows(host.Run("type searchBar ca")));
-            Assert.Equal(3, GamesSeed.Rows(host.Run("type searchBar")).Count);
-            host.Loop.Quiet = quiet;
+            Assert.Equal(new[] { "Catan", "Carcassonne" }, GamesSeed.Rows(Boot.RunSearch(host, "type searchBar ca")));
+            Assert.Equal(3, GamesSeed.Rows(Boot.RunSearch(host, "type searchBar")).Count);
 
             host.Run("tap expandImg");
             host.Run("tap \"BGG Status\"");

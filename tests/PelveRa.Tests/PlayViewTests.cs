@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using PelveRa.Host;
@@ -20,7 +19,7 @@ namespace PelveRa.Tests
     /// </summary>
     public class PlayViewTests
     {
-        static string DataFile(string name, [CallerFilePath] string source = "") => Path.Combine(Path.GetDirectoryName(source), "Data", "PlayView", name);
+        static string DataFile(string name) => Boot.DataFile("PlayView", name);
 
         /// <summary>Starts the app with plays.json and steps through its import.</summary>
         static HostApp Seeded()
@@ -48,22 +47,6 @@ namespace PelveRa.Tests
 
         /// <summary>The number of the list row on screen that starts with text.</summary>
         static string RowOf(string screen, string text) => Regex.Match(screen, @"(\d+)\. " + Regex.Escape(text) + " \\|").Groups[1].Value;
-
-        /// <summary>Runs a command whose result waits on a list's 550 ms search timer.</summary>
-        static string RunSearch(HostApp host, string command)
-        {
-            var quiet = host.Loop.Quiet;
-            host.Loop.Quiet = TimeSpan.FromMilliseconds(900);
-            try { return host.Run(command); }
-            finally { host.Loop.Quiet = quiet; }
-        }
-
-        static List<ShareRequestBase> CaptureShares()
-        {
-            var shared = new List<ShareRequestBase>();
-            Share.Handler = request => { shared.Add(request); return Task.CompletedTask; };
-            return shared;
-        }
 
         /// <summary>A play as the app holds it: game, date, location, expansions, comments and each
         /// player's score, win and roles.</summary>
@@ -95,7 +78,7 @@ namespace PelveRa.Tests
             var host = Seeded();
             host.Run("menu Plays");
             host.Run("tap expandImg");
-            Assert.Equal(expected, Plays(command.StartsWith("type") ? RunSearch(host, command) : host.Run(command)));
+            Assert.Equal(expected, Plays(command.StartsWith("type") ? Boot.RunSearch(host, command) : host.Run(command)));
         }
 
         [Theory]
@@ -169,7 +152,7 @@ namespace PelveRa.Tests
         public void ShareToSocialMedia_HandsThePlayAsTextToTheShareSheet()
         {
             var host = Seeded();
-            var shared = CaptureShares();
+            var shared = Boot.CaptureShares();
             try
             {
                 host.Run("menu Plays");
@@ -188,7 +171,7 @@ namespace PelveRa.Tests
         public void ExportedShareFile_ImportedIntoEmptyFolder_GivesTheSamePlay()
         {
             var host = Seeded();
-            var shared = CaptureShares();
+            var shared = Boot.CaptureShares();
             try
             {
                 host.Run("menu Plays");

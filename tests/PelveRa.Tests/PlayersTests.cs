@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -20,7 +19,7 @@ namespace PelveRa.Tests
     /// </summary>
     static class PlayersSteps
     {
-        public static string DataFile(string name, [CallerFilePath] string source = "") => Path.Combine(Path.GetDirectoryName(source), "Data", "Players", name);
+        public static string DataFile(string name) => Boot.DataFile("Players", name);
 
         /// <summary>Runs the commands in turn, closing each achievement popup that opens, and
         /// returns the last screen. A command the host cannot carry out fails the test.</summary>
@@ -96,21 +95,11 @@ namespace PelveRa.Tests
             public Task DisconnectAsync() => Task.CompletedTask;
         }
 
-        /// <summary>Runs a command whose result waits on a list's 550 ms search timer.</summary>
-        public static string RunSearch(HostApp host, string command)
-        {
-            var quiet = host.Loop.Quiet;
-            host.Loop.Quiet = TimeSpan.FromMilliseconds(900);
-            try { return Run(host, command); }
-            finally { host.Loop.Quiet = quiet; }
-        }
-
         /// <summary>Runs the commands of an export and returns the one file handed to the share
         /// sheet.</summary>
         public static JObject Export(HostApp host, params string[] commands)
         {
-            var shared = new List<ShareRequestBase>();
-            Share.Handler = request => { shared.Add(request); return Task.CompletedTask; };
+            var shared = Boot.CaptureShares();
             try { Run(host, commands); }
             finally { Share.Handler = null; }
             var file = Assert.IsType<ShareFileRequest>(Assert.Single(shared));
@@ -264,7 +253,7 @@ namespace PelveRa.Tests
             Assert.Contains("-- Alert: No Name", screen);
             screen = PlayersSteps.Run(host, "answer OK", "tap baseline_sort_white_18dp.png", "answer Alphabetical");
             Assert.Equal(new[] { "Cafe | Last Play: 1 Jan 01", "Home | Plays: 2 | Last Play: 5 Mar 25" }, PlayersSteps.Rows(screen, "listView"));
-            screen = PlayersSteps.RunSearch(host, "type searchBar caf");
+            screen = Boot.RunSearch(host, "type searchBar caf");
             Assert.Equal(new[] { "Cafe | Last Play: 1 Jan 01" }, PlayersSteps.Rows(screen, "listView"));
 
             screen = PlayersSteps.Run(host, "row listView 1", "tap Edit", "answer Bar");
@@ -272,7 +261,7 @@ namespace PelveRa.Tests
             PlayersSteps.Run(host, "tap Delete", "answer Yes");
             Assert.Equal(new[] { "Home" }, App.Database.GetLocations().Select(l => l.Name));
 
-            screen = PlayersSteps.RunSearch(host, "type searchBar");
+            screen = Boot.RunSearch(host, "type searchBar");
             screen = PlayersSteps.Run(host, "row listView 1");
             Assert.StartsWith("== Home ==", screen);
             Assert.Matches("Label: \"Plays\"\\r?\\nLabel: \"2\"", screen);

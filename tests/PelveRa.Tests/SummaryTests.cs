@@ -39,7 +39,7 @@ namespace PelveRa.Tests
 
         public static string ChartLine(string screen, string title) => screen.Split('\n').FirstOrDefault(l => l.TrimStart().StartsWith("Chart") && (l.Contains(": \"" + title + "\"") || l.Contains("Chart " + title + ":")));
 
-        public static string DataFile(string name) => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "Data", "Summary", name));
+        public static string DataFile(string name) => Boot.DataFile("Summary", name);
     }
 
     public class SummaryTests
