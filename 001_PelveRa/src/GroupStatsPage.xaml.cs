@@ -97,7 +97,8 @@ namespace PelveRa
                 foreach (PlayerGameStats gameStat in gameStats)
                 {
                     gameStat.IsGroup = true;
-                    var overallStat = overallGameStats.FirstOrDefault(s => s.StatName.Equals(gameStat.StatName));
+                    // Game rows are per game and player: each takes its own player's row.
+                    var overallStat = overallGameStats.FirstOrDefault(s => s.StatName.Equals(gameStat.StatName) && s.ParentStatName.Equals(gameStat.ParentStatName));
                     if (overallStat != null)
                     {
                         overallStat.ScoreSheets = scoresheets;

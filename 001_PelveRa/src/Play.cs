@@ -521,9 +521,9 @@ namespace PelveRa
 
                     if (value == null)
                     {
-                        // Clearing the location keeps the old LocationName, but Save only rewrites
-                        // the name when a location is set.
+                        // Clearing the location clears its name too.
                         LocationID = 0;
+                        LocationName = null;
                     }
                     else
                     {

@@ -300,7 +300,7 @@ namespace PelveRa
                     else if (Object is Location location)
                         plays = App.Database.GetPlaysByLocation(location.ID, filterPlays: PlayIDs);
                     else
-                        plays = App.Database.GetPlays(true);
+                        plays = App.Database.GetPlays(true).Where(p => PlayIDs == null || PlayIDs.Contains(p.ID)).ToList();
                 });
 
                 // The query ran on a worker thread, so bindings and list updates are sent back to

@@ -232,7 +232,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job34_HeadToHead_ExactForAGroup_AndAnyOfThePlayersFromMostWins()
+        public void Job34_HeadToHead_ExactForAGroup_AndAnyOfThePlayersFromMostWins_ByGameWithTheirOwnBest()
         {
             var host = PlayersSteps.Seeded();
             PlayersSteps.BuyPremium(host);
@@ -243,6 +243,10 @@ namespace PelveRa.Tests
             screen = PlayersSteps.Run(host, "menu Summary", "tap \"Most Wins: \"");
             Assert.StartsWith("== Player Stats ==", screen);
             Assert.Equal(new[] { "Alice | 3 | 67% | 2", "Bob | 3 | 33% | 1", "Dave | 1 | 0% | 0" }, PlayersSteps.Rows(screen, "stackGroupStats").Select(r => string.Join(" | ", r.Split(" | ").Take(4))));
+
+            // By game, each player's Azul row shows that player's own best.
+            screen = PlayersSteps.Run(host, "tap btnViewBy", "answer Players+Games");
+            Assert.Equal(new[] { "Azul | 40", "Azul | 25", "Azul | 10" }, PlayersSteps.Rows(screen, "stackGroupStats").Select(r => r.Split(" | ")[0] + " | " + r.Split(" | ").Last()));
         }
 
         [Fact]

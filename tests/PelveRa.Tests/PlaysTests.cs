@@ -231,6 +231,19 @@ namespace PelveRa.Tests
         }
 
         [Fact]
+        public void Location_ClearedWithX_TheSavedPlayHasNone()
+        {
+            var host = StartPlay(new[] { "Azul" }, new[] { "Alice" }, () => App.Database.SaveItem(new Location { Name = "Garage" }));
+            host.Run("tap pnlLocation");
+            host.Run("row listView 1");
+            host.Run("tap X");
+            host.Run("tap Save");
+
+            Assert.Equal((0, null), (OnlyPlay().LocationID, OnlyPlay().LocationName));
+            Assert.Contains("Azul | No Location", host.Run("menu Plays"));
+        }
+
+        [Fact]
         public void Roles_DefineThenAssign_ShownAndSavedForThePlayer()
         {
             var host = StartPlay(new[] { "Azul" }, new[] { "Alice", "Bob" });

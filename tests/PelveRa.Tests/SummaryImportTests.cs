@@ -65,6 +65,9 @@ namespace PelveRa.Tests
 
             Assert.Equal(new[] { "Alice", "Erin" }, App.Database.GetAllPlayers().Select(p => p.Name).OrderBy(n => n));
             Assert.Equal(new[] { "Azul 2", "Patchwork 1" }, App.Database.GetGames().Select(g => g.Title + " " + g.PlayCount).OrderBy(n => n));
+            // Each play keeps the file's winner: Alice 40 to Erin's 35, Erin 25 to Alice's 20.
+            var winners = DatabaseBase.Database.Table<PlayerScore>().Where(ps => ps.Victory).ToList().Select(ps => App.Database.GetPlayer(ps.PlayerID).Name + " " + ps.TotalScore);
+            Assert.Equal(new[] { "Alice 10", "Alice 40", "Erin 25" }, winners.OrderBy(w => w));
         }
     }
 }

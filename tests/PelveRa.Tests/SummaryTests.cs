@@ -157,6 +157,24 @@ namespace PelveRa.Tests
         }
 
         [Fact]
+        public void ViewPlays_ListsTheSummarysPlaysOnly()
+        {
+            var host = Boot.Start();
+            var alice = Seed.Player("Alice");
+            Seed.Play(Seed.Game("Azul"), DateTime.Now.AddYears(-1), (alice, 10, true));
+            Seed.Play(Seed.Game("Catan"), DateTime.Now.AddMinutes(-5), (alice, 8, true));
+            SummarySeed.ShowSummary(host);
+            host.Run("pick #1 Year");
+            host.Run("tab Games");
+
+            string screen = host.Run("tap \"View Plays\"");
+
+            Assert.StartsWith("== Plays ==", screen);
+            Assert.Contains("1. Catan |", screen);
+            Assert.DoesNotContain("Azul |", screen);
+        }
+
+        [Fact]
         public void CustomRange_ReloadsTotalsAndChartsForThatRangeOnly()
         {
             var host = Boot.Start();

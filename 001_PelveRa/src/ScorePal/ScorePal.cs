@@ -481,9 +481,10 @@ namespace PelveRa.ScorePal
                                             playerScore.Team = par.TeamOrColor;
                                             // Going through a string converts the score to
                                             // decimal. A value that will not parse leaves the
-                                            // previous total unchanged.
+                                            // previous total unchanged. The score is set without
+                                            // judging the winner again: the file's winner stays.
                                             if (decimal.TryParse(par.Score.ToString(), out var decimalScore))
-                                                playerScore.TotalScore = decimalScore;
+                                                playerScore.SetTotalScore(decimalScore);
 
                                             if (!BRPlay.PlayerScores.Contains(playerScore))
                                                 BRPlay.PlayerScores.Add(playerScore);
