@@ -261,6 +261,8 @@ namespace PelveRa
             {
                 return null;
             }
+            // A play stored in progress is counted when it is saved at last.
+            item.IsUncounted = true;
             return item;
         }
 

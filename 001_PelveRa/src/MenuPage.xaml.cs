@@ -115,9 +115,10 @@ namespace PelveRa
             try
             {
                 // Builds a new PlayPage from App.ActivePlay on every call, and only after
-                // initialisation is it shown.
+                // initialisation is it shown. The play in progress keeps what it holds: it is
+                // not prefilled from the last play.
                 PlayPage ppai = new PlayPage(App.ActivePlay);
-                await ppai.InitialiseAsync(loadData);
+                await ppai.InitialiseAsync(loadData, false);
 
                 if (switchToActivePlayPage)
                 {

@@ -81,6 +81,12 @@ namespace PelveRa
         [JsonIgnore]
         public bool IsActive { get; set; }
 
+        // Set while the play is stored in progress (at sleep, or loaded as the play in progress):
+        // it is not yet counted in its game and players, and is counted when it is saved at last.
+        [Ignore]
+        [JsonIgnore]
+        public bool IsUncounted { get; set; }
+
         private int bggid = 0;
         public int BGGID
         {
@@ -1490,8 +1496,11 @@ namespace PelveRa
             try
             {
                 // ID is 0 or less until the first SaveItem, so isNew has to be read before that
-                // call.
+                // call. A play is counted in its game and players once, when it is first saved
+                // other than in progress.
                 bool isNew = ID <= 0;
+                bool isUncounted = isNew || IsUncounted;
+                bool isCounting = isUncounted && !isSavingActive;
                 // A new play without a game has no GameID to store, so nothing is written.
                 if (Game == null && isNew)
                 {
@@ -1561,25 +1570,26 @@ namespace PelveRa
                     {
                         // The second argument is true for existing plays. For an existing play
                         // each score is saved here and again below if it is not yet stored.
-                        ps.Save(this, !isNew);
+                        ps.Save(this, !isNew, isCounting);
                         saveItems.Add(ps.Player);
                     }
                 }
                 
+                // save game
+                if (isCounting)
+                {
+                    // Counts each play once; Delete undoes this with PlayCount--.
+                    Game.PlayCount++;
+                    if (DateTime > Game.LastPlayDateTime)
+                    {
+                        Game.LastPlayDateTime = DateTime;
+                    }
+                    saveItems.Add(Game);
+                }
+                IsUncounted = isUncounted && isSavingActive;
+
                 if (isNew)
                 {
-                    // save game
-                    if (!isSavingActive)
-                    {
-                        // Counts each new play once; Delete undoes this with PlayCount--.
-                        Game.PlayCount++;
-                        if (DateTime > Game.LastPlayDateTime)
-                        {
-                            Game.LastPlayDateTime = DateTime;
-                        }
-                        saveItems.Add(Game);
-                    }
-
                     // expansions
                     if (!TaskExtensions.IsNullOrEmpty(ExpansionPlays))
                     {
@@ -1699,6 +1709,12 @@ namespace PelveRa
                             if (!PlayerScores.Any((ps) => ps.ID == playerScore.ID))
                             {
                                 playerScore.Delete();
+                                // Delete takes the play from the player's count, which a play
+                                // not yet counted never added.
+                                if (isUncounted)
+                                {
+                                    playerScore.Player.PlayCount++;
+                                }
                                 saveItems.Add(playerScore.Player);
                             }
                         }

@@ -246,8 +246,9 @@ namespace PelveRa
 
                 if (Play.PlayerScores != null && Play.PlayerScores.Count > 0)
 				{
-                    //Determine how to initialise start player picker
-					if (IsEditing)
+                    //Determine how to initialise start player picker: a play that already
+                    //has a start player (edited, or the play in progress reopened) keeps it
+					if (IsEditing || !string.IsNullOrEmpty(Play.StartPlayer))
                     {
                         if (!string.IsNullOrEmpty(Play.StartPlayer))
                         {

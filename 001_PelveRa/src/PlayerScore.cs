@@ -415,7 +415,7 @@ namespace PelveRa
                 }
             }
         }
-        public void Save(Play play, bool isEditing)
+        public void Save(Play play, bool isEditing, bool isCounting = false)
         {
             if (play != null)
             {
@@ -425,9 +425,9 @@ namespace PelveRa
                     Victory = play.CoopVictory;
                 }
 
-                // Counts are only incremented for new plays, so re-saving an edited play does not
-                // count it twice.
-                if (!isEditing)
+                // Counts are incremented only when Play.Save counts the play, once: not while it
+                // is stored in progress, nor when an edited play is saved again.
+                if (isCounting)
                 {
                     Player.PlayCount++;
                     if (play.DateTime > Player.LastPlayDateTime)

@@ -525,10 +525,12 @@ namespace PelveRa.Host
             return (words[0], words.Length > 1 ? words[1] : "");
         }
 
-        /// <summary>Closing the app: Android puts it to sleep first.</summary>
+        /// <summary>Closing the app: Android pauses it first, as <c>sleep</c> does, unless it
+        /// already sleeps.</summary>
         public void Stop()
         {
-            Loop.Post(() => Application.Current.SendSleep());
+            if (!asleep)
+                Loop.Post(() => Execute("sleep", "", null));
             Loop.RunUntilIdle();
         }
     }

@@ -89,9 +89,9 @@ namespace PelveRa.Host
 
         /// <summary>
         /// Runs posted work and due timers until nothing has run for <see cref="Quiet"/>, or until
-        /// <paramref name="max"/> has passed.
+        /// <paramref name="max"/> has passed; given <paramref name="until"/>, until it is true.
         /// </summary>
-        public void RunUntilIdle(TimeSpan? max = null)
+        public void RunUntilIdle(TimeSpan? max = null, Func<bool> until = null)
         {
             SetSynchronizationContext(this);
             int before = BusyWorkers();
@@ -123,9 +123,9 @@ namespace PelveRa.Host
                         // Idle once nothing has run for Quiet and no work the app started on
                         // other threads is still running (waited for up to two seconds).
                         bool quiet = now - last >= Quiet.TotalMilliseconds && ThreadPool.PendingWorkItemCount == 0;
-                        if ((quiet && (BusyWorkers() <= before || now - last >= 2000)) || now >= limit)
+                        if (until != null ? until() : (quiet && (BusyWorkers() <= before || now - last >= 2000)) || now >= limit)
                             return;
-                        long wait = Math.Min(last + (long)Quiet.TotalMilliseconds - now, 50);
+                        long wait = Math.Min(until != null ? 50 : last + (long)Quiet.TotalMilliseconds - now, 50);
                         if (timers.Count > 0)
                             wait = Math.Min(wait, timers.Min(t => t.Due) - now);
                         Monitor.Wait(gate, (int)Math.Max(wait, 1));

@@ -168,7 +168,7 @@ namespace PelveRa.Tests
             int.Parse(Regex.Match(screen, @"^\s+(\d+)\. " + Regex.Escape(name) + @"(\s|$)", RegexOptions.Multiline).Groups[1].Value);
 
         [Fact]
-        public void TurnOrder_SpinThenSetTurnOrder_StartPlayerAndOrderAreSaved()
+        public void TurnOrder_SpinThenSetTurnOrder_KeptOnReopeningAndSaved()
         {
             var host = StartPlay(new[] { "Azul" }, new[] { "Alice", "Bob", "Carol" });
             host.Run("tap Spin");
@@ -176,9 +176,15 @@ namespace PelveRa.Tests
             string screen = host.Run("tap \"Set Turn Order\"");
             foreach (var (name, order) in new[] { ("Carol", 1), ("Alice", 2), ("Bob", 3) })
                 screen = host.Run("row listView " + RowOf(screen, name) + " type #1 " + order);
-            screen = host.Run("back");
+            Assert.Contains("spinner: \"Carol\"", host.Run("back"));
+            // Reopened from the menu's panel, the play keeps its start player: no new draw.
+            for (int i = 0; i < 3; i++)
+            {
+                host.Run("menu Games");
+                host.Run("menu");
+                Assert.Contains("spinner: \"Carol\"", host.Run("tap pnlActivePlay"));
+            }
 
-            Assert.Contains("spinner: \"Carol\"", screen);
             host.Run("tap Save");
             var play = OnlyPlay();
             Assert.Equal((1, 2, 3), (ScoreOf(play, "Carol").TurnOrder, ScoreOf(play, "Alice").TurnOrder, ScoreOf(play, "Bob").TurnOrder));
@@ -317,10 +323,14 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void ActivePlay_ReopensAfterRestart_MenuPanelResumes_DiscardDeletes()
+        public void ActivePlay_ReopensAfterRestartAsItWas_MenuPanelResumes_DiscardDeletes()
         {
-            var host = StartPlay(new[] { "Azul" }, new[] { "Alice", "Bob" });
+            var host = StartPlay(new[] { "Azul" }, new[] { "Alice", "Bob" }, () => App.Database.SaveItem(new Location { Name = "Home" }));
             TypeScore(host, "Alice", "12");
+            host.Run("tap pnlLocation");
+            host.Run("row listView 1");
+            // A play saved since by Carol, nowhere, is what a new play would be filled from.
+            Seed.Play(App.ActivePlay.Game, DateTime.Now, (Seed.Player("Carol"), 5, true));
             host.Run("menu Games");
 
             host = Boot.Restart(host);
@@ -329,12 +339,34 @@ namespace PelveRa.Tests
             Assert.StartsWith("== Record Play ==", screen);
             Assert.Contains(Find(screen, "Entry", "Alice") + " Entry: \"12\"", screen);
             Assert.Contains("Label: \"Bob\"", screen);
+            Assert.Contains("Label: \"Home\"", screen);
+            Assert.DoesNotContain("Carol", screen);
             host.Run("menu Plays");
             host.Run("menu");
             Assert.StartsWith("== Record Play ==", host.Run("tap pnlActivePlay"));
             host.Run("tap Discard");
             Assert.Null(App.ActivePlay);
-            Assert.Empty(DatabaseBase.Database.Table<Play>());
+            Assert.Single(DatabaseBase.Database.Table<Play>());
+        }
+
+        /// <summary>A play stored at sleep is counted once, when saved after a restart; one
+        /// stored at sleep and then discarded counts nowhere.</summary>
+        [Fact]
+        public void ActivePlay_StoredAtSleep_CountedOnceWhenSavedAndNotWhenDiscarded()
+        {
+            var host = StartPlay(new[] { "Azul" }, new[] { "Alice", "Bob" });
+            host.Run("sleep");
+            host = Boot.Restart(host);
+            host.Run("tap Save");
+            host.Run("tap OK");
+            host.Run("tap \"Play Again\"");
+            host.Run("sleep");
+            host.Run("resume");
+            host.Run("tap Discard");
+
+            var azul = DatabaseBase.Database.Table<Game>().Single();
+            Assert.Equal((1, OnlyPlay().DateTime), (azul.PlayCount, azul.LastPlayDateTime));
+            Assert.All(DatabaseBase.Database.Table<Player>(), player => Assert.Equal(1, player.PlayCount));
         }
 
         [Fact]
