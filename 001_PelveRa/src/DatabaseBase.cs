@@ -261,8 +261,6 @@ namespace PelveRa
             {
                 return null;
             }
-            // A play stored in progress is counted when it is saved at last.
-            item.IsUncounted = true;
             return item;
         }
 

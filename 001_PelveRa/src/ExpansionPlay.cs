@@ -69,7 +69,7 @@ namespace PelveRa
             IsDirty = true;
         }
 
-        public void Create(Play play)
+        public void Create(Play play, bool isCounting = true)
         {
             PlayID = play.ID;
             // A game set through the property but not yet given a GameID is resolved here, so
@@ -77,6 +77,12 @@ namespace PelveRa
             if (GameID == 0 && Game != null)
             {
                 GameID = Game.ID;
+            }
+
+            // A play stored in progress counts its expansions later, when it is counted.
+            if (!isCounting)
+            {
+                return;
             }
 
             // Game must be non-null here; this counts expansion plays separately from base-game

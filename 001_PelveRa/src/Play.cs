@@ -81,9 +81,8 @@ namespace PelveRa
         [JsonIgnore]
         public bool IsActive { get; set; }
 
-        // Set while the play is stored in progress (at sleep, or loaded as the play in progress):
-        // it is not yet counted in its game and players, and is counted when it is saved at last.
-        [Ignore]
+        // Stored with the play's row while a play never yet counted is stored in progress (at
+        // sleep): it is counted in its game, players and expansions when it is saved at last.
         [JsonIgnore]
         public bool IsUncounted { get; set; }
 
@@ -1560,6 +1559,7 @@ namespace PelveRa
                 // write it a second time.
                 CreateDetailedPlayerStrings(new List<Play>() { this }, false);
 
+                IsUncounted = isUncounted && isSavingActive;
                 App.Database.SaveItem(this);
 
                 List<Base> saveItems = new List<Base>();
@@ -1586,7 +1586,6 @@ namespace PelveRa
                     }
                     saveItems.Add(Game);
                 }
-                IsUncounted = isUncounted && isSavingActive;
 
                 if (isNew)
                 {
@@ -1595,11 +1594,11 @@ namespace PelveRa
                     {
                         foreach (ExpansionPlay ep in ExpansionPlays)
                         {
-                            ep.Create(this);
+                            ep.Create(this, !IsUncounted);
 
-                            // On iOS, and when saving the active play, the expansion game row is
-                            // not added to the batch.
-                            if (!isSavingActive && Device.RuntimePlatform != Device.iOS)
+                            // On iOS, and while the play is stored uncounted, the expansion game
+                            // row is not added to the batch.
+                            if (!IsUncounted && Device.RuntimePlatform != Device.iOS)
                             {
                                 saveItems.Add(ep.Game);
                             }
@@ -1630,7 +1629,8 @@ namespace PelveRa
                     {
                         foreach (ExpansionPlay ep in ExpansionPlays)
                         {
-                            if (!TaskExtensions.IsNullOrEmpty(originalExpansions) && originalExpansions.Any((exp) => exp.ID == ep.ID))
+                            // A stored expansion is counted with the play when the play is counted.
+                            if (!isCounting && !TaskExtensions.IsNullOrEmpty(originalExpansions) && originalExpansions.Any((exp) => exp.ID == ep.ID))
                             {
                                 if (ep.IsDirty)
                                 {
@@ -1639,9 +1639,9 @@ namespace PelveRa
                                 continue;
                             }
 
-                            ep.Create(this);
+                            ep.Create(this, !IsUncounted);
 
-                            if (!isSavingActive && Device.RuntimePlatform != Device.iOS)
+                            if (!IsUncounted && Device.RuntimePlatform != Device.iOS)
                             {
                                 saveItems.Add(ep.Game);
                             }
@@ -1656,6 +1656,12 @@ namespace PelveRa
                             if (!ExpansionPlays.Any((exp) => exp.ID == ep.ID))
                             {
                                 ep.Delete();
+                                // As for a removed player below: a play not yet counted never
+                                // added to the expansion's count.
+                                if (isUncounted)
+                                {
+                                    ep.Game.ExpansionPlayCount++;
+                                }
 
                                 if (Device.RuntimePlatform != Device.iOS)
                                 {

@@ -349,12 +349,16 @@ namespace PelveRa.Tests
             Assert.Single(DatabaseBase.Database.Table<Play>());
         }
 
-        /// <summary>A play stored at sleep is counted once, when saved after a restart; one
-        /// stored at sleep and then discarded counts nowhere.</summary>
+        /// <summary>A play stored at sleep is counted once, with its expansion, when saved after a
+        /// restart; one stored at sleep and then discarded counts nowhere, nor does a saved play
+        /// edited, restarted and saved again.</summary>
         [Fact]
         public void ActivePlay_StoredAtSleep_CountedOnceWhenSavedAndNotWhenDiscarded()
         {
-            var host = StartPlay(new[] { "Azul" }, new[] { "Alice", "Bob" });
+            var host = StartPlay(new[] { "Azul", "Catan" }, new[] { "Alice", "Bob" });
+            host.Run("tap pnlExpansions");
+            host.Run("row listView 1");
+            host.Run("back");
             host.Run("sleep");
             host = Boot.Restart(host);
             host.Run("tap Save");
@@ -363,9 +367,16 @@ namespace PelveRa.Tests
             host.Run("sleep");
             host.Run("resume");
             host.Run("tap Discard");
+            host.Run("menu Plays");
+            host.Run("row listView 1");
+            host.Run("tap Edit");
+            TypeScore(host, "Alice", "9");
+            host = Boot.Restart(host);
+            host.Run("tap Save");
 
-            var azul = DatabaseBase.Database.Table<Game>().Single();
+            var azul = DatabaseBase.Database.Table<Game>().First(g => g.Title == "Azul");
             Assert.Equal((1, OnlyPlay().DateTime), (azul.PlayCount, azul.LastPlayDateTime));
+            Assert.Equal((9m, 1), (ScoreOf(OnlyPlay(), "Alice").TotalScore, DatabaseBase.Database.Table<Game>().First(g => g.Title == "Catan").ExpansionPlayCount));
             Assert.All(DatabaseBase.Database.Table<Player>(), player => Assert.Equal(1, player.PlayCount));
         }
 
