@@ -49,7 +49,16 @@ namespace PelveRa
 
 			base.OnAppearing();
 
-			await Update();
+			try
+			{
+				await Update();
+			}
+			catch (Exception ex)
+			{
+				lblProgress.IsVisible = false;
+				loader.IsRunning = false;
+				ex.WriteError(true);
+			}
 		}
 
 		async ValueTask Update()
@@ -83,6 +92,8 @@ namespace PelveRa
 			if (list.IsNullOrEmpty())
 			{
 				listView.IsVisible = false;
+				lblProgress.IsVisible = false;
+				loader.IsRunning = false;
 				return;
 			}
 
