@@ -108,6 +108,8 @@ namespace PelveRa.Controls.Charts
 
         private HashSet<string> ignoredExpansions = new HashSet<string>();
 
+        private int loadVersion;
+
         public async Task LoadStats(Game game, List<ScoreSheet> usedScoresheets, List<int> filterTags, List<int> filterExpansions, List<int> filterPlayerCounts, List<int> filterPlays)
         {
             // Null or empty sheets leave the panel exactly as it was, including Show and the
@@ -128,6 +130,7 @@ namespace PelveRa.Controls.Charts
             this.filterPlayerCounts = filterPlayerCounts;
             this.filterPlays = filterPlays;
 
+            int version = ++loadVersion;
             loader.IsRunning = true;
             playCount = 0;
             try
@@ -154,11 +157,15 @@ namespace PelveRa.Controls.Charts
                 
                 bool hasExpansionPlays = false;
 
+                StatDictionary stats = null;
+                int count = 0;
+                var ignored = new HashSet<string>(ignoredExpansions);
+
                 // Counting runs off the UI thread, so Stats and playCount are rebuilt from zero on
                 // every call. UI work follows after the await.
                 await Task.Run(() =>
                 {
-                    Stats = new StatDictionary();
+                    stats = new StatDictionary();
                     List<ExpansionPlay> allEPs = App.Database.GetExpansionPlaysByBaseGame(game, filterTags, filterExpansions, filterPlayerCounts, filterPlays);
                     if (!allEPs.IsNullOrEmpty())
                     {
@@ -189,8 +196,7 @@ namespace PelveRa.Controls.Charts
                             List<ExpansionPlay> eps = allEPs.Where(e => e.PlayID == play.ID).ToList();
                             if(!eps.IsNullOrEmpty())
                             {
-                                play.ExpansionPlays = new List<ExpansionPlay>();
-                                foreach (ExpansionPlay ep in eps) play.ExpansionPlays.Add(ep);
+                                play.ExpansionPlays = eps;
                             }
 
                             // A play counts toward playCount only if at least one of its
@@ -206,27 +212,32 @@ namespace PelveRa.Controls.Charts
                                 hasExpansionPlays = true;                                
                                 foreach (ExpansionPlay ep in eps)
                                 {
-                                    if (!ignoredExpansions.Contains(ep.Game.ExpansionTitle))
+                                    if (!ignored.Contains(ep.Game.ExpansionTitle))
                                     {
                                         playAdded = true;
-                                        Stats.Add(ep.Game.ExpansionTitle, 1);
+                                        stats.Add(ep.Game.ExpansionTitle, 1);
                                     }
                                 }
 
                                 if (playAdded)
-                                    playCount++;
+                                    count++;
                             }
                             else if(ShowNone)
                             {
                                 // Plays without expansions count under "(none)" only while
                                 // ShowNone is set. When it is off, they are left out of both Stats
                                 // and playCount.
-                                Stats.Add("(none)", 1);
-                                playCount++;
+                                stats.Add("(none)", 1);
+                                count++;
                             }
                         }
                     }
                 });
+
+                if (version != loadVersion) return;
+
+                Stats = stats;
+                playCount = count;
 
                 if(!hasExpansionPlays)
                 {
@@ -297,7 +308,8 @@ namespace PelveRa.Controls.Charts
             }
             finally
             {
-                loader.IsRunning = false;
+                if (version == loadVersion)
+                    loader.IsRunning = false;
             }
         }
 
