@@ -3,6 +3,7 @@ using OxyPlot.Series;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -11,6 +12,7 @@ namespace PelveRa.Controls.Charts
     public partial class TagStats : ContentView, IStatsView
     {
         int playCount = 0;
+        readonly SemaphoreSlim loadLock = new SemaphoreSlim(1, 1);
 
         Game game;
         public Game Game
@@ -134,6 +136,7 @@ namespace PelveRa.Controls.Charts
             this.filterPlayerCounts = filterPlayerCounts;
             this.filterPlays = filterPlays;
 
+            await loadLock.WaitAsync();
             loader.IsRunning = true;
             playCount = 0;
             try
@@ -157,6 +160,8 @@ namespace PelveRa.Controls.Charts
                 var addedTags = new HashSet<string>();
 
                 bool hasTags = false;
+                bool coopPlay = false;
+                var ignored = new HashSet<string>(ignoredTags);
 
                 await Task.Run(() =>
                 {
@@ -223,7 +228,7 @@ namespace PelveRa.Controls.Charts
                             {
                                 // A play whose tags are all unchecked adds nothing and is not
                                 // counted in playCount.
-                                if (!ignoredTags.Contains(tag.Name))
+                                if (!ignored.Contains(tag.Name))
                                 {
                                     added = true;
                                     Stats.Add(tag.Name, 1m);
@@ -232,7 +237,7 @@ namespace PelveRa.Controls.Charts
                                     {
                                         // The Plays/Wins switch appears once any counted play uses
                                         // a co-op score sheet; it is never reset to false here.
-                                        ShowWinsToggle = true;
+                                        coopPlay = true;
                                         if (!play.PlayerScores.IsNullOrEmpty())
                                         {
                                             if (play.PlayerScores.Any(ps => ps.Victory))
@@ -250,7 +255,7 @@ namespace PelveRa.Controls.Charts
                             playCount++;
                             if (score?.IsCoop == true)
                             {
-                                ShowWinsToggle = true;
+                                coopPlay = true;
                                 if (!play.PlayerScores.IsNullOrEmpty())
                                 {
                                     if (play.PlayerScores.Any(ps => ps.Victory))
@@ -260,6 +265,9 @@ namespace PelveRa.Controls.Charts
                         }
                     }
                 });
+
+                if (coopPlay)
+                    ShowWinsToggle = true;
 
                 // Hiding the view when no play passes the filters with tags also stops an empty
                 // chart being drawn.
@@ -332,6 +340,7 @@ namespace PelveRa.Controls.Charts
             finally
             {
                 loader.IsRunning = false;
+                loadLock.Release();
             }
         }
 
