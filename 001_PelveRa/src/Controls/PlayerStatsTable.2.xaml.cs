@@ -262,7 +262,10 @@ namespace PelveRa.Controls
                 else if (this.game != null && this.game.CoopWinStats != null)
                 {
                     if (this.game.CoopWinStats.TryGetValue("Win", out GameStat s))
+                    {
                         wins = (int)s.Value.Value;
+                        plays = wins;
+                    }
                     if (this.game.CoopWinStats.TryGetValue("Lose", out GameStat d))
                         plays = wins + (int)d.Value.Value;
                 }
@@ -270,8 +273,14 @@ namespace PelveRa.Controls
                 // For a group the shares come from summed PlayCount and WinCount across all rows;
                 // otherwise from the game's "Win" and "Lose" coop stats, where plays is wins plus
                 // losses. Example: 3 wins and 5 losses gives 3/8 = 37.5%, rounded to 38. If plays
-                // is zero the division gives NaN or infinity rather than throwing, so neither
-                // slice comparison below is guaranteed to hold.
+                // is zero there is nothing to split, so no chart is shown.
+                if (plays == 0)
+                {
+                    chartLoader.IsRunning = false;
+                    this.chartPlayerVictories.IsVisible = false;
+                    this.legendPlayerVictories.IsVisible = false;
+                    return;
+                }
                 double gamePctg = Math.Round((wins / (double)plays) * 100,0);
                 if (gamePctg > 0)
                 {
