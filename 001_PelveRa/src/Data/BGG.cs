@@ -771,14 +771,19 @@ namespace PelveRa.Data
                         {
                             var postparams = new StringContent(data.Serialise(), Encoding.UTF8, "application/x-www-form-urlencoded");
                             var response = await HttpClient.PostAsync(Site("https://boardgamegeek.com/geekcollection.php"), postparams);
-                            // BadRequest means the stored collection id is stale. Clearing it and
-                            // recursing takes the create path instead. The recursion stops because
-                            // CollectionID is now 0 and IsInCollection is false.
+                            // BadRequest means the stored collection id may be stale. It is cleared
+                            // and looked up again, and the call recurses only when the lookup gives
+                            // a different id; an id of 0 then takes the create path.
                             if (response.StatusCode == HttpStatusCode.BadRequest)
                             {//If game not in our collection, try to add it, and then set the status
+                                var staleCollectionID = game.CollectionID;
                                 game.CollectionID = 0;
                                 game.IsInCollection = false;
-                                await SetCollectionStatus(game);
+                                await UpdateCollection(BGGLogin.Name, null, new List<Game> { game }, true, false);
+                                if (game.CollectionID != staleCollectionID)
+                                {
+                                    await SetCollectionStatus(game);
+                                }
                             }
                             else if (response.IsSuccessStatusCode)
                             {
