@@ -373,6 +373,11 @@ namespace PelveRa.Data
                         // A matched game loads its roles, tags and score sheets so that imported
                         // children can be merged into it instead of duplicated.
                         await newGame.LoadDataAsync();
+                        if (!newGame.ScoreSheets.IsNullOrEmpty())
+                        {
+                            foreach (ScoreSheet ss in newGame.ScoreSheets)
+                                ss.LoadData();
+                        }
                     }
 
                     if (oldGameID > 0)
@@ -640,8 +645,7 @@ namespace PelveRa.Data
                     else
                     {
                         List<Play> potentialMatches = new List<Play>();
-                        // Compares against play.GameID as stored in the backup, not the remapped
-                        // game ID, so this match works only when the game IDs happen to line up.
+                        // play.GameID is already the local game's ID, set with play.Game above.
                         potentialMatches = currentPlaysList.Where(p => p.GameID == play.GameID && DateTime.Equals(p.DateTime, play.DateTime)).ToList();
                         foreach (Play p in potentialMatches)
                             await p.LoadDataAsync();
