@@ -333,7 +333,7 @@ namespace PelveRa
                     "from Game g\r\n" +
                     "join Play p on p.GameID = g.ID \r\n" +
                     "join ExpansionPlay ep on ep.PlayID = p.ID \r\n" +
-                    "where p.IgnoreWinStats <> 1 group by g.ID";
+                    "where p.IgnoreWinStats <> 1 group by ep.GameID";
 
             var expGames = Database.Query<Game>(query);
 
