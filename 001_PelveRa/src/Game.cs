@@ -851,9 +851,9 @@ namespace PelveRa
                     scoreSheet.Delete();
                 }
             }
-            // GroupID > 0 removes every member of the game's group, which covers links from other
-            // games too.
-            if (GroupID > 0)
+            // A game that owns its group (GroupID equals its ID) removes every member of the group,
+            // which covers links from other games too.
+            if (GroupID > 0 && GroupID == ID)
             {
                 List<ObjectGroup> groups = App.Database.GetGroup(GroupID);
                 foreach (ObjectGroup group in groups)
@@ -1130,14 +1130,20 @@ namespace PelveRa
             if (isBusy)
                 return;
             isBusy = true;
-            await Task.Run(() =>
+            try
             {
-                DatabaseBase.Database.RunInTransaction(() =>
+                await Task.Run(() =>
                 {
-                    Save(baseGame);
+                    DatabaseBase.Database.RunInTransaction(() =>
+                    {
+                        Save(baseGame);
+                    });
                 });
-            });
-            isBusy = false;
+            }
+            finally
+            {
+                isBusy = false;
+            }
         }
         public override string ToString()
         {
@@ -1332,7 +1338,7 @@ namespace PelveRa
                         // tomorrow instead, so no empty future buckets are produced.
                         return new DateTime(SelectedDate.Year + 1, 1, 1);
                     case "Month":
-                        return SelectedDate.AddMonths(1).AddDays(-1);
+                        return SelectedDate.AddMonths(1);
                     case "Custom":
                         return SelectedDateTo;
                     default:
@@ -1736,11 +1742,11 @@ namespace PelveRa
                                 DateTime? start = null;
                                 foreach (DateTime date in steps.Keys)
                                 {
-                                    start = date;
                                     if (date > stepDate)
                                     {
                                         break;
                                     }
+                                    start = date;
                                 }
                                 if (start != null)
                                 {
@@ -1923,9 +1929,11 @@ namespace PelveRa
                     if (cancelToken.IsCancellationRequested) return;
 
                     // For example, 3 start-player wins in 8 plays gives "38% (3/8)". When there
-                    // are no start-player wins the previous text is left unchanged.
+                    // are no start-player wins the text is cleared.
                     if (startPlayerWins > 0 && chartPlays > 0)
                         this.StartPlayerWins = $"{Math.Round((double)startPlayerWins / (double)chartPlays * 100)}% ({startPlayerWins}/{chartPlays})";
+                    else
+                        this.StartPlayerWins = null;
 
                     if (winStats.Count > 0)
                     {

@@ -243,19 +243,30 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Delete_RemovesAnUnplayedGame()
+        public void Delete_RemovesAnUnplayedGame_AndAnExpansionLeavesTheOthersInItsGroup()
         {
             var host = Boot.Start();
+            Seed.Game("Crystal Mosaic");
+            Seed.Game("Summer Pavilion");
             Seed.Game("Azul");
-            Seed.Game("Catan");
             host.Run("menu Games");
+            host.Run("row listView 3");                 // Azul, with both expansions in its group
+            host.Run("tap Edit");
+            host.Run("tap pnlExpansions");
             host.Run("row listView 2");
+            host.Run("row listView 2");
+            host.Run("back");
+            host.Run("tap Save");
+            host.Run("tap OK");
+            host.Run("up");
+            host.Run("row listView 1");                 // Crystal Mosaic
             host.Run("tap Edit");
             host.Run("tap Delete");
             string screen = host.Run("answer Yes");
 
-            Assert.Equal(new[] { "Azul" }, GamesSeed.Rows(screen));
-            Assert.DoesNotContain(App.Database.GetGamesWithPlayDetails(), g => g.Title == "Catan");
+            Assert.Equal(new[] { "Summer Pavilion", "Azul" }, GamesSeed.Rows(screen));
+            Assert.DoesNotContain(App.Database.GetGamesWithPlayDetails(), g => g.Title == "Crystal Mosaic");
+            Assert.Equal(new[] { "Azul", "Summer Pavilion" }, App.Database.GetExpansions(Stored("Azul").ID).Select(g => g.Title).OrderBy(t => t));
         }
 
         [Theory]
