@@ -180,9 +180,9 @@ namespace PelveRa
         /// </summary>
         public static readonly BindableProperty IsFocusedProperty = BindableProperty.Create ( "IsFocused", typeof ( bool ), typeof ( FocusBehavior ), false, BindingMode.OneWay, propertyChanged: OnIsFocusedChanged );
 
-        public int IsFocused
+        public bool IsFocused
         {
-            get => (int)GetValue ( IsFocusedProperty );
+            get => (bool)GetValue ( IsFocusedProperty );
             set => SetValue ( IsFocusedProperty, value );
         }
 
