@@ -16,6 +16,7 @@ namespace PelveRa
     private GameListPage gameSelect;
     private SavedPlayListPage savedPlayListPage;
     private TagListPage tagListPage;
+    private bool tagsOpened;
     private List<Tag> filteredTags;
 
     private ObjectGroup loadedList;
@@ -350,8 +351,8 @@ namespace PelveRa
                   { useList.Remove(g); continue; }
                   break;
                 case enDuration.Custom:
-                  if (MaxDuration < MinDuration)
-                    continue;
+                  if (MaxDuration > 0 && MaxDuration < MinDuration)
+                    break;
 
                   if (MaxDuration > 0 && playDuration > MaxDuration)
                   { useList.Remove(g); continue; }
@@ -502,14 +503,14 @@ namespace PelveRa
 
         Spin();
       }
-      else if (tagListPage != null && tagListPage.IsChanged())
+      else if (tagsOpened && tagListPage != null && tagListPage.IsChanged())
       {
         UpdateSpinner();
       }
 
-      // Page references are cleared so that a later appearance does not reapply the same
-      // selection.
-      tagListPage = null;
+      // Page references and the tag page flag are cleared so that a later appearance does not
+      // reapply the same selection.
+      tagsOpened = false;
       gameSelect = null;
       savedPlayListPage = null;
     }
@@ -526,7 +527,7 @@ namespace PelveRa
     {
       if (Xamarin.Forms.Device.RuntimePlatform == "iOS" && dontUpdateIndex)
       {
-        dontUpdateIndex = true;
+        dontUpdateIndex = false;
         return;
       }
 
@@ -654,6 +655,7 @@ namespace PelveRa
 
       tagListPage = new TagListPage(filteredTags);
       tagListPage.AnyAll = anyAll;
+      tagsOpened = true;
       await Navigation.PushAsync(tagListPage, false);
     }
 
