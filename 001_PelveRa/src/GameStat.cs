@@ -41,8 +41,8 @@ namespace PelveRa
     {
         #region public properties
         /// <summary>
-        /// Reading this mutates the dictionary: it adds an "_Other_" entry and adds overflow values
-        /// into it on every read, so repeated reads keep growing "Other".
+        /// Reading this mutates the dictionary: it adds an "_Other_" entry and refills it with the
+        /// overflow values on every read.
         /// </summary>
         public List<PieSlice> PieSlices
         {
@@ -52,11 +52,13 @@ namespace PelveRa
                 int i = 0;
                 if (!Keys.Contains("_Other_"))
                     Add("_Other_", new GameStat(0, "Other", ""));
+                this["_Other_"].Value = 0;
 
                 // Taken before overflow is folded into "_Other_", so it excludes that overflow;
                 // total is never read afterwards.
                 var total = Sum;
                 int count = 0;
+                decimal other = 0;
                 // First pass: stats with positive Value past the first MaxSliceCount (8 by
                 // default) are added into "_Other_". Null Value is skipped because the comparison
                 // is false.
@@ -66,11 +68,12 @@ namespace PelveRa
                     {
                         if (count >= MaxSliceCount)
                         {
-                            this["_Other_"].Value += stat.Value.Value;
+                            other += stat.Value.Value;
                         }
                         count++;
                     }
                 }
+                this["_Other_"].Value = other;
                 count = 0;
                 // Second pass: takes the largest positive stats up to MaxSliceCount plus
                 // "_Other_", which can make nine slices. This throws if any Value is null.
@@ -81,7 +84,8 @@ namespace PelveRa
                     {
                         if (!(gameStat.Value <= 0))
                         {
-                            count++;
+                            if (stat.Key != "_Other_")
+                                count++;
                             // Colours wrap round once the palette is used up, so ten slices on an
                             // eight-colour palette reuse the first two colours.
                             if (i >= App.colors.Length)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Xunit;
 
 namespace PelveRa.Tests
@@ -81,6 +82,19 @@ namespace PelveRa.Tests
                 screen = host.Run(command);
 
             Assert.Contains(Value("Plays", plays), screen);
+        }
+
+        [Fact]
+        public void PieSlices_FoldAllPastTheEighthIntoOther_TheSameOnEveryRead()
+        {
+            var stats = new StatDictionary();
+            for (int i = 1; i <= 10; i++)
+                stats.Add("Location " + i, 1);
+            _ = stats.PieSlices;
+
+            var slices = stats.PieSlices;
+            Assert.Equal(9, slices.Count);
+            Assert.Equal(2, slices.Single(s => s.Label == "Other").Value);
         }
     }
 }
