@@ -301,9 +301,9 @@ namespace PelveRa
             double width = screenWidth / screenDensity;
 
             chartPlayers.Model = Game.PlayersData.GetPlotModel("Players", width, 50);
-            // The width request is based on the raw pixel width, not the density-adjusted width
-            // passed to GetPlotModel.
-            chartPlayers.WidthRequest = screenWidth - 100;
+            // The width request is based on the same density-adjusted width passed to
+            // GetPlotModel.
+            chartPlayers.WidthRequest = width - 100;
             pnlPlayersChart.IsVisible = true;
             chartPlayersLoader.IsRunning = false;
         }
