@@ -66,22 +66,22 @@ namespace PelveRa
         {
             // The old rounds are captured before the scoresheet is replaced, because they are
             // needed to match existing round scores by name.
-            var oldRounds = Play.ScoreSheet.Rounds?.ToList();
+            var oldRounds = Play.ScoreSheet.Rounds?.ToList() ?? new List<Round>();
             Play.ScoreSheet = ss;
             Play.ScoreSheet.LoadData();
             foreach (PlayerScore ps in Play.PlayerScores)
             {
-                // When the old scoresheet had no rounds, the round scores are cleared instead of
+                ps.ScoreSheet = Play.ScoreSheet;
+                // When the new scoresheet has no rounds, the round scores are cleared instead of
                 // carried over.
-                if (oldRounds.IsNullOrEmpty() == false)
+                if (Play.ScoreSheet.Rounds.IsNullOrEmpty() == false)
                 {
                     List<RoundScore> ourScores = new List<RoundScore>();
-                    ps.ScoreSheet = Play.ScoreSheet;
                     foreach (Round r in Play.ScoreSheet.Rounds)
                     {
                         // One empty round score is created per new round, in the same order, so a
                         // round's index in the scoresheet is also the index of its score.
-                        ourScores.Add(new RoundScore { PlayerScoreID = ps.ID, PlayerScore = ps });
+                        ourScores.Add(new RoundScore { PlayerScoreID = ps.ID, PlayerScore = ps, RoundID = r.ID });
                     }
                     foreach (RoundScore oldRoundSore in ps.RoundScores)
                     {
