@@ -308,10 +308,18 @@ namespace PelveRa
 
 		private void PlayTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
-			// Timers.Timer raises Elapsed on a pool thread, so this runs off the UI thread; each
-			// tick adds exactly one second.
-			Play.DurationTimeSpan = Play.DurationTimeSpan.Add(new TimeSpan(0, 0, 1));
-			Play.OnPropertyChanged(nameof(Play.DurationString));
+			// Timers.Timer raises Elapsed on a pool thread, so the update is passed to the UI
+			// thread; each tick adds exactly one second while the timer is running.
+			Device.BeginInvokeOnMainThread(() =>
+			{
+				if (Play == null || !Play.PlayTimerRunning)
+				{
+					return;
+				}
+
+				Play.DurationTimeSpan = Play.DurationTimeSpan.Add(new TimeSpan(0, 0, 1));
+				Play.OnPropertyChanged(nameof(Play.DurationString));
+			});
 		}
 
 		private void AddTags()
