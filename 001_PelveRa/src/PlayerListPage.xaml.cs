@@ -625,6 +625,7 @@ namespace PelveRa
 							// this.groups is needed because the local named groups hides the
 							// field.
 							this.groups = App.Database.GetPlayerGroups();
+							OnPropertyChanged("NotEmptyGroups");
 							SetGroupsItemSource();
 						}
 					}
