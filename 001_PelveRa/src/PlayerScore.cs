@@ -354,7 +354,7 @@ namespace PelveRa
             {
                 // The ID may still be 0 here; Save rewrites PlayerScoreID on each round score once
                 // this row has its ID.
-                RoundScores.Add(new RoundScore { PlayerScoreID = ID, PlayerScore = this });
+                RoundScores.Add(new RoundScore { PlayerScoreID = ID, PlayerScore = this, RoundID = rnd.ID });
             }
         }
         public void Delete()
