@@ -169,6 +169,7 @@ namespace PelveRa
                                     game.Roles.Remove(role);
                                 }
                             });
+                            roles.Remove(role);
 
                             // Also remove from the player score 'working object' in the play editor so it doesn't appear on the screen anymore.
                             if (playerScore != null && !playerScore.Roles.IsNullOrEmpty() && playerScore.Roles.Any(t => t.Name.Equals(role.Name)))
@@ -188,6 +189,7 @@ namespace PelveRa
                             {
                                 game.Roles.Remove(role);
                             }
+                            roles.Remove(role);
 
                             // Also remove from the player score 'working object' in the play editor so it doesn't appear on the screen anymore.
                             if (playerScore != null && !playerScore.Roles.IsNullOrEmpty() && playerScore.Roles.Any(t => t.Name.Equals(role.Name)))
@@ -272,6 +274,7 @@ namespace PelveRa
                             {
                                 game.Roles.Remove(role);
                             }
+                            roles.Remove(role);
 
                             // The list is refreshed straight from the database. This bypasses the
                             // cached list, the search filter and the selected-first ordering.
