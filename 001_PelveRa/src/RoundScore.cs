@@ -34,8 +34,8 @@ namespace PelveRa
 						try
 						{
 							// Runs before copying to team-mates or co-op players, so only this
-							// player's total is recalculated here; the others get the new value
-							// but no recalculation from this setter.
+							// player's total is recalculated here; the others are recalculated
+							// as the value is copied to them below.
 							PlayerScore.CalculateTotalScore();
 							if (!string.IsNullOrEmpty(PlayerScore.Team) && PlayerScore.Play != null)
 							{
@@ -54,6 +54,8 @@ namespace PelveRa
 												// start its own spread back to this player.
 												roundScore.score = value;
 												roundScore.IsDirty = true;
+												roundScore.OnPropertyChanged(nameof(Score));
+												p.CalculateTotalScore();
 											}
 										}
 									}
@@ -75,6 +77,8 @@ namespace PelveRa
 											{
 												roundScore.score = value;
 												roundScore.IsDirty = true;
+												roundScore.OnPropertyChanged(nameof(Score));
+												p.CalculateTotalScore();
 											}
 										}
 									}
