@@ -146,6 +146,14 @@ namespace PelveRa.ScorePal
 
                             if (newGroup.Objects.Count > 0)
                             {
+                                foreach (Player member in newGroup.Objects)
+                                {
+                                    if (member.ID == 0 && !member.IsAnon)
+                                    {
+                                        App.Database.SaveItem(member);
+                                        newPlayers++;
+                                    }
+                                }
                                 newGroup.SetSortedObjectIDs();
 
                                 // Groups are treated as the same when they hold the same sorted
@@ -311,7 +319,7 @@ namespace PelveRa.ScorePal
 
                     // Unsaved items have ID 0, so these counts must be taken before the save below
                     // assigns ids.
-                    newPlayers = playerRefs.Values.Count(p => p.ID == 0 && !p.IsAnon);
+                    newPlayers += playerRefs.Values.Count(p => p.ID == 0 && !p.IsAnon);
                     newLocations = locationRefs.Values.Count(p => p.ID == 0);
                     newGames = gameRefs.Values.Where(p => p.ID == 0).ToList();
                     updatedGames = gameRefs.Values.Count(p => p.ID > 0 && p.IsDirty == true);
@@ -446,6 +454,7 @@ namespace PelveRa.ScorePal
                                     BRPlay.ScoreSheet = scoreSheet;
 
                                 int newPlayerCount = 0;
+                                Dictionary<PlayerScore, string> sourceNames = new Dictionary<PlayerScore, string>();
                                 foreach (var par in play.ListParticipants)
                                 {
                                     if (par.Player != null)
@@ -470,9 +479,9 @@ namespace PelveRa.ScorePal
                                             }
 
                                             // Matching by PlayerID lets an overwritten play update
-                                            // its existing scores, but unsaved anonymous
-                                            // placeholders all have ID 0 and may collide.
-                                            PlayerScore playerScore = BRPlay.PlayerScores.Find(p => p.PlayerID == player.ID);
+                                            // its existing scores. Unsaved anonymous placeholders
+                                            // have ID 0 and always get a new score.
+                                            PlayerScore playerScore = BRPlay.PlayerScores.Find(p => player.ID > 0 && p.PlayerID == player.ID);
                                             if (playerScore == null)
                                                 playerScore = new PlayerScore(BRPlay, player, scoreSheet);
                                             playerScore.ScoreSheet = scoreSheet;
@@ -488,6 +497,7 @@ namespace PelveRa.ScorePal
 
                                             if (!BRPlay.PlayerScores.Contains(playerScore))
                                                 BRPlay.PlayerScores.Add(playerScore);
+                                            sourceNames[playerScore] = par.Player.Name;
                                         }
                                     }
                                 }
@@ -504,12 +514,13 @@ namespace PelveRa.ScorePal
                                             ps.RoundScores = new List<RoundScore>();
 
                                         int roundIndex = 0;
+                                        var psName = sourceNames.TryGetValue(ps, out var sourceName) ? sourceName : ps.Player.Name;
                                         // Round scores are matched to players by name and filled
                                         // in row order. Rows without a cell for the player do not
                                         // advance that player's index.
                                         foreach (var row in play.ScoreTable.ListScoreRows.Where(r => r.Type == 0))
                                         {
-                                            var cell = row.ListScoreCells.FirstOrDefault(c => c.Player.Name.Equals(ps.Player.Name));
+                                            var cell = row.ListScoreCells.FirstOrDefault(c => c.Player.Name.Equals(psName));
                                             if (cell != null)
                                             {
                                                 if (roundIndex >= ps.RoundScores.Count)
@@ -532,7 +543,7 @@ namespace PelveRa.ScorePal
                                     {
                                         if (player.Player.Id > 0 && playerRefs.TryGetValue(player.Player.Id, out Player p))
                                         {
-                                            var playerScore = BRPlay.PlayerScores.FirstOrDefault(p => p.Player.Name.Equals(player.Player.Name));
+                                            var playerScore = BRPlay.PlayerScores.FirstOrDefault(p => (sourceNames.TryGetValue(p, out var sourceName) ? sourceName : p.Player.Name).Equals(player.Player.Name));
                                             if (playerScore != null)
                                             {
                                                 playerScore.Victory = player.IsWinner;
