@@ -395,6 +395,10 @@ namespace PelveRa
 							Achievement.Reset();
 
 							var backup = (Backup)JsonSerializer.Deserialize(reader, typeof(Backup));
+							if (backup == null)
+							{
+								throw new JsonReaderException("Backup file contains no data.");
+							}
 							App.Database.DeleteDatabase();
 							await backup.Restore(progress);
 							MessagingCenter.Send(App.RootPage, "RefreshGames");

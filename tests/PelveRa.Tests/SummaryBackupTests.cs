@@ -83,6 +83,7 @@ namespace PelveRa.Tests
         [Theory]
         [InlineData("this is not a backup", "-- Alert: Invalid File -- ")]
         [InlineData("[1, 2]", "-- Alert: Error Importing -- ")]
+        [InlineData("", "-- Alert: Invalid File -- ")]
         public void Restore_RefusesAFileThatIsNotABackup_AndKeepsTheData(string text, string alert)
         {
             var host = StartWithPlays();
