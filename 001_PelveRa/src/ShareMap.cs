@@ -40,8 +40,8 @@ namespace PelveRa
             set
             {
                 importTo = value;
-                // The UUID is copied at once, so a null match cannot be set here.
-                To = importTo.UUID;
+                // The UUID is copied at once; a null match clears it.
+                To = importTo?.UUID ?? Guid.Empty;
 				OnPropertyChanged(nameof(ImportTo));
 				OnPropertyChanged(nameof(IsMatched));
 				OnPropertyChanged(nameof(Image));
