@@ -97,7 +97,8 @@ namespace PelveRa
                     }
                     // Groups are added once per play, not once per game, so a game played several
                     // times adds its groups again.
-                    groupList.AddRange(App.Database.GetGroupsByGame(play.Game.ID));
+                    if (play.Game != null)
+                        groupList.AddRange(App.Database.GetGroupsByGame(play.Game.ID));
 
                     if (!play.ExpansionPlays.IsNullOrEmpty())
                     {
