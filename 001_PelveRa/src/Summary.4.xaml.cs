@@ -248,6 +248,11 @@ namespace PelveRa
 
                                         foreach (var play in plays)
                                         {
+                                            if (play.PlayList == null)
+                                            {
+                                                await PelveRa.Model.PlayHelper.UpdatePlayExtendedDetails(play);
+                                            }
+
                                             foreach (var item in play.PlayList)
                                             {
                                                 // An entry counts if any enabled rule matches: win
@@ -347,8 +352,13 @@ namespace PelveRa
 
                                         foreach (var play in plays)
                                         {
-                                            // This path does not load missing extended details, so
-                                            // PlayList must already be filled here.
+                                            // Missing extended details are loaded before PlayList
+                                            // is read.
+                                            if (play.PlayList == null)
+                                            {
+                                                await PelveRa.Model.PlayHelper.UpdatePlayExtendedDetails(play);
+                                            }
+
                                             foreach (var item in play.PlayList)
                                             {
                                                 if ((filterModel.IncludeWP && item.Score > 0)
@@ -488,8 +498,13 @@ namespace PelveRa
 
                                         foreach (var play in localPlays)
                                         {
-                                            // Unlike the player branch, a missing PlayList is not
+                                            // As in the player branch, a missing PlayList is
                                             // loaded first.
+                                            if (play.PlayList == null)
+                                            {
+                                                await PelveRa.Model.PlayHelper.UpdatePlayExtendedDetails(play);
+                                            }
+
                                             foreach (var item in play.PlayList)
                                             {
                                                 if ((filterModel.IncludeWP && item.Score > 0)
