@@ -170,9 +170,9 @@ namespace PelveRa
                 else
                     barChart.Model = Summary.PlayersData.GetPlotModel("Players", totalScreenWidth, 50);
 
-                // This width is taken from physical pixels, not the density-adjusted width passed
-                // to the plot model.
-                barChart.WidthRequest = screenWidth - 100;
+                // This width is taken from the same density-adjusted width passed to the plot
+                // model.
+                barChart.WidthRequest = totalScreenWidth - 100;
 
                 barChart.IsVisible = true;
             }
