@@ -56,9 +56,11 @@ namespace PelveRa
             else
                 listView.ItemsSource = items.OrderByDescending(r => r.IsSelected).ThenBy(r => r.DisplayName);
 
-            // Records the current ticks as the baseline for IsChanged. The early return above
+            // Records the current ticks as the baseline for IsChanged the first time the list is
+            // shown; later search refreshes keep it. The early return above
             // skips this, so a hidden list keeps the previous baseline.
-            selection = CreateHash();
+            if (selection == null)
+                selection = CreateHash();
         }
 
         /// <summary>
