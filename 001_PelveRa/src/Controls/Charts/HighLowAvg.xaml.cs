@@ -2,6 +2,7 @@ using OxyPlot.Series;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -21,6 +22,7 @@ namespace PelveRa.Controls.Charts
         List<int> filterPlayerCounts = new List<int>();    // count played
         List<int> filterPlays = new List<int>();            // num plays
         Game game;
+        readonly SemaphoreSlim loadLock = new SemaphoreSlim(1, 1);
 
         public Game Game
         {
@@ -91,6 +93,7 @@ namespace PelveRa.Controls.Charts
             this.filterPlayerCounts = filterPlayerCounts;
             this.filterPlays = filterPlays;
 
+            await loadLock.WaitAsync();
             loader.IsRunning = true;
             try
             {
@@ -184,6 +187,7 @@ namespace PelveRa.Controls.Charts
             finally
             {
                 loader.IsRunning = false;
+                loadLock.Release();
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq.Expressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
@@ -30,6 +31,7 @@ namespace PelveRa.Controls.Charts
         /// The Game to create stats for
         /// </summary>
         private Game game;
+        readonly SemaphoreSlim loadLock = new SemaphoreSlim(1, 1);
         public Game Game
 		{
 			get { return game; }
@@ -138,6 +140,7 @@ namespace PelveRa.Controls.Charts
             this.filterExpansions = filterExpansions;
             this.filterPlayerCounts = filterPlayerCounts;
             this.filterPlays = filterPlays;
+            await loadLock.WaitAsync();
             loader.IsRunning = true;
 
             try
@@ -221,6 +224,7 @@ namespace PelveRa.Controls.Charts
             {
                 // The busy indicator stops whether loading succeeded or failed.
                 loader.IsRunning = false;
+                loadLock.Release();
             }
 
             return;

@@ -4,6 +4,7 @@ using OxyPlot.Series;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -14,6 +15,7 @@ namespace PelveRa.Controls.Charts
     public partial class ScoresPerPlay : ContentView, IStatsView
     {
         private Game game;
+        readonly SemaphoreSlim loadLock = new SemaphoreSlim(1, 1);
         private int selectedPlayerID;
         public Dictionary<int, List<ScatterPoint>> ScoresOverTime;
         private bool showScoresOverTime;
@@ -66,6 +68,7 @@ namespace PelveRa.Controls.Charts
             this.filterExpansions = filterExpansions;
             this.filterPlayerCounts = filterPlayerCounts;
             this.filterPlays = filterPlays;
+            await loadLock.WaitAsync();
             loader.IsRunning = true;
 
             try
@@ -131,6 +134,7 @@ namespace PelveRa.Controls.Charts
             finally
             {
                 loader.IsRunning = false;
+                loadLock.Release();
             }
         }
 
