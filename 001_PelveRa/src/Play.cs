@@ -1405,16 +1405,20 @@ namespace PelveRa
                 return;
             }
             isBusy = true;
-
-            await Task.Run(() =>
+            try
             {
-                Database.RunInTransaction(() =>
+                await Task.Run(() =>
                 {
-                    Save(notifyOnError, isSavingActive);
+                    Database.RunInTransaction(() =>
+                    {
+                        Save(notifyOnError, isSavingActive);
+                    });
                 });
-            });
-
-            isBusy = false;
+            }
+            finally
+            {
+                isBusy = false;
+            }
         }
 
         /// <summary>

@@ -191,7 +191,7 @@ namespace PelveRa
             // of filteredTags. Call IsChanged first so the saved value matches the current filter.
             Xamarin.Essentials.Preferences.Set(name, selection);
         }
-        private void Update()
+        private void Update(bool keepBaseline = false)
         {
             if (filteredTags != null)
             {
@@ -277,8 +277,9 @@ namespace PelveRa
                     r.Selection == Tag.enSelection.Hide).ThenBy(r => r.Name);
             }
             // The current filter is recorded as the baseline, so IsChanged reports only edits made
-            // after this point.
-            selection = CreateHash();
+            // after this point; a search refresh keeps it.
+            if (!keepBaseline)
+                selection = CreateHash();
         }
 
         async void OnItemAdded(object sender, EventArgs e)
@@ -555,7 +556,7 @@ namespace PelveRa
                 searchTimer = null;
                 pendingSearch = false;
                 lastSearch = DateTime.Now;
-                Update();
+                Update(true);
             }
         }
 
@@ -570,7 +571,7 @@ namespace PelveRa
                 // System.Timers.Timer raises Elapsed on a thread-pool thread, so Update, which
                 // touches the views, has to be sent to the main thread.
                 Device.BeginInvokeOnMainThread(() => {
-                    Update();
+                    Update(true);
                 });
             }
         }
