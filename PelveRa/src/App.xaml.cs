@@ -141,7 +141,7 @@ namespace PelveRa
             }
         }
 
-        const int smallWightResolution = 768;
+        const int smallWidthResolution = 768;
         const int smallHeightResolution = 1334;
 
         public static bool IsASmallDevice
@@ -152,7 +152,7 @@ namespace PelveRa
                 double width = display.Width;
                 double height = display.Height;
                 // defined for iPhone 6
-                return width <= smallWightResolution && height <= smallHeightResolution;
+                return width <= smallWidthResolution && height <= smallHeightResolution;
             }
         }
 

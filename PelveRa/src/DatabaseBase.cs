@@ -1211,7 +1211,7 @@ namespace PelveRa
             return Database.FindWithQuery<GameStat>(query, gameID, gameID);
         }
 
-        public GameStat GetGameRoundSats(int gameID, enStatType type, bool winOnly, List<int> filterTags, List<int> filterExpansions, List<int> filterPlayerCounts, List<int> filterPlays)
+        public GameStat GetGameRoundStats(int gameID, enStatType type, bool winOnly, List<int> filterTags, List<int> filterExpansions, List<int> filterPlayerCounts, List<int> filterPlays)
         {
             var query = $"select Round.Name || ' - ' || Player.Name as Label, {type.ToString()}(Score)" +
                         $" as Value from RoundScore " +

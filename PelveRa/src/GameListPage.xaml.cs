@@ -58,17 +58,17 @@ namespace PelveRa
             }
         }
 
-        private bool NnotOwned;
+        private bool notOwned;
         public bool NotOwned
         {
-            get => NnotOwned;
+            get => notOwned;
             // Changing this flag re-filters the list at once through Update, in addition to
             // notifying bindings.
             set
             {
-                if (NnotOwned != value)
+                if (notOwned != value)
                 {
-                    NnotOwned = value;
+                    notOwned = value;
                     OnPropertyChanged("NotOwned");
                     Update();
                 }

@@ -4,7 +4,7 @@ namespace PelveRa
 {
 	public partial class GamePage : ContentPage
 	{
-		#region Poker Events
+		#region Entry Events
 
 		private void Entry_Focused(object sender, FocusEventArgs e)
 		{

@@ -83,11 +83,11 @@ namespace PelveRa
                         // round's index in the scoresheet is also the index of its score.
                         ourScores.Add(new RoundScore { PlayerScoreID = ps.ID, PlayerScore = ps, RoundID = r.ID });
                     }
-                    foreach (RoundScore oldRoundSore in ps.RoundScores)
+                    foreach (RoundScore oldRoundScore in ps.RoundScores)
                     {
-                        if (oldRounds.Any(r => r.ID == oldRoundSore.RoundID))
+                        if (oldRounds.Any(r => r.ID == oldRoundScore.RoundID))
                         {
-                            Round oldRound = oldRounds.First(r => r.ID == oldRoundSore.RoundID);
+                            Round oldRound = oldRounds.First(r => r.ID == oldRoundScore.RoundID);
                             if (Play.ScoreSheet.Rounds.Any(r => r.Name == oldRound.Name))
                             {
                                 Round ourRound = Play.ScoreSheet.Rounds.First(r => r.Name == oldRound.Name);
@@ -95,7 +95,7 @@ namespace PelveRa
                                 // old round's name. With duplicate names, only the first match on
                                 // either side is used, and scores for rounds with no match are
                                 // dropped.
-                                ourScores[Play.ScoreSheet.Rounds.IndexOf(ourRound)].Score = oldRoundSore.Score;
+                                ourScores[Play.ScoreSheet.Rounds.IndexOf(ourRound)].Score = oldRoundScore.Score;
                             }
                         }
                     }

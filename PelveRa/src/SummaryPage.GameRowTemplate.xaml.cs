@@ -6,7 +6,7 @@ namespace PelveRa
 {
     public partial class SummaryPage : TabbedPage
     {
-        private sealed partial class sz
+        private sealed partial class GameRowTemplate
         {
             internal object[] parentValues;
 

@@ -263,7 +263,7 @@ namespace PelveRa
     {
       pnlSummaryRefresh.Command = new Command(async () => await RefreshSummary());
       gridPlays.RefreshCommand = new Command(async () => await RefreshHIndex());
-      gridPlays.ItemTemplate = new DataTemplate(new sz { parentValues = new object[] { gridPlays, this } }.LoadDataTemplate);
+      gridPlays.ItemTemplate = new DataTemplate(new GameRowTemplate { parentValues = new object[] { gridPlays, this } }.LoadDataTemplate);
     }
 
     private void SetHIndexLabels()

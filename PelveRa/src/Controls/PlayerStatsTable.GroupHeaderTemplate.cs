@@ -9,7 +9,7 @@ namespace PelveRa.Controls
 {
 	public partial class PlayerStatsTable : ContentView
 	{
-		private sealed partial class xh
+		private sealed partial class GroupHeaderTemplate
 		{
 			internal PlayerStatsTable root;
 			internal object[] parentValues;

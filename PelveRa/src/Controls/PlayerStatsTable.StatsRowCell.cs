@@ -14,7 +14,7 @@ namespace PelveRa.Controls
 
 		private object LoadGroupHeaderTemplate ()
 		{
-			return new xh { root = this, parentValues = new object[] { stackGroupStats, this } }.LoadDataTemplate();
+			return new GroupHeaderTemplate { root = this, parentValues = new object[] { stackGroupStats, this } }.LoadDataTemplate();
 		}
 
 		/// <summary>

@@ -116,7 +116,7 @@ namespace PelveRa.Controls.Charts
 
                         if (usedScoresheets.Any(ss => ss.HasRounds))
                         {
-                            GameStat maxRound = App.Database.GetGameRoundSats(Game.ID, DB.enStatType.max, winOnlyStats, filterTags, filterExpansions, filterPlayerCounts, filterPlays);
+                            GameStat maxRound = App.Database.GetGameRoundStats(Game.ID, DB.enStatType.max, winOnlyStats, filterTags, filterExpansions, filterPlayerCounts, filterPlays);
                             if (maxRound != null && maxRound.Value != null)
                             {
                                 maxRound.BarCategory = RoundCategory;
@@ -127,7 +127,7 @@ namespace PelveRa.Controls.Charts
                                 HighScores.Add("HighRound", maxRound);
                             }
 
-                            GameStat averageRound = App.Database.GetGameRoundSats(Game.ID, DB.enStatType.avg, winOnlyStats, filterTags, filterExpansions, filterPlayerCounts, filterPlays);
+                            GameStat averageRound = App.Database.GetGameRoundStats(Game.ID, DB.enStatType.avg, winOnlyStats, filterTags, filterExpansions, filterPlayerCounts, filterPlays);
                             if (averageRound != null && averageRound.Value != null)
                             {
                                 averageRound.BarCategory = RoundCategory;
@@ -135,7 +135,7 @@ namespace PelveRa.Controls.Charts
                                 AvgScores.Add("AvgRound", averageRound);
                             }
 
-                            GameStat minRound = App.Database.GetGameRoundSats(Game.ID, DB.enStatType.min, winOnlyStats, filterTags, filterExpansions, filterPlayerCounts, filterPlays);
+                            GameStat minRound = App.Database.GetGameRoundStats(Game.ID, DB.enStatType.min, winOnlyStats, filterTags, filterExpansions, filterPlayerCounts, filterPlays);
                             if (minRound != null && minRound.Value != null)
                             {
                                 minRound.BarCategory = RoundCategory;
