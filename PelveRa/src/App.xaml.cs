@@ -1,5 +1,5 @@
-using MathParser.org.mXparser;
 using Newtonsoft.Json;
+using org.mariuszgromada.math.mxparser;
 using OxyPlot;
 using Plugin.InAppBilling;
 using System;

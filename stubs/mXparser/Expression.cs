@@ -34,14 +34,3 @@ namespace org.mariuszgromada.math.mxparser
         }
     }
 }
-
-namespace MathParser.org.mXparser
-{
-    /// <summary>
-    /// Only marks the namespace MathParser.org.mXparser, which the app names in a using line. An
-    /// internal type is enough for a referencing project to see the namespace (checked with a compile).
-    /// </summary>
-    internal static class NamespaceMarker
-    {
-    }
-}
