@@ -68,7 +68,7 @@ namespace PelveRa.Tests
     public class BggTests
     {
         [Fact]
-        public void Job40_SettingsLogin_ThenLogout()
+        public void SettingsLogin_ThenLogout()
         {
             using var site = new BggSite();
             var host = BggSite.Start();
@@ -89,7 +89,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job20_FindOnTheSite_LinksTheGame()
+        public void FindOnTheSite_LinksTheGame()
         {
             using var site = new BggSite();
             var host = BggSite.Start();
@@ -106,7 +106,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job25_RetrieveGameTags_AssignsTheChosenCategoriesAndMechanics()
+        public void RetrieveGameTags_AssignsTheChosenCategoriesAndMechanics()
         {
             using var site = new BggSite();
             var host = BggSite.Start();
@@ -125,7 +125,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job41_ImportFromTheSite_AddsPlaysGamesAndExpansionPlays()
+        public void ImportFromTheSite_AddsPlaysGamesAndExpansionPlays()
         {
             using var site = new BggSite();
             var host = BggSite.Start();
@@ -141,7 +141,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job42_UpdateCollection_AddsOwnedGamesAndSetsStatus()
+        public void UpdateCollection_AddsOwnedGamesAndSetsStatus()
         {
             using var site = new BggSite();
             var host = BggSite.Start();
@@ -156,7 +156,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job28_GameCollectionStatus_PulledThenPushed()
+        public void GameCollectionStatus_PulledThenPushed()
         {
             using var site = new BggSite();
             var host = BggSite.Start();
@@ -177,7 +177,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job17_SyncIconOnPlayInfo_LogsThePlay()
+        public void SyncIconOnPlayInfo_LogsThePlay()
         {
             using var site = new BggSite();
             var host = BggSite.Start();
@@ -193,7 +193,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job10_VisitBgg_OpensTheGamesPage()
+        public void VisitBgg_OpensTheGamesPage()
         {
             var host = BggSite.Start();
             Seed.Game("Azul", g => g.BGGID = 230802);

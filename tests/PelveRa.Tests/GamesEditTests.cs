@@ -4,8 +4,8 @@ using Xunit;
 
 namespace PelveRa.Tests
 {
-    /// <summary>Jobs 19, 21-24 and 26: adding and editing a game, its scoresheets, group, notes
-    /// and tags, and deleting it.</summary>
+    /// <summary>Adding and editing a game, its scoresheets, group, notes and tags, and deleting
+    /// it.</summary>
     public class GamesEditTests
     {
         static Game Stored(string title) => App.Database.GetGamesWithPlayDetails().First(g => g.Title == title);

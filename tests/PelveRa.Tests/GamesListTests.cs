@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PelveRa.Tests
 {
-    /// <summary>Job 18: the games list, its search, sorts and filters.</summary>
+    /// <summary>The games list, its search, sorts and filters.</summary>
     public class GamesListTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PelveRa.Tests
 {
-    /// <summary>Jobs 36 and 37: the random game picker and custom game lists with votes.</summary>
+    /// <summary>The random game picker and custom game lists with votes.</summary>
     public class GamesPickerTests
     {
         /// <summary>Azul and Takenoko (2-4 players), Catan (3-4, not owned), Patchwork (2 only).</summary>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PelveRa.Tests
 {
-    /// <summary>Job 27: a game's statistics page, its tabs and filters.</summary>
+    /// <summary>A game's statistics page, its tabs and filters.</summary>
     public class GamesStatsTests
     {
         static string Value(string label, string value) => "Label: \"" + label + "\"\nLabel: \"" + value + "\"\n";

@@ -11,7 +11,7 @@ using Xunit;
 namespace PelveRa.Tests
 {
     /// <summary>
-    /// Viewing, sharing and importing plays (jobs 11, 12, 15, 16 and 47). Most tests start from
+    /// Viewing, sharing and importing plays. Most tests start from
     /// Data/PlayView/plays.json, imported as a file given at the start: Azul on the 1st (Alice 12,
     /// Bob 7, Home, a comment) and 5th (Alice 9, Bob 15, Home, synced to BGG), Catan on the 3rd
     /// (Alice, Bob, Carol with roles, Cafe, the Seafarers expansion) and 7th (Alice, Carol, Home),
@@ -57,7 +57,7 @@ namespace PelveRa.Tests
                 + string.Join("; ", play.PlayerScores.OrderBy(ps => ps.Player.Name).Select(ps => ps.Player.Name + " " + ps.TotalScore + (ps.Victory ? " won" : "") + (ps.Roles.IsNullOrEmpty() ? "" : " " + string.Join(",", ps.Roles.Select(r => r.Name)))));
         }
 
-        // Job 11
+        // The plays page: its list, search and filters, and the plays of one game, player or location.
         [Fact]
         public void PlaysPage_ListsPlaysGroupedByDateNewestFirst()
         {
@@ -114,7 +114,7 @@ namespace PelveRa.Tests
             Assert.Equal(expected, Plays(screen));
         }
 
-        // Job 12
+        // A play's info page.
         [Fact]
         public void PlayInfo_ShowsScoresheetAndStats_StepsToOlderPlay_CopiesComments()
         {
@@ -147,7 +147,7 @@ namespace PelveRa.Tests
             Assert.Empty(host.Loop.Errors);
         }
 
-        // Job 15
+        // Sharing a play to social media.
         [Fact]
         public void ShareToSocialMedia_HandsThePlayAsTextToTheShareSheet()
         {
@@ -165,8 +165,8 @@ namespace PelveRa.Tests
             Assert.Equal("Played a game of Azul with Alice and Bob. Recorded with PelveRa", text.Text);
         }
 
-        // Job 16, and the rule that an exported share file imported into an empty data folder gives
-        // the same play, players and location.
+        // Exporting a play as a share file, and the rule that an exported share file imported into
+        // an empty data folder gives the same play, players and location.
         [Fact]
         public void ExportedShareFile_ImportedIntoEmptyFolder_GivesTheSamePlay()
         {
@@ -199,7 +199,7 @@ namespace PelveRa.Tests
             File.Delete(file);
         }
 
-        // Job 47
+        // Importing a share file given at the start.
         [Fact]
         public void FileGivenAtStart_MapsPlayersAndLocations_ImportsThePlays_SaysHowMany()
         {

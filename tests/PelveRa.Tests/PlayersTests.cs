@@ -114,12 +114,12 @@ namespace PelveRa.Tests
                 .Select(l => Regex.Match(l, @"^\s+\d+\. (.*?)\r?$")).Where(m => m.Success).Select(m => m.Groups[1].Value).ToArray();
     }
 
-    /// <summary>Players, player groups and locations (jobs 29 to 35), each run from the start as a
-    /// user would.</summary>
+    /// <summary>Players, player groups and locations, each run from the start as a user
+    /// would.</summary>
     public class PlayersTests
     {
         [Fact]
-        public void Job29_AddPlayer_FromPlayersPageAndPlayChooser_RefusesAnEmptyName()
+        public void AddPlayer_FromPlayersPageAndPlayChooser_RefusesAnEmptyName()
         {
             var host = Boot.Start();
             string screen = PlayersSteps.Run(host, "menu Players", "tap \"New Player\"", "tap Save");
@@ -135,7 +135,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job29_AddPlayer_FromTheSingleSelectPageOfAShareImport_MapsTheImportedPlayerToIt()
+        public void AddPlayer_FromTheSingleSelectPageOfAShareImport_MapsTheImportedPlayerToIt()
         {
             var host = Boot.Start(PlayersSteps.DataFile("plays.json"));
             string screen = PlayersSteps.Run(host, "tap Next", "answer Yes", "row list 1", "tap \"New Player\"", "type \"Player Name\" Alicia", "tap Save");
@@ -145,7 +145,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job30_EditAndDeletePlayer_SavesNameUsernameAndIsMe_AndDeletesAnUnplayedPlayer()
+        public void EditAndDeletePlayer_SavesNameUsernameAndIsMe_AndDeletesAnUnplayedPlayer()
         {
             var host = PlayersSteps.Seeded();
             string screen = PlayersSteps.AddPlayer(host, "Carol");
@@ -161,7 +161,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job31_PlayerStatistics_AreScopedToThePlayer_WithPlayedWithAndTheirPlays()
+        public void PlayerStatistics_AreScopedToThePlayer_WithPlayedWithAndTheirPlays()
         {
             var host = PlayersSteps.Seeded();
             string screen = PlayersSteps.Run(host, "menu Players", "row #3 3");
@@ -175,7 +175,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job32_ExportPlayersPlays_AllDates_WritesTheirPlaysAndWhatTheyUse()
+        public void ExportPlayersPlays_AllDates_WritesTheirPlaysAndWhatTheyUse()
         {
             var host = PlayersSteps.Seeded();
             var share = PlayersSteps.Export(host, "menu Players", "row #3 3", "tap share.png", "toggle All", "tap OK");
@@ -187,7 +187,7 @@ namespace PelveRa.Tests
     
 
         [Fact]
-        public void Job33_PlayerGroups_Unpaid_TheGroupsTabShowsThePremiumGateAndNoGroups()
+        public void PlayerGroups_Unpaid_TheGroupsTabShowsThePremiumGateAndNoGroups()
         {
             var host = PlayersSteps.Seeded();
             new ObjectGroup(ObjectGroup.enGroupType.Player) { Name = "Family" }.Save(App.Database.GetPlayers().Cast<Base>().ToList());
@@ -199,7 +199,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job33_PlayerGroups_Premium_CreateChooseEditAndDelete()
+        public void PlayerGroups_Premium_CreateChooseEditAndDelete()
         {
             var host = Boot.Start();
             PlayersSteps.BuyPremium(host);
@@ -232,7 +232,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job34_HeadToHead_ExactForAGroup_AndAnyOfThePlayersFromMostWins_ByGameWithTheirOwnBest()
+        public void HeadToHead_ExactForAGroup_AndAnyOfThePlayersFromMostWins_ByGameWithTheirOwnBest()
         {
             var host = PlayersSteps.Seeded();
             PlayersSteps.BuyPremium(host);
@@ -250,7 +250,7 @@ namespace PelveRa.Tests
         }
 
         [Fact]
-        public void Job35_Locations_AddSearchSortRenameDelete_AndTheirStatistics()
+        public void Locations_AddSearchSortRenameDelete_AndTheirStatistics()
         {
             var host = PlayersSteps.Seeded();
             string screen = PlayersSteps.Run(host, "menu Locations", "tap \"New Location\"", "answer Cafe", "tap \"New Location\"", "answer");

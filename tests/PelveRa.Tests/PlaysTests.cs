@@ -10,7 +10,7 @@ using Xunit;
 namespace PelveRa.Tests
 {
     /// <summary>
-    /// Recording plays (jobs 2-9, 13, 14), each driven from the app's start as a user would.
+    /// Recording plays, each driven from the app's start as a user would.
     /// Games and players are set up through the app's own classes.
     /// </summary>
     public class PlaysTests
