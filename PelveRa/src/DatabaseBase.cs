@@ -814,8 +814,7 @@ namespace PelveRa
 
 
             query += "GROUP BY Game.ID";
-            var gameDetailsList = Database.Query<Game>(query).OrderByDescending(g => g.PlayCount).ThenBy(g => g.Title).ToList();
-            return gameDetailsList;
+            return Database.Query<Game>(query).OrderByDescending(g => g.PlayCount).ThenBy(g => g.Title).ToList();
         }
 
         /// <summary>
@@ -836,8 +835,7 @@ namespace PelveRa
                 query += $"left join Game g on g.ID = p.GameID where (p.GameID = {game.ID} or p.ID in (SELECT PlayID from ExpansionPlay exp WHERE exp.GameID = {game.ID})) ";
 
             query += "Order By p.Date";
-            var playDateList = Database.Query<Play>(query);
-            return playDateList;
+            return Database.Query<Play>(query);
         }
 
         public int GetTotalGameCount()

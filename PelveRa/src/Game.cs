@@ -1931,7 +1931,7 @@ namespace PelveRa
                     // For example, 3 start-player wins in 8 plays gives "38% (3/8)". When there
                     // are no start-player wins the text is cleared.
                     if (startPlayerWins > 0 && chartPlays > 0)
-                        this.StartPlayerWins = $"{Math.Round((double)startPlayerWins / (double)chartPlays * 100)}% ({startPlayerWins}/{chartPlays})";
+                        this.StartPlayerWins = $"{Math.Round((double)startPlayerWins / chartPlays * 100)}% ({startPlayerWins}/{chartPlays})";
                     else
                         this.StartPlayerWins = null;
 

@@ -412,8 +412,7 @@ namespace PelveRa
                     // Slice labels must begin with the player count followed by 'p'. For example,
                     // "4p" sorts as 4. A label with no 'p', or with non-digits before it, makes
                     // int.Parse or Substring throw.
-                    int count = int.Parse(s.Label.Substring(0, s.Label.IndexOf('p')));
-                    return count;
+                    return int.Parse(s.Label.Substring(0, s.Label.IndexOf('p')));
                 }).ToList();
 
                 var pie = App.RootPage.PieSeries(orderedSlices);
@@ -437,8 +436,7 @@ namespace PelveRa
             {
                 List<PieSlice> orderedSlices = Game.PlayerCountPieChartData.PieSlices.OrderBy(s =>
                 {
-                    int count = int.Parse(s.Label.Substring(0, s.Label.IndexOf('p')));
-                    return count;
+                    return int.Parse(s.Label.Substring(0, s.Label.IndexOf('p')));
                 }).ToList();
 
                 var pie = App.RootPage.PieSeries(orderedSlices);

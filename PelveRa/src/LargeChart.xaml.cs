@@ -105,7 +105,7 @@ namespace PelveRa
             // Uses the physical screen width converted to device-independent units, not the
             // allocated page width, so the chart may not change when only the page size changes.
             double viewWidth = DeviceDisplay.MainDisplayInfo.Width / DeviceDisplay.MainDisplayInfo.Density;
-            ViewResolvingPlotModel model = statDict.GetPlotModel((string)Title, viewWidth, 30);
+            ViewResolvingPlotModel model = statDict.GetPlotModel(Title, viewWidth, 30);
 
             if(model != null)
             {

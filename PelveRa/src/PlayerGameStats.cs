@@ -83,7 +83,7 @@ namespace PelveRa
                 {
                     return 0;
                 }
-                return Math.Round((double)WinCount/(double)PlayCount * 100, 0);
+                return Math.Round((double)WinCount/PlayCount * 100, 0);
             }
         }
         [Ignore, JsonIgnore]

@@ -13,7 +13,7 @@ namespace PelveRa
         public static Xamarin.Forms.Color ToColour( this OxyColor colour )
         {
             // Both sides use 0–255 channels, so no scaling is needed.
-            return Xamarin.Forms.Color.FromRgba( (int)colour.R, (int)colour.G, (int)colour.B, (int)colour.A );
+            return Xamarin.Forms.Color.FromRgba( colour.R, colour.G, colour.B, colour.A );
         }
     }
 }

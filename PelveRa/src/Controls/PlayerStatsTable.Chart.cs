@@ -337,7 +337,7 @@ namespace PelveRa.Controls
                     var name = stat.StatName;
                     // Names longer than 20 characters are cut to 17 plus "...", which keeps them
                     // at 20 characters.
-                    if (name.Length > 20)
+                    if (name.Length > App.MAX_AXIS_LABEL_LENGTH)
                         name = name.Substring(0, 17) + "...";
                     names.Add(name);
                     // names.IndexOf returns the first match, so two names that are equal after
@@ -399,7 +399,7 @@ namespace PelveRa.Controls
                 foreach (var stat in this.Stats.OrderBy(s => s.WinPercentage))
                 {
                     var name = stat.StatName;
-                    if (name.Length > 20)
+                    if (name.Length > App.MAX_AXIS_LABEL_LENGTH)
                         name = name.Substring(0, 17) + "...";
                     names.Add(name);
                     // In ascending order, the insertion index places the highest value at the top

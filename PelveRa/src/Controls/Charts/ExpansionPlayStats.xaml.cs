@@ -356,7 +356,7 @@ namespace PelveRa.Controls.Charts
                     // Long titles are cut to 17 characters plus "...", 20 in all. Two titles with
                     // the same first 17 characters share a label, and IndexOf then puts both bars
                     // on the first row.
-                    if (label.Length > 20) label = label.Substring(0, 17) + "...";
+                    if (label.Length > App.MAX_AXIS_LABEL_LENGTH) label = label.Substring(0, 17) + "...";
                     labels.Add(label);
                     // The bar label reads the count over playCount, for example 4 "/10".
                     s.Items.Add(new BarItemLabel(string.Format("/{0}", playCount), (double)stat.Value, labels.IndexOf(label)));

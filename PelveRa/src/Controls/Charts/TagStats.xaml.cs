@@ -380,7 +380,7 @@ namespace PelveRa.Controls.Charts
                     var l = stat.Label;
                     // Labels over 20 characters are cut to 17 plus "..." so the result is exactly
                     // 20 characters long.
-                    if (l.Length > 20)
+                    if (l.Length > App.MAX_AXIS_LABEL_LENGTH)
                         l = l.Substring(0, 17) + "...";
                     yAxisLabels.Add(l);
                     // Each win bar is labelled with the tag's total play count, taken from Stats;
@@ -395,7 +395,7 @@ namespace PelveRa.Controls.Charts
                 foreach (var stat in Stats.Values.OrderBy(s => s.Value))
                 {
                     var l = stat.Label;
-                    if (l.Length > 20)
+                    if (l.Length > App.MAX_AXIS_LABEL_LENGTH)
                         l = l.Substring(0, 17) + "...";
                     yAxisLabels.Add(l);
                     // Bars are labelled against the number of counted plays, not the sum of tag
