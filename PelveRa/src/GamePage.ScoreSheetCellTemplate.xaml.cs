@@ -41,20 +41,20 @@ namespace PelveRa
             /// </summary>
             internal object LoadDataTemplate() 
             {
-                global::Xamarin.Forms.Xaml.StaticResourceExtension staticresource;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (staticresource = new global::Xamarin.Forms.Xaml.StaticResourceExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 150, 32);
-                global::Xamarin.Forms.Xaml.BindingExtension binding;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (binding = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 151, 60);
-                global::Xamarin.Forms.Xaml.BindingExtension binding1;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (binding1 = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 152, 123);
+                global::Xamarin.Forms.Xaml.StaticResourceExtension frameStyleExtension;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (frameStyleExtension = new global::Xamarin.Forms.Xaml.StaticResourceExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 150, 32);
+                global::Xamarin.Forms.Xaml.BindingExtension rowContextExtension;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (rowContextExtension = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 151, 60);
+                global::Xamarin.Forms.Xaml.BindingExtension buttonColorExtension;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (buttonColorExtension = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 152, 123);
                 global::Xamarin.Forms.Button button;
                 global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (button = new global::Xamarin.Forms.Button(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 152, 34);
-                global::Xamarin.Forms.Xaml.BindingExtension binding2;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (binding2 = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 153, 40);
-                global::Xamarin.Forms.Xaml.ReferenceExtension referenceextension;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (referenceextension = new global::Xamarin.Forms.Xaml.ReferenceExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 155, 61);
-                global::Xamarin.Forms.Xaml.BindingExtension binding3;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (binding3 = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 155, 61);
+                global::Xamarin.Forms.Xaml.BindingExtension nameExtension;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (nameExtension = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 153, 40);
+                global::Xamarin.Forms.Xaml.ReferenceExtension rootGridExtension;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (rootGridExtension = new global::Xamarin.Forms.Xaml.ReferenceExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 155, 61);
+                global::Xamarin.Forms.Xaml.BindingExtension isFocusedExtension;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (isFocusedExtension = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 155, 61);
                 FocusBehavior behavior;
                 global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo (behavior = new FocusBehavior(), new global::System.Uri("Views\\Games\\GamePage.xaml" + ";assembly=" + "PelveRa", global::System.UriKind.RelativeOrAbsolute), 155, 42);
                 global::Xamarin.Forms.Entry entry;
@@ -72,33 +72,33 @@ namespace PelveRa
                 ((global::Xamarin.Forms.Internals.INameScope)namescope).RegisterName ( "RootGrid", RootGrid );
                 // StyleId falls back to the registered name only when nothing else has set it.
                 if (RootGrid.StyleId == null) RootGrid.StyleId = "RootGrid";
-                staticresource.Key = "scoreSheetFrame";
-                global::Xamarin.Forms.Xaml.StaticResourceExtension __value = staticresource;
-                var valueProvider = new global::Xamarin.Forms.Xaml.Internals.XamlServiceProvider ();
+                frameStyleExtension.Key = "scoreSheetFrame";
+                global::Xamarin.Forms.Xaml.StaticResourceExtension frameStyleMarkup = frameStyleExtension;
+                var frameStyleProvider = new global::Xamarin.Forms.Xaml.Internals.XamlServiceProvider ();
                 // The target is the frame's Style property. The frame and cell come first,
                 // followed by the enclosing elements, so the static resource is searched from the
                 // row outwards.
-                var valueTargetProvider = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider ( new object[]{frame,view,}.Concat( parentValues ).ToArray(), global::Xamarin.Forms.VisualElement.StyleProperty, namescope );
-                valueProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IProvideValueTarget ), valueTargetProvider  );
-                valueProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IReferenceProvider ), valueTargetProvider  );
-                var namespaceResolver = new global::Xamarin.Forms.Xaml.Internals.XmlNamespaceResolver ();
-                namespaceResolver.Add ( "", "http://xamarin.com/schemas/2014/forms" );
-                namespaceResolver.Add ( "x", "http://schemas.microsoft.com/winfx/2009/xaml" );
-                namespaceResolver.Add ( "root", "clr-namespace:PelveRa" );
-                var typeResolver = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver ( namespaceResolver, typeof ( GamePage ).GetTypeInfo ().Assembly );
-                valueProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IXamlTypeResolver ), typeResolver );
-                valueProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IXmlLineInfoProvider ), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider ( new global::Xamarin.Forms.Xaml.XmlLineInfo (  150, 32 ) ) );
-                var __item__item__item__value = ((global::Xamarin.Forms.Xaml.IMarkupExtension)__value).ProvideValue ( valueProvider );
+                var frameStyleTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider ( new object[]{frame,view,}.Concat( parentValues ).ToArray(), global::Xamarin.Forms.VisualElement.StyleProperty, namescope );
+                frameStyleProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IProvideValueTarget ), frameStyleTarget  );
+                frameStyleProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IReferenceProvider ), frameStyleTarget  );
+                var frameStyleNamespaces = new global::Xamarin.Forms.Xaml.Internals.XmlNamespaceResolver ();
+                frameStyleNamespaces.Add ( "", "http://xamarin.com/schemas/2014/forms" );
+                frameStyleNamespaces.Add ( "x", "http://schemas.microsoft.com/winfx/2009/xaml" );
+                frameStyleNamespaces.Add ( "root", "clr-namespace:PelveRa" );
+                var frameStyleTypes = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver ( frameStyleNamespaces, typeof ( GamePage ).GetTypeInfo ().Assembly );
+                frameStyleProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IXamlTypeResolver ), frameStyleTypes );
+                frameStyleProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IXmlLineInfoProvider ), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider ( new global::Xamarin.Forms.Xaml.XmlLineInfo (  150, 32 ) ) );
+                var frameStyle = ((global::Xamarin.Forms.Xaml.IMarkupExtension)frameStyleMarkup).ProvideValue ( frameStyleProvider );
 
                 // The resource must be a Style, otherwise this cast throws when the row is built.
-                frame.Style = (global::Xamarin.Forms.Style)__item__item__item__value;
+                frame.Style = (global::Xamarin.Forms.Style)frameStyle;
                 // Zero padding and margin let the style decide the row's spacing.
                 frame.SetValue ( global::Xamarin.Forms.Layout.PaddingProperty, new global::Xamarin.Forms.Thickness ( 0 ) );
                 frame.SetValue ( global::Xamarin.Forms.View.MarginProperty, new global::Xamarin.Forms.Thickness ( 0 ) );
-                var __item__item__item____binding = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)binding).ProvideValue ( null );
+                var rowContextBinding = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)rowContextExtension).ProvideValue ( null );
                 // Rows take their data from the item the list assigns to the cell. Both bindings
                 // inside RootGrid and the focus reference resolve against this context.
-                RootGrid.SetBinding ( global::Xamarin.Forms.StackLayout.BindingContextProperty, __item__item__item____binding );
+                RootGrid.SetBinding ( global::Xamarin.Forms.StackLayout.BindingContextProperty, rowContextBinding );
                 RootGrid.SetValue ( global::Xamarin.Forms.StackLayout.OrientationProperty, global::Xamarin.Forms.StackOrientation.Horizontal );
                 RootGrid.SetValue ( global::Xamarin.Forms.View.HorizontalOptionsProperty, global::Xamarin.Forms.LayoutOptions.FillAndExpand );
                 button.SetValue ( global::Xamarin.Forms.Button.TextProperty, "Colour..." );
@@ -106,19 +106,19 @@ namespace PelveRa
                 button.SetValue ( global::Xamarin.Forms.View.MarginProperty, new global::Xamarin.Forms.Thickness ( 3 ) );
                 button.SetValue ( global::Xamarin.Forms.Button.BorderWidthProperty, 1.0 );
                 button.SetValue ( global::Xamarin.Forms.Button.BorderColorProperty, global::Xamarin.Forms.Color.Black );
-                binding1.Path = "ButtonColor";
-                var __item__item__item__item__item____binding = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)binding1).ProvideValue ( null );
+                buttonColorExtension.Path = "ButtonColor";
+                var buttonColorBinding = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)buttonColorExtension).ProvideValue ( null );
                 // The background follows the item's ButtonColor, so a colour change on the item
                 // repaints the button.
-                button.SetBinding ( global::Xamarin.Forms.Button.BackgroundColorProperty, __item__item__item__item__item____binding );
+                button.SetBinding ( global::Xamarin.Forms.Button.BackgroundColorProperty, buttonColorBinding );
                 // All rows share the page's handlers, so the sender is the only thing that tells
                 // them which row raised the event.
                 button.Clicked += root.ColourButton_Clicked;
                 button.SetValue ( global::Xamarin.Forms.View.HorizontalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Start );
                 RootGrid.Children.Add ( button );
-                binding2.Path = "Name";
-                var __item__item__item__item__item__item____binding = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)binding2).ProvideValue ( null );
-                entry.SetBinding ( global::Xamarin.Forms.Entry.TextProperty, __item__item__item__item__item__item____binding );
+                nameExtension.Path = "Name";
+                var nameBinding = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)nameExtension).ProvideValue ( null );
+                entry.SetBinding ( global::Xamarin.Forms.Entry.TextProperty, nameBinding );
                 entry.SetValue ( global::Xamarin.Forms.Entry.TextColorProperty, global::Xamarin.Forms.Color.Black );
                 entry.SetValue ( global::Xamarin.Forms.Entry.VerticalTextAlignmentProperty, new global::Xamarin.Forms.TextAlignmentConverter ().ConvertFromInvariantString ( "Center" ) );
                 entry.SetValue ( global::Xamarin.Forms.View.HorizontalOptionsProperty, global::Xamarin.Forms.LayoutOptions.FillAndExpand );
@@ -130,33 +130,33 @@ namespace PelveRa
                 // The Next return key matches the Completed handler being used to move on from
                 // this field.
                 entry.SetValue ( global::Xamarin.Forms.Entry.ReturnTypeProperty, global::Xamarin.Forms.ReturnType.Next );
-                referenceextension.Name = "RootGrid";
-                global::Xamarin.Forms.Xaml.ReferenceExtension __value1 = referenceextension;
-                var valueProvider1 = new global::Xamarin.Forms.Xaml.Internals.XamlServiceProvider ();
+                rootGridExtension.Name = "RootGrid";
+                global::Xamarin.Forms.Xaml.ReferenceExtension rootGridMarkup = rootGridExtension;
+                var rootGridProvider = new global::Xamarin.Forms.Xaml.Internals.XamlServiceProvider ();
                 // The ancestor list runs from the binding outwards to the cell and then the parent
                 // values, so the reference lookup can climb the name scopes until it finds
                 // "RootGrid". That name is registered earlier in this method, and the registration
                 // must stay before the ProvideValue call below.
-                var valueTargetProvider1 = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider ( new object[]{binding3,behavior,entry,RootGrid,frame,view,}.Concat( parentValues ).ToArray(), typeof ( global::Xamarin.Forms.Xaml.BindingExtension ).GetRuntimeProperty ( "Source" ), namescope );
-                valueProvider1.Add ( typeof ( global::Xamarin.Forms.Xaml.IProvideValueTarget ), valueTargetProvider1  );
-                valueProvider1.Add ( typeof ( global::Xamarin.Forms.Xaml.IReferenceProvider ), valueTargetProvider1  );
-                var namespaceResolver1 = new global::Xamarin.Forms.Xaml.Internals.XmlNamespaceResolver ();
-                namespaceResolver1.Add ( "", "http://xamarin.com/schemas/2014/forms" );
-                namespaceResolver1.Add ( "x", "http://schemas.microsoft.com/winfx/2009/xaml" );
-                namespaceResolver1.Add ( "root", "clr-namespace:PelveRa" );
-                var typeResolver1 = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver ( namespaceResolver1, typeof ( GamePage ).GetTypeInfo ().Assembly );
-                valueProvider1.Add ( typeof ( global::Xamarin.Forms.Xaml.IXamlTypeResolver ), typeResolver1 );
-                valueProvider1.Add ( typeof ( global::Xamarin.Forms.Xaml.IXmlLineInfoProvider ), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider ( new global::Xamarin.Forms.Xaml.XmlLineInfo (  155, 61 ) ) );
-                var __item__ = ((global::Xamarin.Forms.Xaml.IMarkupExtension)__value1).ProvideValue ( valueProvider1 );
-                binding3.Source = __item__;
+                var rootGridTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider ( new object[]{isFocusedExtension,behavior,entry,RootGrid,frame,view,}.Concat( parentValues ).ToArray(), typeof ( global::Xamarin.Forms.Xaml.BindingExtension ).GetRuntimeProperty ( "Source" ), namescope );
+                rootGridProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IProvideValueTarget ), rootGridTarget  );
+                rootGridProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IReferenceProvider ), rootGridTarget  );
+                var rootGridNamespaces = new global::Xamarin.Forms.Xaml.Internals.XmlNamespaceResolver ();
+                rootGridNamespaces.Add ( "", "http://xamarin.com/schemas/2014/forms" );
+                rootGridNamespaces.Add ( "x", "http://schemas.microsoft.com/winfx/2009/xaml" );
+                rootGridNamespaces.Add ( "root", "clr-namespace:PelveRa" );
+                var rootGridTypes = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver ( rootGridNamespaces, typeof ( GamePage ).GetTypeInfo ().Assembly );
+                rootGridProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IXamlTypeResolver ), rootGridTypes );
+                rootGridProvider.Add ( typeof ( global::Xamarin.Forms.Xaml.IXmlLineInfoProvider ), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider ( new global::Xamarin.Forms.Xaml.XmlLineInfo (  155, 61 ) ) );
+                var rootGridReference = ((global::Xamarin.Forms.Xaml.IMarkupExtension)rootGridMarkup).ProvideValue ( rootGridProvider );
+                isFocusedExtension.Source = rootGridReference;
                 // The path goes through the RootGrid's BindingContext, which is bound to the row's
                 // item. The behaviour therefore follows that item's IsFocused flag rather than the
                 // entry's own focus state.
-                binding3.Path = "BindingContext.IsFocused";
-                var __item__item____binding = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)binding3).ProvideValue ( null );
+                isFocusedExtension.Path = "BindingContext.IsFocused";
+                var isFocusedBinding = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)isFocusedExtension).ProvideValue ( null );
                 // The binding is set before the behaviour is added to the entry. It does not
                 // resolve to a value until the cell's context is assigned.
-                behavior.SetBinding ( FocusBehavior.IsFocusedProperty, __item__item____binding );
+                behavior.SetBinding ( FocusBehavior.IsFocusedProperty, isFocusedBinding );
                 // Attaching the behaviour is the step that gives it the entry it will focus.
                 entry.Behaviors.Add (behavior);
                 RootGrid.Children.Add ( entry );

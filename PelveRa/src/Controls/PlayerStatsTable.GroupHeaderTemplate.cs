@@ -41,44 +41,44 @@ namespace PelveRa.Controls
 				// With no width set, this column is star-sized and takes whatever the fixed-width
 				// columns leave, so the stat name wraps rather than pushing the numbers off
 				// screen.
-				ColumnDefinition columnDefinition = new ColumnDefinition();
-				grid.ColumnDefinitions.Add(columnDefinition);
+				ColumnDefinition nameColumn = new ColumnDefinition();
+				grid.ColumnDefinitions.Add(nameColumn);
 
-				ColumnDefinition columnDefinition2 = new ColumnDefinition();
+				ColumnDefinition playCountColumn = new ColumnDefinition();
 				// The column order here is fixed: labels below use Grid.Column 0 to 7 in this same
 				// order (name, plays, win %, wins, losses, average, best, overall best). Inserting
 				// a column shifts every later index.
-				columnDefinition2.Width = (GridLength)FindResource("summaryColWidth");
-				grid.ColumnDefinitions.Add(columnDefinition2);
+				playCountColumn.Width = (GridLength)FindResource("summaryColWidth");
+				grid.ColumnDefinitions.Add(playCountColumn);
 
-				ColumnDefinition columnDefinition3 = new ColumnDefinition();
+				ColumnDefinition winPercentageColumn = new ColumnDefinition();
 				// The converter gets the shown width as its parameter. This column uses the large
 				// width because it holds the percentage string, which is the widest value.
-				columnDefinition3.SetBinding(ColumnDefinition.WidthProperty, new Binding("ShowWinStats", BindingMode.OneWay, (IValueConverter)FindResource("BoolToColWidthConverter"), FindResource("summaryColWidthLarge")));
-				grid.ColumnDefinitions.Add(columnDefinition3);
+				winPercentageColumn.SetBinding(ColumnDefinition.WidthProperty, new Binding("ShowWinStats", BindingMode.OneWay, (IValueConverter)FindResource("BoolToColWidthConverter"), FindResource("summaryColWidthLarge")));
+				grid.ColumnDefinitions.Add(winPercentageColumn);
 
-				ColumnDefinition columnDefinition4 = new ColumnDefinition();
-				columnDefinition4.SetBinding(ColumnDefinition.WidthProperty, new Binding("ShowWinStats", BindingMode.OneWay, (IValueConverter)FindResource("BoolToColWidthConverter"), FindResource("summaryColWidth")));
-				grid.ColumnDefinitions.Add(columnDefinition4);
+				ColumnDefinition winCountColumn = new ColumnDefinition();
+				winCountColumn.SetBinding(ColumnDefinition.WidthProperty, new Binding("ShowWinStats", BindingMode.OneWay, (IValueConverter)FindResource("BoolToColWidthConverter"), FindResource("summaryColWidth")));
+				grid.ColumnDefinitions.Add(winCountColumn);
 
-				ColumnDefinition columnDefinition5 = new ColumnDefinition();
+				ColumnDefinition lossCountColumn = new ColumnDefinition();
 				// This uses the inverse of HasPoints, so the losses column appears only for games
 				// without points. The average, best and overall best columns use plain HasPoints,
 				// so exactly one of the two groups is visible.
-				columnDefinition5.SetBinding(ColumnDefinition.WidthProperty, new Binding("HasPoints", BindingMode.OneWay, (IValueConverter)FindResource("InverseBoolToColWidthConverter"), FindResource("summaryColWidth")));
-				grid.ColumnDefinitions.Add(columnDefinition5);
+				lossCountColumn.SetBinding(ColumnDefinition.WidthProperty, new Binding("HasPoints", BindingMode.OneWay, (IValueConverter)FindResource("InverseBoolToColWidthConverter"), FindResource("summaryColWidth")));
+				grid.ColumnDefinitions.Add(lossCountColumn);
 
-				ColumnDefinition columnDefinition6 = new ColumnDefinition();
-				columnDefinition6.SetBinding(ColumnDefinition.WidthProperty, new Binding("HasPoints", BindingMode.OneWay, (IValueConverter)FindResource("BoolToColWidthConverter"), FindResource("summaryColWidth")));
-				grid.ColumnDefinitions.Add(columnDefinition6);
+				ColumnDefinition averageColumn = new ColumnDefinition();
+				averageColumn.SetBinding(ColumnDefinition.WidthProperty, new Binding("HasPoints", BindingMode.OneWay, (IValueConverter)FindResource("BoolToColWidthConverter"), FindResource("summaryColWidth")));
+				grid.ColumnDefinitions.Add(averageColumn);
 
-				ColumnDefinition columnDefinition7 = new ColumnDefinition();
-				columnDefinition7.SetBinding(ColumnDefinition.WidthProperty, new Binding("ShowGroupBest", BindingMode.OneWay, (IValueConverter)FindResource("BoolToColWidthConverter"), FindResource("summaryColWidth")));
-				grid.ColumnDefinitions.Add(columnDefinition7);
+				ColumnDefinition bestColumn = new ColumnDefinition();
+				bestColumn.SetBinding(ColumnDefinition.WidthProperty, new Binding("ShowGroupBest", BindingMode.OneWay, (IValueConverter)FindResource("BoolToColWidthConverter"), FindResource("summaryColWidth")));
+				grid.ColumnDefinitions.Add(bestColumn);
 
-				ColumnDefinition columnDefinition8 = new ColumnDefinition();
-				columnDefinition8.SetBinding(ColumnDefinition.WidthProperty, new Binding("HasPoints", BindingMode.OneWay, (IValueConverter)FindResource("BoolToColWidthConverter"), FindResource("summaryColWidth")));
-				grid.ColumnDefinitions.Add(columnDefinition8);
+				ColumnDefinition overallBestColumn = new ColumnDefinition();
+				overallBestColumn.SetBinding(ColumnDefinition.WidthProperty, new Binding("HasPoints", BindingMode.OneWay, (IValueConverter)FindResource("BoolToColWidthConverter"), FindResource("summaryColWidth")));
+				grid.ColumnDefinitions.Add(overallBestColumn);
 
 				BoxView boxView = new BoxView();
 				boxView.SetValue(View.MarginProperty, new Thickness(1.0));
@@ -88,97 +88,97 @@ namespace PelveRa.Controls
 				boxView.SetValue(Grid.ColumnSpanProperty, 8);
 				grid.Children.Add(boxView);
 
-				Label label = new Label();
+				Label nameLabel = new Label();
 				// Text is fixed black, not themed. Only the BoxView background switches between
 				// the light and dark resources.
-				label.SetValue(Label.TextColorProperty, Color.Black);
-				label.SetValue(View.MarginProperty, new Thickness(5.0, 6.0, 0.0, 3.0));
-				label.SetValue(Label.PaddingProperty, new Thickness(0.0));
-				label.SetValue(Grid.ColumnProperty, 0);
-				label.SetBinding(Label.TextProperty, new Binding("StatName"));
-				label.SetValue(Label.LineBreakModeProperty, LineBreakMode.WordWrap);
-				grid.Children.Add(label);
+				nameLabel.SetValue(Label.TextColorProperty, Color.Black);
+				nameLabel.SetValue(View.MarginProperty, new Thickness(5.0, 6.0, 0.0, 3.0));
+				nameLabel.SetValue(Label.PaddingProperty, new Thickness(0.0));
+				nameLabel.SetValue(Grid.ColumnProperty, 0);
+				nameLabel.SetBinding(Label.TextProperty, new Binding("StatName"));
+				nameLabel.SetValue(Label.LineBreakModeProperty, LineBreakMode.WordWrap);
+				grid.Children.Add(nameLabel);
 
-				Label label2 = new Label();
-				label2.SetValue(Label.TextColorProperty, Color.Black);
-				label2.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
-				label2.SetValue(Label.PaddingProperty, new Thickness(0.0));
-				label2.SetValue(Grid.ColumnProperty, 1);
-				label2.SetBinding(Label.TextProperty, new Binding("PlayCount"));
-				label2.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
-				label2.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
-				grid.Children.Add(label2);
+				Label playCountLabel = new Label();
+				playCountLabel.SetValue(Label.TextColorProperty, Color.Black);
+				playCountLabel.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
+				playCountLabel.SetValue(Label.PaddingProperty, new Thickness(0.0));
+				playCountLabel.SetValue(Grid.ColumnProperty, 1);
+				playCountLabel.SetBinding(Label.TextProperty, new Binding("PlayCount"));
+				playCountLabel.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
+				playCountLabel.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
+				grid.Children.Add(playCountLabel);
 
-				Label label3 = new Label();
-				label3.SetValue(Label.TextColorProperty, Color.Black);
-				label3.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
-				label3.SetValue(Label.PaddingProperty, new Thickness(0.0));
-				label3.SetValue(Grid.ColumnProperty, 2);
-				label3.SetBinding(Label.TextProperty, new Binding("WinPercentageString"));
+				Label winPercentageLabel = new Label();
+				winPercentageLabel.SetValue(Label.TextColorProperty, Color.Black);
+				winPercentageLabel.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
+				winPercentageLabel.SetValue(Label.PaddingProperty, new Thickness(0.0));
+				winPercentageLabel.SetValue(Grid.ColumnProperty, 2);
+				winPercentageLabel.SetBinding(Label.TextProperty, new Binding("WinPercentageString"));
 				// Both visibility and the column width are bound to the same flag. The width
 				// collapses the empty space, and IsVisible keeps the text from drawing into a
 				// zero-width cell. Change both together.
-				label3.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowWinStats", BindingMode.OneWay));
-				label3.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
-				label3.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
-				grid.Children.Add(label3);
+				winPercentageLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowWinStats", BindingMode.OneWay));
+				winPercentageLabel.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
+				winPercentageLabel.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
+				grid.Children.Add(winPercentageLabel);
 
-				Label label4 = new Label();
-				label4.SetValue(Label.TextColorProperty, Color.Black);
-				label4.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
-				label4.SetValue(Label.PaddingProperty, new Thickness(0.0));
-				label4.SetValue(Grid.ColumnProperty, 3);
-				label4.SetBinding(Label.TextProperty, new Binding("WinCount"));
-				label4.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowWinStats", BindingMode.OneWay));
-				label4.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
-				label4.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
-				grid.Children.Add(label4);
+				Label winCountLabel = new Label();
+				winCountLabel.SetValue(Label.TextColorProperty, Color.Black);
+				winCountLabel.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
+				winCountLabel.SetValue(Label.PaddingProperty, new Thickness(0.0));
+				winCountLabel.SetValue(Grid.ColumnProperty, 3);
+				winCountLabel.SetBinding(Label.TextProperty, new Binding("WinCount"));
+				winCountLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowWinStats", BindingMode.OneWay));
+				winCountLabel.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
+				winCountLabel.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
+				grid.Children.Add(winCountLabel);
 
-				Label label5 = new Label();
-				label5.SetValue(Label.TextColorProperty, Color.Black);
-				label5.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
-				label5.SetValue(Label.PaddingProperty, new Thickness(0.0));
-				label5.SetValue(Grid.ColumnProperty, 4);
-				label5.SetBinding(Label.TextProperty, new Binding("LossCount"));
+				Label lossCountLabel = new Label();
+				lossCountLabel.SetValue(Label.TextColorProperty, Color.Black);
+				lossCountLabel.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
+				lossCountLabel.SetValue(Label.PaddingProperty, new Thickness(0.0));
+				lossCountLabel.SetValue(Grid.ColumnProperty, 4);
+				lossCountLabel.SetBinding(Label.TextProperty, new Binding("LossCount"));
 				// This must stay the inverse of HasPoints to match column 4's
 				// InverseBoolToColWidthConverter width.
-				label5.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasPoints", BindingMode.OneWay, (IValueConverter)FindResource("InverseBooleanConverter")));
-				label5.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
-				label5.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
-				grid.Children.Add(label5);
+				lossCountLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasPoints", BindingMode.OneWay, (IValueConverter)FindResource("InverseBooleanConverter")));
+				lossCountLabel.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
+				lossCountLabel.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
+				grid.Children.Add(lossCountLabel);
 
-				Label label6 = new Label();
-				label6.SetValue(Label.TextColorProperty, Color.Black);
-				label6.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
-				label6.SetValue(Label.PaddingProperty, new Thickness(0.0));
-				label6.SetValue(Grid.ColumnProperty, 5);
-				label6.SetBinding(Label.TextProperty, new Binding("Average"));
-				label6.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasPoints", BindingMode.OneWay));
-				label6.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
-				label6.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
-				grid.Children.Add(label6);
+				Label averageLabel = new Label();
+				averageLabel.SetValue(Label.TextColorProperty, Color.Black);
+				averageLabel.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
+				averageLabel.SetValue(Label.PaddingProperty, new Thickness(0.0));
+				averageLabel.SetValue(Grid.ColumnProperty, 5);
+				averageLabel.SetBinding(Label.TextProperty, new Binding("Average"));
+				averageLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasPoints", BindingMode.OneWay));
+				averageLabel.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
+				averageLabel.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
+				grid.Children.Add(averageLabel);
 
-				Label label7 = new Label();
-				label7.SetValue(Label.TextColorProperty, Color.Black);
-				label7.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
-				label7.SetValue(Label.PaddingProperty, new Thickness(0.0));
-				label7.SetValue(Grid.ColumnProperty, 6);
-				label7.SetBinding(Label.TextProperty, new Binding("Best"));
-				label7.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowGroupBest", BindingMode.OneWay));
-				label7.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
-				label7.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
-				grid.Children.Add(label7);
+				Label bestLabel = new Label();
+				bestLabel.SetValue(Label.TextColorProperty, Color.Black);
+				bestLabel.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
+				bestLabel.SetValue(Label.PaddingProperty, new Thickness(0.0));
+				bestLabel.SetValue(Grid.ColumnProperty, 6);
+				bestLabel.SetBinding(Label.TextProperty, new Binding("Best"));
+				bestLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowGroupBest", BindingMode.OneWay));
+				bestLabel.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
+				bestLabel.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
+				grid.Children.Add(bestLabel);
 
-				Label label8 = new Label();
-				label8.SetValue(Label.TextColorProperty, Color.Black);
-				label8.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
-				label8.SetValue(Label.PaddingProperty, new Thickness(0.0));
-				label8.SetValue(Grid.ColumnProperty, 7);
-				label8.SetBinding(Label.TextProperty, new Binding("OverallBest"));
-				label8.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasPoints", BindingMode.OneWay));
-				label8.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
-				label8.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
-				grid.Children.Add(label8);
+				Label overallBestLabel = new Label();
+				overallBestLabel.SetValue(Label.TextColorProperty, Color.Black);
+				overallBestLabel.SetValue(View.MarginProperty, new Thickness(0.0, 6.0));
+				overallBestLabel.SetValue(Label.PaddingProperty, new Thickness(0.0));
+				overallBestLabel.SetValue(Grid.ColumnProperty, 7);
+				overallBestLabel.SetBinding(Label.TextProperty, new Binding("OverallBest"));
+				overallBestLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasPoints", BindingMode.OneWay));
+				overallBestLabel.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Center);
+				overallBestLabel.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
+				grid.Children.Add(overallBestLabel);
 
 				viewCell.View = grid;
 				return viewCell;
