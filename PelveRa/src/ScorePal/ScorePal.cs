@@ -455,6 +455,7 @@ namespace PelveRa.ScorePal
 
                                 int newPlayerCount = 0;
                                 Dictionary<PlayerScore, string> sourceNames = new Dictionary<PlayerScore, string>();
+                                string SourceName(PlayerScore score) => sourceNames.TryGetValue(score, out var name) ? name : score.Player.Name;
                                 foreach (var par in play.ListParticipants)
                                 {
                                     if (par.Player != null)
@@ -514,7 +515,7 @@ namespace PelveRa.ScorePal
                                             ps.RoundScores = new List<RoundScore>();
 
                                         int roundIndex = 0;
-                                        var psName = sourceNames.TryGetValue(ps, out var sourceName) ? sourceName : ps.Player.Name;
+                                        var psName = SourceName(ps);
                                         // Round scores are matched to players by name and filled
                                         // in row order. Rows without a cell for the player do not
                                         // advance that player's index.
@@ -543,7 +544,7 @@ namespace PelveRa.ScorePal
                                     {
                                         if (player.Player.Id > 0 && playerRefs.TryGetValue(player.Player.Id, out Player p))
                                         {
-                                            var playerScore = BRPlay.PlayerScores.FirstOrDefault(p => (sourceNames.TryGetValue(p, out var sourceName) ? sourceName : p.Player.Name).Equals(player.Player.Name));
+                                            var playerScore = BRPlay.PlayerScores.FirstOrDefault(p => SourceName(p).Equals(player.Player.Name));
                                             if (playerScore != null)
                                             {
                                                 playerScore.Victory = player.IsWinner;
