@@ -353,6 +353,14 @@ namespace PelveRa
                 }
             }
 
+            // Owned, NotOwned and NotInCollection keep a game in any one of the ticked states, as
+            // the BGG status filter does.
+            if (Owned || NotOwned || NotInCollection)
+            {
+                filteredGameList = filteredGameList.Where(g =>
+                    (Owned && g.IsOwned) || (NotOwned && !g.IsOwned) || (NotInCollection && !g.IsInCollection)).ToList();
+            }
+
             if (!filteredTags.IsNullOrEmpty())
             {
                 #region show

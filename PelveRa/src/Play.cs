@@ -1097,7 +1097,9 @@ namespace PelveRa
                 string playString = "";
                 play.PlayerString = playString;
 
-                if (TaskExtensions.IsNullOrEmpty(play.PlayerScores))
+                // Only a play whose scores were never loaded takes the stored ones; an empty list
+                // is a play whose players were all removed.
+                if (play.PlayerScores == null)
                 {
                     if (playerScores == null)
                     {

@@ -425,12 +425,13 @@ namespace PelveRa
                                         csvData.AppendLine("Game,Plays");
                                         dataSeries = new List<Report.ReportDataSeries>();
 
-                                        // The game order comes from NumPlays, and count stays 0,
-                                        // so the subtitle reads "0 Plays".
+                                        // The game order and the subtitle's count both come from
+                                        // NumPlays.
                                         var orderedCountGames = games.OrderByDescending(x => x.NumPlays);
 
                                         foreach (var game in orderedCountGames)
                                         {
+                                            count += game.NumPlays;
                                             textData.AppendFormat("{0}: {1}\r\n", game.Title, game.NumPlays);
                                             csvData.AppendFormat("\"{0}\",{1}\r\n", game.Title, game.NumPlays);
 

@@ -181,8 +181,7 @@ namespace PelveRa
       }
 
       // Every order after title breaks ties by SortTitle so equal values keep a stable
-      // alphabetical order. HighScore and HighScoreDesc have no case here, so the list keeps its
-      // previous order.
+      // alphabetical order.
       switch (Summary.orderBy)
       {
         case Summary.enOrderBy.Title:
@@ -248,6 +247,13 @@ namespace PelveRa
           break;
         case Summary.enOrderBy.AvgScoreDesc:
           Summary.GamesList = Summary.GamesList.OrderByDescending(g => g.AverageScore).ThenBy(g => g.SortTitle).ToList();
+          break;
+
+        case Summary.enOrderBy.HighScore:
+          Summary.GamesList = Summary.GamesList.OrderBy(g => g.HighScore).ThenBy(g => g.SortTitle).ToList();
+          break;
+        case Summary.enOrderBy.HighScoreDesc:
+          Summary.GamesList = Summary.GamesList.OrderByDescending(g => g.HighScore).ThenBy(g => g.SortTitle).ToList();
           break;
       }
 

@@ -20,6 +20,10 @@ namespace PelveRa.Tests
 
             Assert.Equal(new[] { "Catan", "Carcassonne" }, GamesSeed.Rows(Boot.RunSearch(host, "type searchBar ca")));
             Assert.Equal(3, GamesSeed.Rows(Boot.RunSearch(host, "type searchBar")).Count);
+            var page = (GameListPage)host.CurrentPage;
+            host.Loop.Post(() => page.NotOwned = true);
+            Assert.Equal(new[] { "Catan" }, GamesSeed.Rows(host.Run("show")));
+            host.Loop.Post(() => page.NotOwned = false);
 
             host.Run("tap expandImg");
             host.Run("tap \"BGG Status\"");

@@ -175,6 +175,24 @@ namespace PelveRa.Tests
         }
 
         [Fact]
+        public void PlayerGames_HighScoreHeader_SortsByTheBestScoreEachWay()
+        {
+            var host = Boot.Start();
+            var alice = Seed.Player("Alice");
+            DateTime day = new DateTime(2025, 3, 1, 19, 0, 0);
+            Seed.Play(Seed.Game("Azul"), day, (alice, 12, true));
+            Seed.Play(Seed.Game("Brass"), day, (alice, 9, true));
+            Seed.Play(Seed.Game("Catan"), day, (alice, 15, true));
+            string screen = PlayersSteps.Run(host, "menu Players", "row #3 1", "tab Games");
+            string header = Regex.Match(screen, @"(#\d+) Image \(tap\): PB\.png").Groups[1].Value;
+
+            screen = PlayersSteps.Run(host, "tap " + header);
+            Assert.Equal(new[] { "Catan", "Azul", "Brass" }, PlayersSteps.Rows(screen, "gridPlays").Select(r => r.Split(" | ")[1]));
+            screen = PlayersSteps.Run(host, "tap " + header);
+            Assert.Equal(new[] { "Brass", "Azul", "Catan" }, PlayersSteps.Rows(screen, "gridPlays").Select(r => r.Split(" | ")[1]));
+        }
+
+        [Fact]
         public void ExportPlayersPlays_AllDates_WritesTheirPlaysAndWhatTheyUse()
         {
             var host = PlayersSteps.Seeded();

@@ -404,6 +404,20 @@ namespace PelveRa.Tests
         }
 
         [Fact]
+        public void EditPlay_AllPlayersRemoved_TheirScoresAreDeleted()
+        {
+            var host = StartPlay(new[] { "Azul" }, new[] { "Alice", "Bob" });
+            TypeScore(host, "Alice", "12");
+            host.Run("tap Save");
+            host.Run("tap OK");
+            foreach (string command in new[] { "tap Edit", "tap \"Choose Players\"", "row listView 1", "row listView 2", "back", "tap Save" })
+                host.Run(command);
+
+            Assert.Empty(DatabaseBase.Database.Table<PlayerScore>());
+            Assert.Equal(0, OnlyPlay().PlayerCount);
+        }
+
+        [Fact]
         public void EditPlay_LeftWithBack_IsNotTheActivePlayAnyMore()
         {
             var host = StartPlay(new[] { "Azul" }, new[] { "Alice", "Bob" });
